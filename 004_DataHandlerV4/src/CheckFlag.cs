@@ -1,0 +1,6 @@
+namespace DataHandlerV4 {
+	/// <summary>
+	/// 状態を調べるデリゲート
+	/// </summary>
+	public delegate bool CheckFlag();
+}

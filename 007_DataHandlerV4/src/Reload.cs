@@ -1,0 +1,7 @@
+namespace DataHandlerV4
+{
+	/// <summary>
+	/// リロード用のデリゲート
+	/// </summary>
+	public delegate object Reload(object key);
+}

@@ -1,0 +1,46 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Diagnostics;
+
+using LTSysDef;
+
+namespace LTSysDef
+{
+    public class DataManager
+    {
+        /// <summary>
+        /// サービスブラウザで表示されているサービス名に使われるもの
+        /// </summary>
+        public const string WindowsServiceDisplayName = "List-Tei Ver4";
+
+        /// <summary>
+        /// システム上で処理されているサービス名
+        /// </summary>
+        public const string WindowsServiceServiceName = "ListTei4";
+
+        /// <summary>
+        /// A service starts with a working directory other than the install folder, so the
+        /// executable's own path is used instead.
+        /// </summary>
+        private static String getProcessDirectory()
+        {
+            //サービスから起動されるとCurrnetDirectoryがサービスのインストール場所ではないので、こんなことをする。
+            return System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+        }
+
+        /// <summary>
+        /// ルートディレクトリ
+        /// </summary>
+        public DirectoryInfo DataRootDirectory
+        {
+            get
+            {
+                // Builds a new DirectoryInfo each call; the data root is always the folder holding
+                // the running executable.
+                return new DirectoryInfo(getProcessDirectory());
+            }
+        }
+
+    }
+}

@@ -1,0 +1,4 @@
+namespace LTUtil
+{
+	public delegate bool IsRemoveRequired(string dataBody);
+}
