@@ -129,6 +129,40 @@ namespace DataHandlerV4
 		}
 
 		/// <summary>
+		/// Stores each part as attachNNNN.header beside a .txt (text) or .bin (binary) file, taking
+		/// nested multiparts in order, and returns the next free order.
+		/// </summary>
+		private int appendOutboxSub(int order, string kernel, MultiPartBody multi){
+			foreach(InetMailPart part in multi.Parts){
+				if(part is InetMailPartMultiPart){
+					order = appendOutboxSub(order, kernel, ((InetMailPartMultiPart)part).Multi);
+					continue;
+				}
+				string baseName = Path.Combine(kernel, "attach"+string.Format("{0:d4}", order));
+				using (StreamWriter stream = new StreamWriter(new FileStreamWithWait(baseName + ".header", FileMode.Create, FileAccess.Write, FileShare.None).BaseStream, MyEncoding.GetEncoding("ISO-8859-1")))
+				{
+					part.Headers.Dump(stream);
+					stream.WriteLine();
+				}
+				if(part is InetMailPartBinary){
+					using (Stream stream = new FileStreamWithWait(baseName + ".bin", FileMode.Create, FileAccess.Write, FileShare.None).BaseStream)
+					{
+						byte[] body = ((InetMailPartBinary)part).Body;
+						stream.Write(body, 0, body.Length);
+					}
+				}
+				else{
+					using (StreamWriter stream = new StreamWriter(new FileStreamWithWait(baseName + ".txt", FileMode.Create, FileAccess.Write, FileShare.None).BaseStream, CodeConvert.UTF8N))
+					{
+						stream.Write(((InetMailPartSomeKindOfText)part).Body);
+					}
+				}
+				order++;
+			}
+			return order;
+		}
+
+		/// <summary>
 		/// 新規メッセージを受信した時の処理
 		/// </summary>
 		/// <param name="tsmail">生のメッセージ</param>

@@ -204,7 +204,7 @@ namespace DataHandlerV4
 		/// view用の基本URLを取得する。ポート: 80番の場合,ポート番号は省略される。
 		/// </summary>
 		/// <returns>view用の基本URL</returns>
-		public string GetURLBase(OnePortDataBase systemDB)
+		public string GetURLBase(OnePortDataBase onePortDB)
 		{
 			string hostname = BasicInfoDB.GetProperty("virtualhostname");
 			// An empty virtualhostname falls back to the port's default host name. If that lookup
@@ -213,7 +213,7 @@ namespace DataHandlerV4
 			{
 				try
 				{
-					hostname = systemDB.DefaultHostName;
+					hostname = onePortDB.DefaultHostName;
 				}
 				catch(Exception e)
 				{
@@ -222,8 +222,8 @@ namespace DataHandlerV4
 				}
 			}
 			string URLprefix;
-			if(systemDB.Port != 80)
-				URLprefix = "http://" + hostname + ":" + systemDB.Port + "/";
+			if(onePortDB.Port != 80)
+				URLprefix = "http://" + hostname + ":" + onePortDB.Port + "/";
 			else
 				URLprefix = "http://" + hostname + "/";
 			return URLprefix;
@@ -233,9 +233,9 @@ namespace DataHandlerV4
 		/// web上で表示する掲示板のURLを生成する。
 		/// </summary>
 		/// <returns>web上で表示する掲示板のURL</returns>
-		public string GetURL(OnePortDataBase systemDB)
+		public string GetURL(OnePortDataBase onePortDB)
 		{
-			string URLprefix = GetURLBase(systemDB);
+			string URLprefix = GetURLBase(onePortDB);
 			string URL = URLprefix + "1ml_main.html?MLID=" + BasicInfoDB.IDName;
 			return URL;
 		}

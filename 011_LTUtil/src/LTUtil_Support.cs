@@ -6,7 +6,7 @@
  */
 using System;
 using System.Text;
-using SupportClass = LTSysDef.SupportClass;
+using SupportClass = LTUtil.SupportClass;
 
 namespace LTUtil
 {

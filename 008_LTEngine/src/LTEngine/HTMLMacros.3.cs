@@ -79,11 +79,11 @@ namespace LTEngine
 
 			switch( result )
 			{
-				// AddressClose writes nothing, so the section is left out of the page silently.
-				case HDB.SecurityResultCode.AddressClose:
+				// Forbidden writes nothing, so the section is left out of the page silently.
+				case HDB.SecurityResultCode.Forbidden:
 					return ;
 
-				case HDB.SecurityResultCode.AuthenticationFailure:
+				case HDB.SecurityResultCode.Unauthorized:
 					writer.WriteLine( "<div class='warnbox'>" );
 					writer.WriteLine( "<p class='warntext'>　認証されていないのでメッセージを表示できません。表示するためにはログインが必要です。" + "メンバー登録されていない場合は、メンバー登録も必要です。</p>" );
 					writer.WriteLine( "</div>" );
@@ -95,9 +95,9 @@ namespace LTEngine
 					writer.WriteLine( "<hr />" );
 					return ;
 
-				// ReadLimit is not expected here and is treated the same as an unknown code;
+				// ServiceUnavailable is not expected here and is treated the same as an unknown code;
 				// adding a new SecurityResultCode without a case here makes the page throw.
-				case HDB.SecurityResultCode.ReadLimit:
+				case HDB.SecurityResultCode.ServiceUnavailable:
 				default:
 					throw new ApplicationException("Internal Error: Unexpected SecurityResultCode");
 			}		
@@ -429,7 +429,7 @@ namespace LTEngine
 				writer.Write( "設定値[ (非表示) ]" );
 				return;
 			}
-			else if( ent.Type == UISchema.EUIDataType.Template )
+			else if( ent.Type == UISchema.EUIDataType.TextArea )
 			{
 				writer.Write( "設定値" );
 				if( uip.db.IsDefaultValue(ent.Name) )
@@ -459,7 +459,7 @@ namespace LTEngine
 		/// </summary>
 		private void macroUIIndex(TextWriter writer, Hashtable paramTable)
 		{
-			UIParams uip=null;
+			UIParams uip;
 			
 			try
 			{
@@ -545,7 +545,7 @@ namespace LTEngine
 				writer.WriteLine( "<p>　<strong>現在、デフォルト値が指定されています。変更する場合は<em>デフォルト値を使用する</em>のチェックを外してから行ってください。</strong></p>" );
 			}
 			
-			if( ent.Type == UISchema.EUIDataType.Normal || ent.Type == UISchema.EUIDataType.Mail || ent.Type == UISchema.EUIDataType.Password )
+			if( ent.Type == UISchema.EUIDataType.Text || ent.Type == UISchema.EUIDataType.MailAddress || ent.Type == UISchema.EUIDataType.Password )
 			{
 				writer.WriteLine( "<p>" );
 				writer.Write( "<input type='" );
@@ -570,7 +570,7 @@ namespace LTEngine
 					writer.WriteLine( "<p>　パスワードは上書きのみができます。現在の値を編集することはできません。</p>" );
 				}
 			}
-			else if( ent.Type == UISchema.EUIDataType.Flag )
+			else if( ent.Type == UISchema.EUIDataType.CheckBox )
 			{
 				writer.WriteLine( "<p>" );
 				// The checkbox value itself is not used; on submit, only whether NEW_VALUE is
@@ -584,7 +584,7 @@ namespace LTEngine
 				writer.Write( " 機能を指定する場合はチェックを入れてください。" );
 				writer.WriteLine( "</p>" );
 			}
-			else if( ent.Type == UISchema.EUIDataType.Template )
+			else if( ent.Type == UISchema.EUIDataType.TextArea )
 			{
 				writer.Write( "<textarea name='NEW_VALUE' rows='20' cols='60'>" );
 				writer.Write( Html.PlaneToHtmlForPre( uip.db[fieldname].GetValueByString() ) );
@@ -610,7 +610,7 @@ namespace LTEngine
 			writer.WriteLine( "<p>現在のデフォルト値:</p>" );
 			writer.Write( "<ul><li>" );
 
-			if( ent.Type == UISchema.EUIDataType.Template )
+			if( ent.Type == UISchema.EUIDataType.TextArea )
 			{
 				HTMLAssist.WritePreText( writer, uip.db.GetDefaultValue(fieldname).GetValueByString() );
 			}
@@ -710,7 +710,7 @@ namespace LTEngine
 
 					// Every field except a template is trimmed, so leading and trailing whitespace
 					// in a password is dropped before the two entries are compared.
-					if( ent.Type != UISchema.EUIDataType.Template )
+					if( ent.Type != UISchema.EUIDataType.TextArea )
 					{
 						newvalue = newvalue.Trim();
 						newvalue2 = newvalue2.Trim();
@@ -732,7 +732,7 @@ namespace LTEngine
 						}
 					}
 
-					if( ent.Type == UISchema.EUIDataType.Mail )
+					if( ent.Type == UISchema.EUIDataType.MailAddress )
 					{
 						if( !RFC2822.ValidateMailAddress(newvalue) )
 						{

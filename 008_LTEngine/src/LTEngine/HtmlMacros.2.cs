@@ -8,6 +8,7 @@ using DataHandlerV4;
 using ListTeiAPI;
 using ListTeiPublicDatatypes;
 using NestedHtmlWriter;
+using MemberInfo = ListTeiPublicDatatypes.MemberInfo;
 
 namespace LTEngine
 {

@@ -9,7 +9,7 @@ using Blouse;
 using System.Text;
 using System.Threading;
 using LTUtil;
-using LTUtil.SupportClass;
+using static LTUtil.SupportClass;
 using System.Web;
 using System.Net.Sockets;
 

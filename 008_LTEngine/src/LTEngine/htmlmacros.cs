@@ -4,6 +4,9 @@ using System.Collections;
 using System.Text;
 using System.Web;
 using System.Management;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using LTEngineAuthenticator;
 using ListTeiAPI;
 using ListTeiPublicExceptions;
 
@@ -600,6 +603,60 @@ namespace LTEngine {
 				return false;
 			}
 			return true;
+		}
+			/// <summary>
+		/// Writes what the template macro of this name gives: the method "macro" plus the name, in
+		/// any case, that writes to the page or returns its text.
+		/// </summary>
+		public void replaceHtmlMacro( TextWriter writer, string macroName, Hashtable paramTable ) {
+			const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.IgnoreCase;
+			MethodInfo writing = typeof( HTMLMacros ).GetMethod( "macro" + macroName, flags, null, new Type[] { typeof( TextWriter ), typeof( Hashtable ) }, null );
+			MethodInfo returning = typeof( HTMLMacros ).GetMethod( "macro" + macroName, flags, null, new Type[] { typeof( Hashtable ) }, null );
+			try {
+				if ( writing != null ) {
+					writing.Invoke( this, new object[] { writer, paramTable } );
+				}
+				else if ( returning != null && returning.ReturnType == typeof( string ) ) {
+					writer.Write( (string)returning.Invoke( this, new object[] { paramTable } ) );
+				}
+				else {
+					throw new LTMacroException( "Unknown macro: " + macroName );
+				}
+			}
+			catch ( TargetInvocationException e ) {
+				ExceptionDispatchInfo.Capture( e.InnerException ).Throw();
+			}
+		}
+
+		/// <summary>
+		/// Checks the request against the security class that the page names.
+		/// </summary>
+		public AuthenticateResult CreateAuthenticator( string authorizationCode, Hashtable paramTable ) {
+			return AuthenticatorFactory.CreateAuthenticator( authorizationCode, ml3Body, paramTable ).Result;
+		}
+
+		/// <summary>
+		/// Writes one message of the log under the anchor M and its number: subject, sender, date
+		/// and body. Unless mode is MIN, the messages that refer to it follow, linked within list
+		/// when shown on the same page.
+		/// </summary>
+		private void macroOneLogSub( ML4OneML mldb, TextWriter writer, int messageNumber, string mode, ArrayList list ) {
+			if ( !mldb.Log.HasMessage( messageNumber ) ) {
+				return;
+			}
+			MailHeaders header = mldb.Log.GetContentHeader( messageNumber );
+			writer.WriteLine( "<div class='msg' id='M" + messageNumber + "'>" );
+			writer.Write( "<h3 class='msgSubject'>[" + messageNumber + "] " );
+			writer.Write( Html.PlaneToHtml( MIME.DecodeMimeHeader( header["Subject"] ) ) );
+			writer.WriteLine( "</h3>" );
+			writer.Write( "<p class='msgFrom'>" + Html.PlaneToHtml( MIME.DecodeMimeHeader( header["From"] ) ) );
+			writer.WriteLine( " " + Html.PlaneToHtml( myReformatDate( mailDateToMyDate( header["Date"] ) ) ) + "</p>" );
+			string body = trimCRLF( mldb.Log.GetFirstTextBody( messageNumber ) );
+			HTMLAssist.WritePreText( writer, body.Length == 0 ? emptyMessageMarker : body );
+			if ( mode != "MIN" ) {
+				generateReferenceSub( writer, mldb, list, mldb.Log.GetReferencedNumbers( messageNumber ), messageNumber, 0, 8 );
+			}
+			writer.WriteLine( "</div>" );
 		}
 	}
 }
