@@ -110,7 +110,7 @@ namespace LTServiceManager {
 				// With MessageClear set, message-box fields are left at their version-4 defaults.
 				// GUIDERESPONCEMAIL is the one exception and is always copied.
 				if(MessageClear) {
-					if(e.Type == UISchema.EUIDataType.MESSAGEBOX
+					if(e.Type == UISchema.EUIDataType.TextArea
 						&& e.Name != "GUIDERESPONCEMAIL") {
 						continue;
 					}

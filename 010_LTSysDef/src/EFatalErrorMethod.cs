@@ -23,6 +23,11 @@ namespace LTSysDef
         /// <summary>
         /// メッセージボックスを表示する
         /// </summary>
-        MESSAGE_BOX
+        MESSAGE_BOX,
+
+        /// <summary>
+        /// LTFatalErrorException を投げる
+        /// </summary>
+        EXCEPTION
     }
 }

@@ -48,6 +48,8 @@ namespace LTSysDef
                 case EFatalErrorMethod.MESSAGE_BOX:
                     MessageBox.Show(msg);
                     break;
+                case EFatalErrorMethod.EXCEPTION:
+                    throw new LTFatalErrorException(msg);
             }
         }
 
