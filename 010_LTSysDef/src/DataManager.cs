@@ -26,7 +26,9 @@ namespace LTSysDef
         private static String getProcessDirectory()
         {
             //サービスから起動されるとCurrnetDirectoryがサービスのインストール場所ではないので、こんなことをする。
-            return System.IO.Path.GetDirectoryName(Process.GetCurrentProcess().MainModule.FileName);
+            // Under Mono the process is the runtime itself, so the folder of this assembly, which the
+            // build puts beside the executables, is used.
+            return System.IO.Path.GetDirectoryName(typeof(DataManager).Assembly.Location);
         }
 
         /// <summary>
