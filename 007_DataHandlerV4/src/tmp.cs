@@ -307,12 +307,12 @@ namespace DataHandlerV4
 		/// <returns>ブラックリストに載っているならtrue</returns>
 		public bool IsBlackListed(string address)
 		{
-			// The comparison ignores case; each line of the BLACKLISTED property holds one
+			// The comparison ignores case; each line of the BLACKLIST property holds one
 			// address.
 			string addressOnly = RFC2822.MailAddressOnly(address).ToUpper();
 			lock(this)
 			{
-				string blackList = BasicInfoDB.GetProperty("BLACKLISTED");
+				string blackList = BasicInfoDB.GetProperty("BLACKLIST");
 				StringReader reader = new StringReader(blackList);
 
 				while(true)
