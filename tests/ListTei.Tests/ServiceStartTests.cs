@@ -1,6 +1,4 @@
-using System.IO;
 using System.Net;
-using System.Net.Sockets;
 using LTEngine;
 using LTSysDef;
 using LTUtil;
@@ -10,36 +8,15 @@ namespace ListTei.Tests
 {
     public class ServiceStartTests
     {
-        static int freePort()
-        {
-            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         [Fact]
         public void APortFolderStartsTheEngineAndItsWebServerAnswers()
         {
-            InitializeAPI.Initialize();
-            int port = freePort();
-            string root = new DataManager().DataRootDirectory.FullName;
-            string container = Path.Combine(root, PortDirectoryHandler.CreateListTeiServiceName(port));
-            Directory.CreateDirectory(container);
-            Assert.Contains(port, PortDirectoryHandler.GetPorts());
-
-            MLBody body = new MLBody(container, root, port);
-            try
+            using (TestPort p = new TestPort(true))
             {
-                Assert.False(body.IsRegisted());
-                string page = new WebClient().DownloadString("http://127.0.0.1:" + port + "/");
+                Assert.Contains(p.Port, PortDirectoryHandler.GetPorts());
+                Assert.False(p.Body.IsRegisted());
+                string page = new WebClient().DownloadString("http://127.0.0.1:" + p.Port + "/");
                 Assert.Contains("pubML", page);
-            }
-            finally
-            {
-                body.stopServer();
-                Directory.Delete(container, true);
             }
         }
 

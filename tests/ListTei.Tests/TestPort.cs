@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using LTEngine;
+using LTSysDef;
+
+namespace ListTei.Tests
+{
+    /// <summary>A port folder under the data root with its engine, removed again on Dispose.</summary>
+    public sealed class TestPort : IDisposable
+    {
+        public readonly int Port = FreePort();
+        public readonly string Root = new DataManager().DataRootDirectory.FullName;
+        public readonly string Container;
+        public readonly MLBody Body;
+
+        public TestPort(bool withServer)
+        {
+            InitializeAPI.Initialize();
+            Container = Path.Combine(Root, PortDirectoryHandler.CreateListTeiServiceName(Port));
+            Directory.CreateDirectory(Container);
+            Body = new MLBody(Container, Root, string.Empty, Port, withServer);
+        }
+
+        public static int FreePort()
+        {
+            TcpListener l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        public void Dispose()
+        {
+            Body.stopServer();
+            Directory.Delete(Container, true);
+        }
+    }
+}
