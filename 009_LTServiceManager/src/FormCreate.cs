@@ -81,12 +81,16 @@ namespace LTServiceManager
 				MessageBox.Show("ポート番号 " + port + " は作成済です。", FormMain.MyName);
 				return;
 			}
+			string v3 = textBoxV3Contents.Text.Trim();
+			if(v3.Length > 0 && !File.Exists(v3)) {
+				MessageBox.Show(v3 + " が見つかりません。V3 の contents.ml3 のパスを指定して下さい。", FormMain.MyName);
+				return;
+			}
 			string root = new LTSysDef.DataManager().DataRootDirectory.FullName;
 			string target = Path.Combine(root, LTSysDef.PortDirectoryHandler.CreateListTeiServiceName(port));
 			Cursor.Current = Cursors.WaitCursor;
 			try {
 				Directory.CreateDirectory(target);
-				string v3 = textBoxV3Contents.Text.Trim();
 				if(v3.Length > 0) {
 					Upgrade u = new Upgrade(new UpdateStatus(showStatus));
 					u.MessageClear = checkBoxMessageClear.Checked;

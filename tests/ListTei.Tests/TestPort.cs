@@ -15,11 +15,15 @@ namespace ListTei.Tests
         public readonly string Container;
         public readonly MLBody Body;
 
-        public TestPort(bool withServer)
+        /// <param name="fill">Makes the port folder's files before the engine starts; else an empty folder is made.</param>
+        public TestPort(bool withServer, Action<int, string> fill = null)
         {
             InitializeAPI.Initialize();
             Container = Path.Combine(Root, PortDirectoryHandler.CreateListTeiServiceName(Port));
-            Directory.CreateDirectory(Container);
+            if (fill != null)
+                fill(Port, Container);
+            else
+                Directory.CreateDirectory(Container);
             Body = new MLBody(Container, Root, string.Empty, Port, withServer);
         }
 
