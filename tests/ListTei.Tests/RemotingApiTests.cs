@@ -4,7 +4,6 @@ using LTEngine;
 using ListTeiAPI;
 using ListTeiPublicDatatypes;
 using ListTeiPublicExceptions;
-using RemotingGateway;
 using Xunit;
 
 namespace ListTei.Tests
@@ -27,9 +26,8 @@ namespace ListTei.Tests
         {
             using (TestPort p = new TestPort(false))
             {
-                int channelPort = TestPort.FreePort();
-                RemotingChannel.Start(channelPort);
-                try
+                TestPort.StartRemoting();
+                int channelPort = 8048;
                 {
                     Assert.Equal(MagicNumbers.MyName, remote<ListTeiAPI.Version>(channelPort, "LTVersion").GetVersionString());
 
@@ -61,10 +59,6 @@ namespace ListTei.Tests
                     admin.RemoveMember(p.Port, "api-list", "two@lt.test", "admin@lt.test", "apw");
                     Assert.False(MLBody.GetByPortNumber(p.Port).GetOneML("api-list").MemberDB.IsMember("two@lt.test"));
                     Assert.Throws<MemberAlreadyExistException>(() => admin.RemoveMember(p.Port, "api-list", "two@lt.test", "admin@lt.test", "apw"));
-                }
-                finally
-                {
-                    RemotingChannel.Stop();
                 }
             }
         }

@@ -27,6 +27,19 @@ namespace ListTei.Tests
             Body = new MLBody(Container, Root, string.Empty, Port, withServer);
         }
 
+        static bool remotingStarted;
+
+        /// <summary>The service's remoting channel on its port 8048, started once for all tests.</summary>
+        public static void StartRemoting()
+        {
+            lock (typeof(TestPort))
+            {
+                if (!remotingStarted)
+                    RemotingGateway.RemotingChannel.Start(8048);
+                remotingStarted = true;
+            }
+        }
+
         public static int FreePort()
         {
             TcpListener l = new TcpListener(IPAddress.Loopback, 0);
