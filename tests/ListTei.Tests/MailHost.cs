@@ -11,13 +11,15 @@ namespace ListTei.Tests
     /// <summary>The machine's mail host (tests/mailhost): SMTP on 25 and POP3 on 110 for lt.test.</summary>
     public static class MailHost
     {
-        public static void Send(string from, string to, string subject, string body)
+        public static void Send(string from, string to, string subject, string body, Attachment attachment = null)
         {
             using (SmtpClient smtp = new SmtpClient("127.0.0.1", 25))
             {
                 MailMessage m = new MailMessage(from, to, subject, body);
                 m.BodyEncoding = Encoding.GetEncoding("ISO-2022-JP");
                 m.SubjectEncoding = m.BodyEncoding;
+                if (attachment != null)
+                    m.Attachments.Add(attachment);
                 smtp.Send(m);
             }
             System.Threading.Thread.Sleep(500);

@@ -166,7 +166,7 @@ namespace LTEngine {
 		private void macroGuide(TextWriter writer, Hashtable paramTable) {
 			ML4OneML mldb = myGetOneML(paramTable);
 			string format = mldb.BasicInfoDB.GetProperty("guideresponcemail");
-			string s = Util.replaceResponceMacro(contentsObj.OnePortDB, mldb, format, null);
+			string s = Util.replaceResponceMacro(contentsObj.OnePortDB, mldb, format, "");
 			HTMLAssist.WritePreText(writer, s);
 		}
 		

@@ -228,6 +228,9 @@ namespace LTEngine
 		{
 
 			if(node.NamespaceURI==ltmacroNS){
+				// The security class and the manual's document entry are read from the page, not written.
+				if(node.LocalName.StartsWith("seclass_") || node.LocalName=="document")
+					return;
 				if(node.LocalName=="if"){
 					string cond=node.Attributes["cond"].Value;
 					if(macroHandler.CheckConditon(cond,paramOfGetMethod)){

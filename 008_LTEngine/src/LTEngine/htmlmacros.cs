@@ -619,6 +619,17 @@ namespace LTEngine {
 				else if ( returning != null && returning.ReturnType == typeof( string ) ) {
 					writer.Write( (string)returning.Invoke( this, new object[] { paramTable } ) );
 				}
+				else if ( macroName.StartsWith( "ProfSub", StringComparison.OrdinalIgnoreCase ) ) {
+					// <lt:check checked="ProfSubPUBLIC"/>: the member's own flag, unescaped.
+					writer.Write( macroProfSub( validateMember( paramTable ), macroName.Substring( "ProfSub".Length ), paramTable ) );
+				}
+				else if ( macroName.StartsWith( "ProM", StringComparison.OrdinalIgnoreCase ) ) {
+					writer.Write( macroProM( "/" + macroName, paramTable ) );
+				}
+				else if ( macroName.Equals( "MLFooter", StringComparison.OrdinalIgnoreCase ) ) {
+					// <lt:MLFooter list="true"/> adds the links to the log.
+					macroMLFooter( writer, paramTable, UIDBField.StringToBool( Util.SafetyGet( paramTable, "list" ) ) );
+				}
 				else {
 					throw new LTMacroException( "Unknown macro: " + macroName );
 				}
@@ -626,6 +637,68 @@ namespace LTEngine {
 			catch ( TargetInvocationException e ) {
 				ExceptionDispatchInfo.Capture( e.InnerException ).Throw();
 			}
+		}
+
+		/// <summary>
+		/// rss.xml: the list's latest messages as RSS 1.0.
+		/// </summary>
+		private void macroRss( TextWriter writer, Hashtable paramTable ) {
+			RSS.WriteRss( ml3Body, writer, paramTable );
+		}
+
+		/// <summary>
+		/// log.html: one message by N, with links to its attachments; the messages of thread TID
+		/// from F, L of them, newest first when R is 1; else the recent threads.
+		/// </summary>
+		private void macroLog( TextWriter writer, Hashtable paramTable ) {
+			ML4OneML mldb = myGetOneML( paramTable );
+			string n = Util.SafetyGet( paramTable, "N" );
+			string tid = Util.SafetyGet( paramTable, "TID" );
+			ArrayList list = new ArrayList();
+			if ( n.Length > 0 ) {
+				int count = int.Parse( n );
+				list.Add( count );
+				macroOneLogSub( mldb, writer, count, "FULL", list );
+				if ( !mldb.Log.HasMessage( count ) ) {
+					return;
+				}
+				for ( int order = 0; order < mldb.Log.GetNumberOfAttaches( count ); order++ ) {
+					if ( mldb.Log.IsFirstTextOrder( count, order ) ) {
+						continue;
+					}
+					string name = mldb.Log.GetAttachFileName( count, order );
+					writer.Write( "<p class='msgAttach'><a href='/attach/" + mldb.BasicInfoDB.IDName + "/" + count + "/" + order + "/" + HttpUtility.UrlEncode( name ) + "'>" );
+					writer.WriteLine( Html.PlaneToHtml( name ) + "</a></p>" );
+				}
+				return;
+			}
+			if ( tid.Length == 0 ) {
+				writeMainPageNewThreads( writer, mldb );
+				return;
+			}
+			int thread = int.Parse( tid );
+			int total = mldb.Log.GetThreadMessageCount( thread );
+			int from = int.Parse( Util.SafetyGet( paramTable, "F" ).Length > 0 ? Util.SafetyGet( paramTable, "F" ) : "0" );
+			int length = int.Parse( Util.SafetyGet( paramTable, "L" ).Length > 0 ? Util.SafetyGet( paramTable, "L" ) : total.ToString() );
+			bool newestFirst = Util.SafetyGet( paramTable, "R" ) == "1";
+			for ( int i = from; i < total && i < from + length; i++ ) {
+				list.Add( mldb.Log.GetThreadMessageNumber( thread, newestFirst ? total - 1 - i : i ) );
+			}
+			foreach ( int count in list ) {
+				macroOneLogSub( mldb, writer, count, "FULL", list );
+			}
+		}
+
+		/// <summary>
+		/// 1ml_logmain.html: the subjects of the list's log, newest first.
+		/// </summary>
+		private void macroSubjectList( TextWriter writer, Hashtable paramTable ) {
+			ML4OneML mldb = myGetOneML( paramTable );
+			ArrayList list = new ArrayList();
+			for ( int i = mldb.Log.GetMaxMessageCount(); i >= mldb.Log.GetMinMessageCount() && i >= 0; i-- ) {
+				list.Add( i );
+			}
+			macroSubjectListSub( mldb, writer, "", list, paramTable );
 		}
 
 		/// <summary>
