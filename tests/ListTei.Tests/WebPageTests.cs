@@ -12,6 +12,11 @@ namespace ListTei.Tests
         /// <summary>A page of the port's web server as a browser gets it, with a Basic login when given.</summary>
         static string get(TestPort p, string page, string user = null, string password = null, string form = null)
         {
+            return Get(p, page, user, password, form);
+        }
+
+        public static string Get(TestPort p, string page, string user, string password, string form)
+        {
             WebClient client = new WebClient { Encoding = Encoding.UTF8 };
             if (user != null)
                 client.Headers["Authorization"] = "Basic " + Convert.ToBase64String(Encoding.ASCII.GetBytes(user + ":" + password));
