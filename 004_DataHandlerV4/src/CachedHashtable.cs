@@ -58,7 +58,9 @@ namespace DataHandlerV4
 		}
 
 		public void Remove( Object key ){
-			table.Remove( key );
+			lock( this ){
+				table.Remove( key );
+			}
 		}
 	}
 }

@@ -53,8 +53,11 @@ namespace DataHandlerV4
 		public IEnumerator GetEnumerator()
 		{
 			// The clone copies only the list, so the enumerator sees a fixed set of the same
-			// ML4OneML objects.
-			return ((ArrayList)mlList.Clone()).GetEnumerator();
+			// ML4OneML objects. The lock keeps AddML and RemoveML out while it is copied.
+			lock(this)
+			{
+				return ((ArrayList)mlList.Clone()).GetEnumerator();
+			}
 		}
 
 		public bool IsVirtualHostName(string host)

@@ -87,7 +87,8 @@ namespace DataHandlerV4 {
 		/// <summary>
 		/// Rewrites every stored file of one number from the transfer-safe mail and its parsed
 		/// form. The DeleteMessagePermanent call first removes the old .txt, .refs and attachments,
-		/// so a replaced message loses the reply list that others appended to it. That call's lock
+		/// so a replaced message loses the reply list that others appended to it, which
+		/// DeleteMessage puts back. That call's lock
 		/// nests inside the caller's lock without deadlock because C# locks are reentrant for the
 		/// thread that holds them.
 		/// </summary>
@@ -278,8 +279,9 @@ namespace DataHandlerV4 {
 		/// <param name="reason">消した理由を本文の前に記入する。</param>
 		public void DeleteMessage(int messageNumber, string reason) {
 			lock (this) {
-				// The original headers are read from .raw before updateMessage wipes that file.
+				// The original headers and replies are read before updateMessage wipes their files.
 				MailHeaders messageHeaders = GetContentHeader(messageNumber);
+				int[] replies = GetReferencedNumbers(messageNumber);
 
 				InetMail newMessage = new InetMail();
 				newMessage.Headers["From"] = "nobody@nowhere";
@@ -300,10 +302,13 @@ namespace DataHandlerV4 {
 				newBody.Append("\r\n");
 				newMessage.Body = newBody.ToString();
 
-				// Overwriting removes the original's text, attachments and .refs file. Entries
-				// recording this number in other messages' .refs files stay, because only this
-				// number's files are rewritten and no reference is appended.
+				// Overwriting removes the original's text, attachments and .refs file; the replies
+				// are then appended again. Entries recording this number in other messages' .refs
+				// files stay, because only this number's files are rewritten.
 				updateMessage(newMessage.ToTransferSafeInetMail(), newMessage, messageNumber);
+				foreach(int reply in replies){
+					appendReference(reply, messageNumber);
+				}
 
 			} /* lock */
 		}
@@ -732,11 +737,13 @@ namespace DataHandlerV4 {
 		/// <summary>
 		/// Moves a reply link: srcMessageNumber leaves oldDst's .refs and is appended to newDst's,
 		/// under the checks of removeReference and appendReference. If newDst has no .raw file, the
-		/// link is only removed. This method does not take the instance lock.
+		/// link is only removed. The instance lock keeps appends to the same .refs out meanwhile.
 		/// </summary>
 		public void ReplaceMessageRefer(int srcMessageNumber, int oldDstMessageNumber, int newDstMessageNumber){
-			removeReference(srcMessageNumber, oldDstMessageNumber);
-			appendReference(srcMessageNumber, newDstMessageNumber);
+			lock(this){
+				removeReference(srcMessageNumber, oldDstMessageNumber);
+				appendReference(srcMessageNumber, newDstMessageNumber);
+			}
 		}
 
 		/// <summary>

@@ -214,9 +214,11 @@ namespace DataHandlerV4 {
 		}
 
 		public void ReCreateLogs(string mlid, string[] outboxPaths) {
-			// Locks the log database and then the thread manager, which is the order any other
-			// code taking both locks should follow. It deletes the log directory recursively and
-			// all thread files before the replay rebuilds them.
+			// Locks this manager, as its appends and deletions do, then the log database and then
+			// the thread manager, which is the order any other code taking these locks should
+			// follow. It deletes the log directory recursively and all thread files before the
+			// replay rebuilds them.
+			lock(this)
 			lock(logDB) {
 				lock(this.messageThreadManager) {
 					logDB.LogDBDirectory.Delete(true);

@@ -83,21 +83,23 @@ namespace DataHandlerV4
 			lock(this)
 			{
 				FileStreamWithWait fst = new FileStreamWithWait(filename, FileMode.Append, FileAccess.Write, FileShare.None);
-
-				fst.BaseStream.Write(rawImage, 0, rawImage.Length);
-				// A CRLF is added when the image is shorter than two bytes or does not already end
-				// in one, so the terminator below always starts its own line.
-				if (rawImage.Length < 2 || rawImage[rawImage.Length - 2] != 0x0d || rawImage[rawImage.Length - 1] != 0x0a)
-				{
+				try {
+					fst.BaseStream.Write(rawImage, 0, rawImage.Length);
+					// A CRLF is added when the image is shorter than two bytes or does not already end
+					// in one, so the terminator below always starts its own line.
+					if (rawImage.Length < 2 || rawImage[rawImage.Length - 2] != 0x0d || rawImage[rawImage.Length - 1] != 0x0a)
+					{
+						fst.BaseStream.WriteByte(0x0d);
+						fst.BaseStream.WriteByte(0x0a);
+					}
+					// Each stored message ends with a line holding a single dot, which separates
+					// messages in the inbox file.
+					fst.BaseStream.WriteByte(0x2e);
 					fst.BaseStream.WriteByte(0x0d);
 					fst.BaseStream.WriteByte(0x0a);
+				} finally {
+					fst.BaseStream.Close();
 				}
-				// Each stored message ends with a line holding a single dot, which separates
-				// messages in the inbox file.
-				fst.BaseStream.WriteByte(0x2e);
-				fst.BaseStream.WriteByte(0x0d);
-				fst.BaseStream.WriteByte(0x0a);
-				fst.BaseStream.Close();
 			}
 		}
 
@@ -303,6 +305,8 @@ namespace DataHandlerV4
 			{
 				string line = reader.ReadLine();
 				if(line == null) break;
+				// An empty line names no address; in suffix mode it would match every one.
+				if(line.Length == 0) continue;
 				// ">" で始まる行は正規表現指定
 				if(line.StartsWith(">"))
 				{

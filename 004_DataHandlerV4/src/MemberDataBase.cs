@@ -304,8 +304,8 @@ namespace DataHandlerV4
 					break;
 			}
 			string fullpath = getMemberFileFullPath (address);
-			System.IO.Directory.CreateDirectory (pathName);
 			string newFullPath = Path.Combine (pathName,Path.GetFileName(fullpath));
+			System.IO.Directory.CreateDirectory (pathName);
 			File.Move (fullpath,newFullPath);
 		}
 		public void RemoveMember (string address)

@@ -63,6 +63,11 @@ namespace DataHandlerV4
 				LTUtil.Verbose.WriteLine(e);
 				return -1;
 			}
+			catch(OverflowException e)
+			{
+				LTUtil.Verbose.WriteLine(e);
+				return -1;
+			}
 		}
 
 		/// <summary>

@@ -41,22 +41,24 @@ namespace DataHandlerV4 {
 		/// IsMessageThreadID depends on that conversion.
 		/// </summary>
 		private DataHandlerV4.MessageThread getMessageThread(int messageThreadID) {
-			try {
-				if (this.messageThreadCache[messageThreadID] != null && ((WeakReference)this.messageThreadCache[messageThreadID]).IsAlive) {
-					// Target is checked again because the object can be collected after IsAlive
-					// has returned true.
-					if (((WeakReference)this.messageThreadCache[messageThreadID]).Target != null) {
-						return (DataHandlerV4.MessageThread)((WeakReference)this.messageThreadCache[messageThreadID]).Target;
+			lock (this) {
+				try {
+					if (this.messageThreadCache[messageThreadID] != null && ((WeakReference)this.messageThreadCache[messageThreadID]).IsAlive) {
+						// Target is checked again because the object can be collected after IsAlive
+						// has returned true.
+						if (((WeakReference)this.messageThreadCache[messageThreadID]).Target != null) {
+							return (DataHandlerV4.MessageThread)((WeakReference)this.messageThreadCache[messageThreadID]).Target;
+						}
 					}
-				}
 
-				DataHandlerV4.MessageThread t = new DataHandlerV4.MessageThread(messageThreadID, this.layoutML);
-				WeakReference weakref = new WeakReference(t);
-				this.messageThreadCache[messageThreadID] = weakref;
-				return t;
-			} catch (FileNotFoundException) {
-				throw new MessageThreadNotFoundException("メッセージスレッドID "
-					+ messageThreadID + " のメッセージスレッドは見つかりません。");
+					DataHandlerV4.MessageThread t = new DataHandlerV4.MessageThread(messageThreadID, this.layoutML);
+					WeakReference weakref = new WeakReference(t);
+					this.messageThreadCache[messageThreadID] = weakref;
+					return t;
+				} catch (FileNotFoundException) {
+					throw new MessageThreadNotFoundException("メッセージスレッドID "
+						+ messageThreadID + " のメッセージスレッドは見つかりません。");
+				}
 			}
 		}
 

@@ -49,9 +49,11 @@ namespace DataHandlerV4
 		}
 
 		public void Clear(){
-			this.table.Clear();
-			this.minKey = -1;
-			this.maxKey = -1;
+			lock( this ){
+				this.table.Clear();
+				this.minKey = -1;
+				this.maxKey = -1;
+			}
 		}
 
 		public int Count{

@@ -47,7 +47,8 @@ namespace DataHandlerV4
 		}
 		public bool IsAlive(object key)
 		{
-			// Reads and removes without taking the lock used by the indexer.
+			// Reads without taking the lock used by the indexer; a Hashtable allows readers
+			// beside one writer.
 			object wrobj = table[key];
 			if(wrobj == null) return false;
 			WeakReference wr = (WeakReference)wrobj;
@@ -55,7 +56,10 @@ namespace DataHandlerV4
 		}
 		public void Remove(object key)
 		{
-			table.Remove(key);
+			lock(this)
+			{
+				table.Remove(key);
+			}
 		}
 		public CachedHashtable(Reload reload)
 		{

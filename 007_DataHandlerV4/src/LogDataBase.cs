@@ -101,7 +101,7 @@ namespace DataHandlerV4
 		/// <summary>
 		/// Removes every file of the number first, so no stale .txt, attachment directory or .refs
 		/// is left from an earlier message. The replacement message therefore starts with no reply
-		/// records.
+		/// records; DeleteMessage puts its replies back.
 		/// </summary>
 		private void updateMessage(TransferSafeInetMail tsmail, InetMail mail, int counter){
 			this.DeleteMessagePermanent(counter);
@@ -309,10 +309,11 @@ namespace DataHandlerV4
 		/// <param name="messageNumber">メッセージ番号</param>
 		/// <param name="reason">理由の文字列</param>
 		public void DeleteMessage(int messageNumber, string reason){
-			// Reading the old headers happens before updateMessage, which deletes the files they
-			// come from.
+			// Reading the old headers and reply records happens before updateMessage, which
+			// deletes the files they come from.
 			lock(this){
 				MailHeaders header = GetContentHeader(messageNumber);
+				int[] replies = GetReferencedNumbers(messageNumber);
 				InetMail mail = new InetMail();
 				mail.Headers["From"] = "nobody@nowhere";
 				mail.Headers["Subject"] = LTUtil.MIME.EncodeMimeHeader("削除されたメッセージ",72,CodeConvert.EncodingISO2022JP);
@@ -328,6 +329,9 @@ namespace DataHandlerV4
 				buf.Append("\r\n");
 				mail.Body = buf.ToString();
 				updateMessage(mail.ToTransferSafeInetMail(),mail,messageNumber);
+				foreach(int reply in replies){
+					appendReference(reply, messageNumber);
+				}
 			}
 		}
 
@@ -767,8 +771,10 @@ namespace DataHandlerV4
 		/// <param name="oldDstMessageNumber">参照されている古いメッセージ番号</param>
 		/// <param name="newDstMessageNumber">参照されている新しいメッセージ番号</param>
 		public void ReplaceMessageRefer(int srcMessageNumber, int oldDstMessageNumber, int newDstMessageNumber){
-			this.removeReference(srcMessageNumber, oldDstMessageNumber);
-			this.appendReference(srcMessageNumber, newDstMessageNumber);
+			lock(this){
+				this.removeReference(srcMessageNumber, oldDstMessageNumber);
+				this.appendReference(srcMessageNumber, newDstMessageNumber);
+			}
 		}
 
 		#endregion

@@ -201,11 +201,13 @@ namespace DataHandlerV4
 			}
 		}
 		/// <summary>
-		/// Locks logDB before messageThreadManager; any other path taking both must use the same
-		/// order to avoid deadlock.
+		/// Locks this manager, as its appends and deletions do, then logDB, then
+		/// messageThreadManager; any other path taking these must use the same order to avoid
+		/// deadlock.
 		/// </summary>
 		public void ReCreateLogs(string mlid, string[] outboxPaths)
 		{
+			lock(this)
 			lock(logDB)
 			{
 				lock(messageThreadManager)
@@ -439,7 +441,8 @@ namespace DataHandlerV4
 
 		/// <summary>
 		/// Recursively collects every message in the thread whose reply chain leads back to
-		/// srcMessageNumber, depending on how deep the chain goes.
+		/// srcMessageNumber, depending on how deep the chain goes. A message already listed is
+		/// skipped, so a reference cycle ends.
 		/// </summary>
 		private void listUpReferedMessageNumbers(int oldMessageThreadID, ArrayList list, int srcMessageNumber, string idName)
 		{
@@ -451,7 +454,7 @@ namespace DataHandlerV4
 				{
 					MailHeaders header = GetContentHeader(messageNumber);
 					int referedNumber = MessageReferences.GetReferenceMessageNumber(header, idName);
-					if(referedNumber == srcMessageNumber)
+					if(referedNumber == srcMessageNumber && !list.Contains(messageNumber))
 					{
 						list.Add(messageNumber);
 						listUpReferedMessageNumbers(oldMessageThreadID, list, messageNumber, idName);

@@ -109,11 +109,13 @@ namespace DataHandlerV4 {
         /// next call rescans the disk.
         /// </summary>
         public int GetNumberOfMembers() {
-            if (!numberOfMembers.IsAvailable) {
-                // 初期化
-                numberOfMembers.Initialize(getNumberOfMembers());
+            lock (this) {
+                if (!numberOfMembers.IsAvailable) {
+                    // 初期化
+                    numberOfMembers.Initialize(getNumberOfMembers());
+                }
+                return numberOfMembers.Count;
             }
-            return numberOfMembers.Count;
         }
 
         public ArrayList GetStoppedMemberList() {
@@ -256,7 +258,9 @@ namespace DataHandlerV4 {
         }
 
         void updateDone(object sender, UpdateDoneEventArgs e) {
-            numberOfMembers.Clear();
+            lock (this) {
+                numberOfMembers.Clear();
+            }
 
             // DBが更新されたら、配信設定に合わせて
             // ファイルを正しいディレクトリに移動する
@@ -363,8 +367,8 @@ namespace DataHandlerV4 {
             }
             
             string oldp = getMemberFileFullPath(address);
-            Directory.CreateDirectory(directory);
             string newp = Path.Combine(directory, Path.GetFileName(oldp));
+            Directory.CreateDirectory(directory);
             File.Move(oldp, newp);
 
         }

@@ -48,12 +48,15 @@ namespace DataHandlerV4 {
 				}
 			}
 
-			// Returns -1 for text that does not parse as an int.
+			// Returns -1 for text that does not parse as an int or is out of its range.
 			string messageNumberStr = refs.Substring(n+1,fs-n-1);
 
 			try{
 				return int.Parse(messageNumberStr);
 			}catch(FormatException e){
+				Verbose.WriteLine(e);
+				return -1;
+			}catch(OverflowException e){
 				Verbose.WriteLine(e);
 				return -1;
 			}

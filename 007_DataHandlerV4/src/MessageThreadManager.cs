@@ -21,24 +21,26 @@ namespace DataHandlerV4 {
 		/// callers catch as "no such thread".
 		/// </summary>
 		private MessageThread getMessageThread(int messageThreadID){
-			// キャッシュにあるか確認する
-			try{
-				WeakReference wr = (WeakReference)messageThreadCache[messageThreadID];
-				if(wr != null && wr.IsAlive){
-					// Target is read once and null-checked, because the object can be collected
-					// after IsAlive returns true.
-					MessageThread cached = (MessageThread)((WeakReference)messageThreadCache[messageThreadID]).Target;
-					if (cached != null) {
-						return cached;
+			lock(this){
+				// キャッシュにあるか確認する
+				try{
+					WeakReference wr = (WeakReference)messageThreadCache[messageThreadID];
+					if(wr != null && wr.IsAlive){
+						// Target is read once and null-checked, because the object can be collected
+						// after IsAlive returns true.
+						MessageThread cached = (MessageThread)((WeakReference)messageThreadCache[messageThreadID]).Target;
+						if (cached != null) {
+							return cached;
+						}
 					}
-				}
 
-				MessageThread mt = new MessageThread(messageThreadID, layoutML);
-				WeakReference newValue = new WeakReference(mt);
-				messageThreadCache[messageThreadID] = newValue;
-				return mt;
-			}catch(FileNotFoundException){
-				throw new MessageThreadNotFoundException("メッセージスレッドID " + messageThreadID.ToString() + " のメッセージスレッドは見つかりません。");
+					MessageThread mt = new MessageThread(messageThreadID, layoutML);
+					WeakReference newValue = new WeakReference(mt);
+					messageThreadCache[messageThreadID] = newValue;
+					return mt;
+				}catch(FileNotFoundException){
+					throw new MessageThreadNotFoundException("メッセージスレッドID " + messageThreadID.ToString() + " のメッセージスレッドは見つかりません。");
+				}
 			}
 		}
 

@@ -44,9 +44,11 @@ namespace DataHandlerV4 {
 		}
 
 		public void Clear() {
-			table.Clear();
-			minKey = -1;
-			maxKey = -1;
+			lock(this){
+				table.Clear();
+				minKey = -1;
+				maxKey = -1;
+			}
 		}
 
 		public int Count {

@@ -25,7 +25,6 @@ namespace DataHandlerV4
 				else if(s[index] == ' ')
 				{
 					index ++;
-					len++;
 				}
 				else break;
 			}

@@ -88,23 +88,28 @@ namespace DataHandlerV4
 				FileStreamWithWait fw =
 						new FileStreamWithWait(filename, FileMode.Append,
 							FileAccess.Write, FileShare.None);
-
-				// The body is written unchanged; if it does not already end in CR LF, one is added
-				// so the terminator below always starts on its own line.
-				fw.BaseStream.Write(rawImage, 0, rawImage.Length);
-				if(rawImage.Length < 2 || rawImage[rawImage.Length - 2] != 0x0d ||
-					rawImage[rawImage.Length - 1] != 0x0a)
+				try
 				{
+					// The body is written unchanged; if it does not already end in CR LF, one is added
+					// so the terminator below always starts on its own line.
+					fw.BaseStream.Write(rawImage, 0, rawImage.Length);
+					if(rawImage.Length < 2 || rawImage[rawImage.Length - 2] != 0x0d ||
+						rawImage[rawImage.Length - 1] != 0x0a)
+					{
+						fw.BaseStream.WriteByte(0x0d);
+						fw.BaseStream.WriteByte(0x0a);
+					}
+					// Each message ends with a line holding only "." followed by CR LF, so readers of
+					// the queue can split the file into messages. The body is not dot-stuffed here, so
+					// a body line of only "." also looks like a terminator.
+					fw.BaseStream.WriteByte(0x2e);
 					fw.BaseStream.WriteByte(0x0d);
 					fw.BaseStream.WriteByte(0x0a);
 				}
-				// Each message ends with a line holding only "." followed by CR LF, so readers of
-				// the queue can split the file into messages. The body is not dot-stuffed here, so
-				// a body line of only "." also looks like a terminator.
-				fw.BaseStream.WriteByte(0x2e);
-				fw.BaseStream.WriteByte(0x0d);
-				fw.BaseStream.WriteByte(0x0a);
-				fw.BaseStream.Close();
+				finally
+				{
+					fw.BaseStream.Close();
+				}
 			}
 		}
 
@@ -351,6 +356,9 @@ namespace DataHandlerV4
 				string line = reader.ReadLine();
 				if(line == null)
 					break;
+				// An empty line names no address; in suffix mode it would match every one.
+				if(line.Length == 0)
+					continue;
 
 				// A line that starts with ">" is a regular expression, tested against the
 				// lowercased address. A bad pattern throws ArgumentException, and callers turn
@@ -649,8 +657,11 @@ namespace DataHandlerV4
 		public IEnumerator GetEnumerator()
 		{
 			// The enumerator runs over a copy, so AddML or RemoveML during a foreach does not
-			// break the iteration.
-			return ((ArrayList)mlList.Clone()).GetEnumerator();
+			// break the iteration. The lock keeps them out while it is copied.
+			lock(this)
+			{
+				return ((ArrayList)mlList.Clone()).GetEnumerator();
+			}
 		}
 
 		/// <summary>
