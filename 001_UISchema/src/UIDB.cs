@@ -333,8 +333,8 @@ namespace UISchema
 		{
 			PropertyEntry entry = schema[name];
 			// Refuses removal when the default would fail mail validation, since a read after
-			// removal would have to build a field from that default.
-			if(entry.Type == EUIDataType.MailAddress && 
+			// removal would have to build a field from that default; an empty default is read.
+			if(entry.Type == EUIDataType.MailAddress && entry.InitialValue != "" &&
 				!RFC2822.ValidateMailAddress(entry.InitialValue))
 			{
 				throw new LTArgumentException("デフォルト値が電子メールアドレスとして不適切であるため、" + 

@@ -30,17 +30,19 @@ namespace LTSysDef
 					System.Console.WriteLine(msg);
 					break;
 				case EFatalErrorMethod.EVENT_LOG:
-					EventLog log = new EventLog();
-					log.Source = eventSourceName;
-					log.Log = eventLogName;
-					// Text over 4096 characters keeps its first 4096 and gains a note of how many
-					// trailing characters were removed, e.g. 5000 keeps 4096 and reports 904.
-					if (msg.Length > 4096)
+					using (EventLog log = new EventLog())
 					{
-						msg = string.Format("{0}\r\n\r\n\r\nメッセージが長すぎるため末尾の{1}文字を削除", msg.Substring(0, 4096), msg.Length - 4096);
+						log.Source = eventSourceName;
+						log.Log = eventLogName;
+						// Text over 4096 characters keeps its first 4096 and gains a note of how many
+						// trailing characters were removed, e.g. 5000 keeps 4096 and reports 904.
+						if (msg.Length > 4096)
+						{
+							msg = string.Format("{0}\r\n\r\n\r\nメッセージが長すぎるため末尾の{1}文字を削除", msg.Substring(0, 4096), msg.Length - 4096);
+						}
+						// Written as a warning under source ListTei4 in the Application log.
+						log.WriteEntry(msg, EventLogEntryType.Warning);
 					}
-					// Written as a warning under source ListTei4 in the Application log.
-					log.WriteEntry(msg, EventLogEntryType.Warning);
 					break;
 				case EFatalErrorMethod.MESSAGE_BOX:
 					MessageBox.Show(msg);

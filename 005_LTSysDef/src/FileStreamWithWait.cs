@@ -29,6 +29,11 @@ namespace LTSysDef
 					// A missing file fails at once rather than being retried.
 					throw;
 				}
+				catch( DirectoryNotFoundException )
+				{
+					// So does a missing folder.
+					throw;
+				}
 				catch( IOException ex )
 				{
 					FatalErrorManager.NonErrorReport(ex.ToString());

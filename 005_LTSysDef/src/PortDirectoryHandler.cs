@@ -35,6 +35,10 @@ namespace LTSysDef
 			{
 				return -1;
 			}
+			catch (OverflowException)
+			{
+				return -1;
+			}
 		}
 		/// <summary>
 		/// Needs the LTPort prefix and a positive number, so LTPort[0] is rejected.

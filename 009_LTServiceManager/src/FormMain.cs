@@ -326,9 +326,11 @@ namespace LTServiceManager
 			Cursor.Current = Cursors.WaitCursor;
 			try {
 				c.Start();
-				// WaitForStatus has no timeout and blocks the UI thread until the state is
-				// reached.
-				c.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running);
+				// The wait blocks the UI thread until the state is reached, or for 30 seconds
+				// when the service falls back to stopped.
+				c.WaitForStatus(System.ServiceProcess.ServiceControllerStatus.Running, TimeSpan.FromSeconds(30));
+			}catch(System.ServiceProcess.TimeoutException) {
+				MessageBox.Show("サービスを開始できませんでした。",MyName);
 			}finally{
 				c.Dispose();
 				// Runs in finally so the display reflects the real state even when Start throws.

@@ -30,20 +30,22 @@ namespace LTSysDef
                     Console.WriteLine(msg);
                     break;
                 case EFatalErrorMethod.EVENT_LOG:
-                    EventLog el = new EventLog();
-                    el.Source = eventSourceName;
-                    el.Log = eventLogName;
-                    // Keeps the first 4096 characters and appends how many were cut, e.g. 5000
-                    // becomes 4096 plus a note of 904.
-                    if (msg.Length > 4096)
+                    using (EventLog el = new EventLog())
                     {
-                        msg = string.Format("{0}\r\n\r\n\r\nメッセージが長すぎるため末尾の{1}文字を削除",
-                            msg.Substring(0, 4096),
-                            msg.Length - 4096);
+                        el.Source = eventSourceName;
+                        el.Log = eventLogName;
+                        // Keeps the first 4096 characters and appends how many were cut, e.g. 5000
+                        // becomes 4096 plus a note of 904.
+                        if (msg.Length > 4096)
+                        {
+                            msg = string.Format("{0}\r\n\r\n\r\nメッセージが長すぎるため末尾の{1}文字を削除",
+                                msg.Substring(0, 4096),
+                                msg.Length - 4096);
+                        }
+                        // Writing needs the "ListTei4" event source to be registered, or WriteEntry
+                        // may fail.
+                        el.WriteEntry(msg, EventLogEntryType.Warning);
                     }
-                    // Writing needs the "ListTei4" event source to be registered, or WriteEntry
-                    // may fail.
-                    el.WriteEntry(msg, EventLogEntryType.Warning);
                     break;
                 case EFatalErrorMethod.MESSAGE_BOX:
                     MessageBox.Show(msg);

@@ -51,6 +51,10 @@ namespace LTSysDef
             {
                 return -1;
             }
+            catch (OverflowException)
+            {
+                return -1;
+            }
         }
 
         /// <summary>

@@ -124,7 +124,8 @@ namespace LTUtil
             skipSpaceOrControlCodes();
             if (p >= sourceText.Length)
             {
-                _parameters.Add(name, "");
+                if (!_parseError)
+                    _parameters.Add(name, "");
                 return;
             }
             // Single or double quotes are accepted with no escapes. An unterminated quote sets the

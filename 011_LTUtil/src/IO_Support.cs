@@ -82,7 +82,7 @@ namespace LTUtil
 			// Only the first decoded unit of the stream is checked for the byte-order mark.
 			if (firstTime)
 			{
-				if (currentLine.StartsWith("\uFFFE")) // UnicodeFF byte-order mark at file head.
+				if (currentLine.StartsWith("\uFEFF", StringComparison.Ordinal)) // Byte-order mark at file head, as decoded.
 				{
 					pointerInLine++; // skip
 				}
@@ -1071,6 +1071,9 @@ namespace LTUtil
 				}
 				if (r == ".")
 					break;
+				// A line the server byte-stuffed loses its added leading period.
+				if (r.StartsWith("."))
+					r = r.Substring(1);
 				if (r == "")
 					flagFirstmailline = false;
 				writer.WriteLine(r);
@@ -1117,6 +1120,8 @@ namespace LTUtil
 				}
 				if (ins.CompareTo(".") == 0)
 					return ret_str.ToString();
+				if (ins.StartsWith("."))
+					ins = ins.Substring(1);
 				if (ins.CompareTo("") == 0)
 					break;
 				ret_str.Append(ins);
@@ -1134,6 +1139,8 @@ namespace LTUtil
 				ins = this.in_Renamed.ReadLine();
 				if (ins.CompareTo(".") == 0)
 					break;
+				if (ins.StartsWith("."))
+					ins = ins.Substring(1);
 				ret_str.Append(ins);
 				ret_str.Append('\r');
 				ret_str.Append('\n');

@@ -420,5 +420,13 @@ namespace LTUtil
 			tsimp.Body = tsim.Body;
 			return tsimp;
 		}
+		// A nested multipart keeps its sub-parts in import style too.
+		public override TransferSafeInetMailPart	ToImportStyleMailPart() {
+			TransferSafeInetMail	tsim = this.toTransferSafeInetMail(true);
+			TransferSafeInetMailPart	tsimp = new TransferSafeInetMailPart();
+			tsimp.Headers = tsim.Headers;
+			tsimp.Body = tsim.Body;
+			return tsimp;
+		}
 	}
 }

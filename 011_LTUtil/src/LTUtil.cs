@@ -363,7 +363,7 @@ namespace LTUtil
 			return encoding.GetString(b);
 		}
 		public override byte[] Extract(String src) {
-            return System.Text.Encoding.UTF8.GetBytes(src);
+            return MyEncoding.GetEncoding("ISO-8859-1").GetBytes(src);
 		}
 	}
 	
@@ -506,57 +506,66 @@ namespace LTUtil
 			connectionFrom = Dns.GetHostByName(Dns.GetHostName()).HostName;
 			connectionTo = hostname;
 			socket = new TcpClient(connectionTo, port);
-			socket.SendTimeout = socket.ReceiveTimeout = timeoutSecond * 1000;
-			// Stream encoding must map chars to bytes one-to-one, so message bytes pass through
-			// unchanged.
-			writer = new StreamWriter(socket.GetStream(), CodeConvert.EncodingTransparent);
-			reader = new StreamReader(socket.GetStream(), CodeConvert.EncodingTransparent);
+			// A failed greeting closes the connection before the exception leaves.
+			try {
+				socket.SendTimeout = socket.ReceiveTimeout = timeoutSecond * 1000;
+				// Stream encoding must map chars to bytes one-to-one, so message bytes pass through
+				// unchanged.
+				writer = new StreamWriter(socket.GetStream(), CodeConvert.EncodingTransparent);
+				reader = new StreamReader(socket.GetStream(), CodeConvert.EncodingTransparent);
 
-			string msg = readMultiLineReply(reader);
-			if (! msg.StartsWith("220")) {
-				throw new ListTeiPublicExceptions.CommunicateException("SMTP: Connect-reply failed:" + msg);
-			}
-			Verbose.WriteLine("SMTP Connect:{0}", msg);
-			// Set after the 220 greeting so Dispose only sends QUIT to a server that answered.
-			flagConnected = true;
+				string msg = readMultiLineReply(reader);
+				if (! msg.StartsWith("220")) {
+					throw new ListTeiPublicExceptions.CommunicateException("SMTP: Connect-reply failed:" + msg);
+				}
+				Verbose.WriteLine("SMTP Connect:{0}", msg);
+				// Set after the 220 greeting so Dispose only sends QUIT to a server that answered.
+				flagConnected = true;
 
-			writer.Write("EHLO ");
-			writer.Write(connectionFrom);
-			writer.Write("\r\n");
-			writer.Flush();
-
-			string ehloReply = readMultiLineReply(reader);
-			// Falls back to HELO when the server does not accept EHLO.
-			if (! ehloReply.StartsWith("250")) {
-				writer.Write("HELO ");
+				writer.Write("EHLO ");
 				writer.Write(connectionFrom);
 				writer.Write("\r\n");
 				writer.Flush();
 
-				string heloReply = readMultiLineReply(reader);
-				if (! heloReply.StartsWith("250")) {
-					throw new ListTeiPublicExceptions.CommunicateException("SMTP: HELO failed:" + heloReply);
+				string ehloReply = readMultiLineReply(reader);
+				// Falls back to HELO when the server does not accept EHLO.
+				if (! ehloReply.StartsWith("250")) {
+					writer.Write("HELO ");
+					writer.Write(connectionFrom);
+					writer.Write("\r\n");
+					writer.Flush();
+
+					string heloReply = readMultiLineReply(reader);
+					if (! heloReply.StartsWith("250")) {
+						throw new ListTeiPublicExceptions.CommunicateException("SMTP: HELO failed:" + heloReply);
+					}
+					Verbose.WriteLine("SMTP Connect: {0}", heloReply);
 				}
-				Verbose.WriteLine("SMTP Connect: {0}", heloReply);
-			}
-			else {
-				Verbose.WriteLine("ESMTP Connect:{0}", ehloReply);
+				else {
+					Verbose.WriteLine("ESMTP Connect:{0}", ehloReply);
+				}
+			} catch {
+				socket.Close();
+				throw;
 			}
 		}
 		void System.IDisposable.Dispose() {
-			if (flagConnected) {
-				writer.Write("QUIT");
-				writer.Write("\r\n");
-				writer.Flush();
+			try {
+				if (flagConnected) {
+					writer.Write("QUIT");
+					writer.Write("\r\n");
+					writer.Flush();
 
-				string reply = readMultiLineReply(reader);
-				// Both 221 and 250 are accepted as a successful QUIT.
-				if (String.Compare(reply, 0, "221", 0, (4-1)) != 0
-					&& String.Compare(reply, 0, "250", 0, (4-1)) != 0) {
-					throw new ListTeiPublicExceptions.CommunicateException("SMTP: QUIT Failed:" + reply);
+					string reply = readMultiLineReply(reader);
+					// Both 221 and 250 are accepted as a successful QUIT.
+					if (String.Compare(reply, 0, "221", 0, (4-1)) != 0
+						&& String.Compare(reply, 0, "250", 0, (4-1)) != 0) {
+						throw new ListTeiPublicExceptions.CommunicateException("SMTP: QUIT Failed:" + reply);
+					}
 				}
+			} finally {
+				socket.Close();
 			}
-			socket.Close();
 		}
 		public static void SendMail(String hostname, int port, int timeoutSecond,
 			TransferSafeInetMail amail, string fromAddress, ArrayList toAddress, ArrayList noSuchUsers) {

@@ -462,7 +462,8 @@ namespace LTUtil
 						}
 						string	ss = b.s.Substring(s, next - s);
 						int	len = prefix.Length + encoding.GetByteCount(ss) + "?=".Length;
-						if (first.Length + 1 + len > firstLength) {
+						// A char that fits on no line goes on a fresh one anyway.
+						if (first.Length + 1 + len > firstLength && (i > s || first.Length > 1)) {
 							if (i - s >= 1) {
 								string	before = b.s.Substring(s, i-s);
 								byte[]	x = encoding.GetBytes(before);

@@ -102,7 +102,7 @@ namespace LTUtil
             // 一つの MultiSmtpThread がいくつの宛先を処理するかを
             // 計算する。
 
-            int part = (toAddress.Count + smtpThreads.Count - 1) / smtpThreads.Count;
+            int part = smtpThreads.Count == 0 ? 0 : (toAddress.Count + smtpThreads.Count - 1) / smtpThreads.Count;
             // Ceiling division spreads recipients evenly over the servers. For example, 250
             // recipients on 3 servers gives (250+2)/3 = 84 per batch. The result is then clamped
             // to 1..100, so 1000 recipients on 3 servers gives batches of 100, handed out over

@@ -135,9 +135,11 @@ namespace LTUtil
             if (tzsep >= 0)
             {
                 string tzstr = s.Substring(tzsep + 1);
-                if (tzstr.Length != 8
+                // A time of hh:mm:ss or hh:mm is no zone.
+                if ((tzstr.Length != 8
                     || !SimpleCharTest.IsDigit(tzstr[tzstr.Length-2])
                     || !System.Char.IsDigit(tzstr[tzstr.Length-1]))
+                    && !(tzstr.Length == 5 && tzstr[2] == ':'))
                 {
                     _zone = TimeZone.getTimeZone(tzstr);
                     datepart = s.Substring(0, tzsep);
@@ -292,7 +294,8 @@ namespace LTUtil
                 {
                     // quoted-pair
                     sb.Append(dst[n++]);
-                    sb.Append(dst[n++]);
+                    if (n < dst.Length)
+                        sb.Append(dst[n++]);
                 }
                 else if (dst[n] == '"')
                 {

@@ -73,9 +73,9 @@ namespace LTUtil {
 
             public Tokenizer(string source) {
                 this.elements = new System.Collections.ArrayList();
-                // Empty tokens are kept here because RemoveEmptyStrings is not called, unlike the
-                // other constructor.
+                // Empty tokens between adjacent delimiters are removed, as in the other constructor.
                 this.elements.AddRange( source.Split( new Char[] {' ', '\t', '\n', '\r'} ) );
+                this.RemoveEmptyStrings();
                 this.source = source;
             }
 

@@ -558,7 +558,7 @@ namespace UpgradeV3
 			{
 				System.IO.StreamReader tr = new System.IO.StreamReader(fs);
 				System.String count = tr.ReadLine();
-				if (count == null)
+				if (count == null || count.Trim().Length == 0)
 				{
 					messageCount = 0;
 				}

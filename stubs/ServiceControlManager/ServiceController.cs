@@ -21,6 +21,11 @@ namespace System.ServiceProcess
         Running = 4,
     }
 
+    public class TimeoutException : SystemException
+    {
+        public TimeoutException(string message) : base(message) { }
+    }
+
     public class ServiceController : IDisposable
     {
         const string lockFile = "/tmp/listtei.lock";
@@ -94,6 +99,17 @@ namespace System.ServiceProcess
         {
             while (Status != desiredStatus)
                 Thread.Sleep(250);
+        }
+
+        public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
+        {
+            DateTime end = DateTime.Now + timeout;
+            while (Status != desiredStatus)
+            {
+                if (DateTime.Now > end)
+                    throw new TimeoutException("ListTei4 did not reach " + desiredStatus + ".");
+                Thread.Sleep(250);
+            }
         }
 
         public void Dispose()

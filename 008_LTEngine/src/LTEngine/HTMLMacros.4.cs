@@ -113,7 +113,7 @@ namespace LTEngine {
 			while (e.MoveNext()) {
 				String key = (String)e.Current;
 				String val = (String)paramTable[key];
-				result = result + "[" + key + ":" + val + "]";
+				result = result + "[" + HttpUtility.HtmlEncode(key) + ":" + HttpUtility.HtmlEncode(val) + "]";
 			}
 			return "parameter dump:" + result;
 		}

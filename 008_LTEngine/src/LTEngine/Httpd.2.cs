@@ -10,6 +10,7 @@ namespace LTEngine
 	{
 		private HttpdEnveironment environment;
 		private Thread waitingThread;
+		private TcpListener servSocket;
 		private MyThreadGroup requests;
 
 		private bool maintenanceMode=false;
@@ -20,7 +21,7 @@ namespace LTEngine
 			try{
 				Verbose.WriteLine("Started");
 
-				TcpListener servSocket=new TcpListener(IPAddress.Any,environment.Port);
+				servSocket=new TcpListener(IPAddress.Any,environment.Port);
 				servSocket.Start();
 				while(true){
 					try{
@@ -37,6 +38,9 @@ namespace LTEngine
 				}
 
 			}catch(System.IO.IOException e){
+				LTSysDef.FatalErrorManager.Report(e.ToString());
+			}catch(SocketException e){
+				// The port is taken, for example.
 				LTSysDef.FatalErrorManager.Report(e.ToString());
 			}
 		}
@@ -55,6 +59,8 @@ namespace LTEngine
 			Verbose.WriteLine("Waiting for threads in Httpd::stopAll()");
 
 			waitingThread.Abort();
+			if(servSocket!=null)
+				servSocket.Stop();
 
 			while(true){
 				Verbose.WriteLine("Active Httpd Service Threads:"+requests.CurrentThreads);

@@ -142,7 +142,7 @@ namespace LTEngine{
 
 		static private char parse2digitHex(string s,int p) {
 			char c = '\0';
-			for(int i = 0;i < 2;i++) {
+			for(int i = 0;i < 2 && p+i+1 < s.Length;i++) {
 				char dig = s[p+i+1];
 				if('0' <= dig && dig <= '9') {
 					c = (char) (c*16 + (dig-'0'));
@@ -452,6 +452,10 @@ namespace LTEngine{
 					}
 					if(filePath == "1ml_logmsg.html") {
 						filePath = "log.html";
+					}
+					// A rooted path would make Path.Combine drop the document root.
+					if(System.IO.Path.IsPathRooted(filePath)) {
+						throw new FileNotFoundException(httpRequest.RequestURI);
 					}
 					path1 = System.IO.Path.Combine(environment.DocumentRoot,filePath);
 				}

@@ -121,10 +121,9 @@ namespace LTEngine
 			TimeSpan timezone=TimeZone.CurrentTimeZone.GetUtcOffset(now);
 			sb.Append("[");
 			sb.Append(now.ToString("dd/MMM/yyyy:HH:mm:ss"));
-			sb.Append(" +");
-			if(timezone.Hours<10)sb.Append("0");
-			sb.Append(timezone.Hours.ToString());
-			sb.Append("00]");
+			sb.Append(timezone<TimeSpan.Zero?" -":" +");
+			sb.Append(timezone.Duration().ToString("hhmm"));
+			sb.Append("]");
 
 			int tmpBytes=(int)outputBytes;
 			if(status!=200)

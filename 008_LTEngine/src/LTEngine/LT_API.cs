@@ -54,7 +54,7 @@ namespace LTEngine
 
 			// ちょっと変だが、知らないフィールドが来たときに、配列範囲外の
 			// エラーよりは他の方がましなため、こういう実装にしている。
-			for(int i=0;i<tmpField.Length;i++)
+			for(int i=0;i<tmpField.Length && i<numberOfFields;i++)
 				fields[i]=tmpField[i];
 
 			MemberInfo ret;
@@ -151,11 +151,14 @@ namespace LTEngine
 		/// <returns>キャッシュマネージされたLTMacroDocクラスのインスタンス</returns>
 		public static LTMacroDoc GetDocument(string fullpath)
 		{
-			if(documentCache[fullpath.ToLower()]!=null)
-				return (LTMacroDoc)documentCache[fullpath.ToLower()];
-			LTMacroDoc doc=new LTMacroDoc(fullpath);
-			documentCache[fullpath.ToLower()]=doc;
-			return doc;
+			lock(documentCache)
+			{
+				if(documentCache[fullpath.ToLower()]!=null)
+					return (LTMacroDoc)documentCache[fullpath.ToLower()];
+				LTMacroDoc doc=new LTMacroDoc(fullpath);
+				documentCache[fullpath.ToLower()]=doc;
+				return doc;
+			}
 		}
 
 		public string MyXmlQuote(string s)

@@ -17,7 +17,7 @@ namespace LTEngine
 {
     public class MLBody
     {
-        private static Thread deliveryThread = null;
+        private Thread deliveryThread = null;
         static Hashtable ml3bodyTable = new Hashtable();
 
         private const string normalMailPopQueueExt = ".inQ";

@@ -252,7 +252,7 @@ namespace LTEngine {
 			}
 
 			if (!RFC2822.ValidateMailAddress(Util.SafetyGet(paramTable, "MAILADDRESS"))) {
-				return "Included Invalid Character for Mail Address. 電子メールアドレスに使用できない文字が含まれています。アドレスを確認して下さい。(" + Util.SafetyGet(paramTable, "MAILADDRESS") + ")。確認のための電子メールは送信されませんでした。";
+				return "Included Invalid Character for Mail Address. 電子メールアドレスに使用できない文字が含まれています。アドレスを確認して下さい。(" + System.Web.HttpUtility.HtmlEncode(Util.SafetyGet(paramTable, "MAILADDRESS")) + ")。確認のための電子メールは送信されませんでした。";
 			}
 
 			string memberAddr = Util.SafetyGet(paramTable, "MAILADDRESS");

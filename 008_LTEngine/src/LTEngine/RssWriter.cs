@@ -65,6 +65,10 @@ namespace LTEngine
 				{
 					//メッセージが一件も存在しない時はここに来る
 				}
+				catch(System.FormatException)
+				{
+					// An unparseable Date header leaves only the channel's dc:date out.
+				}
 			
 				x.WriteElementString("language", dcns, "ja");
 				x.WriteElementString("description", rss10ns, "このRSSデータは、指定リスト板の最近の更新15コンテンツです。");
@@ -82,10 +86,11 @@ namespace LTEngine
 				if(minid < mldb.Log.GetMinMessageCount())
 					minid = mldb.Log.GetMinMessageCount();
 
-				// An early return here leaves rdf:Seq, items, channel and RDF unclosed. The
-				// finally block only flushes.
+				// With no messages the open rdf:Seq, items, channel and RDF are closed before the
+				// early return; the finally block only flushes.
 				if(minid < 0 || maxid < 0)
 				{
+					x.WriteEndDocument();
 					return;
 				}
 

@@ -15,8 +15,8 @@ namespace RemotingGateway
 		{
 			if (chan == null) {
 				chan = new TcpChannel(portNumber);
+				ChannelServices.RegisterChannel(chan);
 			}
-			ChannelServices.RegisterChannel(chan);
 
 			RemotingConfiguration.RegisterWellKnownServiceType(
 				Type.GetType("ListTeiAPI.Version,ListTeiAPI"),
@@ -35,6 +35,7 @@ namespace RemotingGateway
 		public static void Stop() {
 			if (chan != null) {
 				ChannelServices.UnregisterChannel(chan);
+				chan = null;
 			}
 		}
 	}
