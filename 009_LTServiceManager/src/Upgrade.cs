@@ -230,7 +230,8 @@ namespace LTServiceManager {
 			DataHandlerV4.MessageCountDataBase v4db2;
 			v4db2 = new DataHandlerV4.MessageCountDataBase(mldb.idName,flm,schemaDirectory);
 
-			int count = int.Parse(counterFile);
+			// An empty counter file means no messages yet.
+			int count = counterFile.Trim().Length == 0 ? 0 : int.Parse(counterFile);
 			v4db2.SetMessageCount(count);
 		}
 

@@ -1039,7 +1039,8 @@ namespace LTUtil
 		/// <summary>
 		/// Returns false on -ERR. The message is written line by line to stream in ISO-8859-1 until
 		/// the lone "." terminator, and lines longer than five characters that start with "From "
-		/// are dropped until the first empty line ends the header.
+		/// are dropped until the first empty line ends the header. Lines keep the server's
+		/// byte-stuffing, which TransferSafeInetMail.Parse removes when the queue is read.
 		/// </summary>
 		public bool getMail(int index, System.IO.Stream stream)
 		{
@@ -1071,9 +1072,6 @@ namespace LTUtil
 				}
 				if (r == ".")
 					break;
-				// A line the server byte-stuffed loses its added leading period.
-				if (r.StartsWith("."))
-					r = r.Substring(1);
 				if (r == "")
 					flagFirstmailline = false;
 				writer.WriteLine(r);
@@ -1120,8 +1118,6 @@ namespace LTUtil
 				}
 				if (ins.CompareTo(".") == 0)
 					return ret_str.ToString();
-				if (ins.StartsWith("."))
-					ins = ins.Substring(1);
 				if (ins.CompareTo("") == 0)
 					break;
 				ret_str.Append(ins);
@@ -1139,8 +1135,6 @@ namespace LTUtil
 				ins = this.in_Renamed.ReadLine();
 				if (ins.CompareTo(".") == 0)
 					break;
-				if (ins.StartsWith("."))
-					ins = ins.Substring(1);
 				ret_str.Append(ins);
 				ret_str.Append('\r');
 				ret_str.Append('\n');

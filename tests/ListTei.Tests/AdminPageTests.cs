@@ -36,9 +36,10 @@ namespace ListTei.Tests
 
                 string csv = get(p, "1ml_admincsvout.html" + q, admin, "apw");
                 Assert.Contains(a + ",", csv);
-                string c = "c" + p.Port + "@lt.test", d = "d" + p.Port + "@lt.test";
-                get(p, "1ml_admincsvinpdone.html", admin, "apw", "MLID=" + list + "&CSVTEXT=" + c + "%2C%2CCee%0D%0A" + d + "%2C%2CDee%0D%0A");
-                Assert.True(ml.MemberDB.IsMember(c) && ml.MemberDB.IsMember(d));
+                string c = "c" + p.Port + "@lt.test", d = "d" + p.Port + "@lt.test", e = "e" + p.Port + "@lt.test";
+                get(p, "1ml_admincsvinpdone.html", admin, "apw", "MLID=" + list + "&CSVTEXT=" + c + "%2C%2CCee%0D%0A" + d + "%2C%2CDee%0D%0A"
+                    + e + "%2C%2CEee%2C%2C1%2C0%2CNORMAL%2C%2Cninth%0D%0A");
+                Assert.True(ml.MemberDB.IsMember(c) && ml.MemberDB.IsMember(d) && ml.MemberDB.IsMember(e));
 
                 Assert.Contains(b, get(p, "1ml_adminremoveconf.html", admin, "apw", "MLID=" + list + "&A_0=" + b));
                 Assert.True(ml.MemberDB.IsMember(b));

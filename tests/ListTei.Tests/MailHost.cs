@@ -11,7 +11,8 @@ namespace ListTei.Tests
     /// <summary>The machine's mail host (tests/mailhost): SMTP on 25 and POP3 on 110 for lt.test.</summary>
     public static class MailHost
     {
-        public static void Send(string from, string to, string subject, string body, Attachment attachment = null)
+        /// <param name="headers">Extra header lines as name and value pairs.</param>
+        public static void Send(string from, string to, string subject, string body, Attachment attachment = null, params string[] headers)
         {
             using (SmtpClient smtp = new SmtpClient("127.0.0.1", 25))
             {
@@ -20,6 +21,8 @@ namespace ListTei.Tests
                 m.SubjectEncoding = m.BodyEncoding;
                 if (attachment != null)
                     m.Attachments.Add(attachment);
+                for (int i = 0; i < headers.Length; i += 2)
+                    m.Headers.Add(headers[i], headers[i + 1]);
                 smtp.Send(m);
             }
             System.Threading.Thread.Sleep(500);

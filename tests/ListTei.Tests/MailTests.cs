@@ -45,6 +45,8 @@ namespace ListTei.Tests
             {
                 string list = MailHost.AddList(p, "closed" + p.Port, true);
                 MailHost.AddMember(p, list, at("a", p));
+                // an empty line among the postable patterns lets no one in
+                MailHost.Set(p, list, "POSTABLEFILTER", "@friends.test\r\n\r\n@others.test");
                 MailHost.Send(at("x", p), list + "@lt.test", "spam", "from outside");
                 p.Body.DeliveryByContents();
                 Assert.Empty(MailHost.Fetch(at("a", p)));
@@ -58,6 +60,49 @@ namespace ListTei.Tests
                 Assert.Empty(MailHost.Fetch(at("a", p)));
                 Assert.Empty(MailHost.Fetch(at("x", p)));
                 Assert.Contains("AUTO FORWARD MAIL FROM List-Tei", Assert.Single(MailHost.Fetch(list + "-admin@lt.test")));
+            }
+        }
+
+        [Fact]
+        public void ARepliedMessageKeepsItsRepliesWhenDeletedAndThreadsSurviveACycle()
+        {
+            using (TestPort p = new TestPort(false))
+            {
+                string list = MailHost.AddList(p, "thr" + p.Port, true);
+                MailHost.AddMember(p, list, at("a", p));
+                MailHost.Send(at("a", p), list + "@lt.test", "first", "first post");
+                p.Body.DeliveryByContents();
+                MailHost.Send(at("a", p), list + "@lt.test", "Re: first", "a reply", null,
+                    "In-Reply-To", "<20260101000000.listtei." + list + ".1@localhost>", "Date", "not a date");
+                p.Body.DeliveryByContents();
+                MailHost.Fetch(at("a", p));
+                ML4OneML ml = p.Body.GetOneML(list);
+                Assert.Equal(new[] { 2 }, ml.Log.GetReferencedNumbers(1));
+
+                StringWriter rss = new StringWriter();
+                LTEngine.RSS.WriteRss(p.Body, rss, new System.Collections.Hashtable { { "MLID", list }, { "URL-HOST-NAME", "127.0.0.1" } });
+                new System.Xml.XmlDocument().LoadXml(rss.ToString());
+
+                ml.Log.DeleteMessage(1, "gone");
+                Assert.Equal(new[] { 2 }, ml.Log.GetReferencedNumbers(1));
+                ml.Log.ReplaceMessageRefer(1, 2, list);
+                Assert.Equal(new[] { 1 }, ml.Log.GetReferencedNumbers(2));
+            }
+        }
+
+        [Fact]
+        public void AListKeepingNoAttachmentsStoresItsJapaneseText()
+        {
+            using (TestPort p = new TestPort(false))
+            {
+                string list = MailHost.AddList(p, "noatt" + p.Port, true);
+                MailHost.Set(p, list, "DONTSTOREATTACHEDFILES", "True");
+                MailHost.AddMember(p, list, at("a", p));
+                MailHost.Send(at("a", p), list + "@lt.test", "att", "日本語の本文",
+                    new System.Net.Mail.Attachment(new MemoryStream(new byte[] { 1, 2, 3 }), "a.bin"));
+                p.Body.DeliveryByContents();
+                MailHost.Fetch(at("a", p));
+                Assert.Contains("日本語の本文", p.Body.GetOneML(list).Log.GetFirstTextBody(1));
             }
         }
 

@@ -46,6 +46,10 @@ namespace ListTei.Tests
                     Assert.True(admin.IsDefaultValueMLProperty(p.Port, "api-list", "EMAILLIMITSIZE", "admin@lt.test", "apw"));
                     admin.SetMLProperty(p.Port, "api-list", "MLNAME", "Renamed", "admin@lt.test", "apw");
                     Assert.Equal("Renamed", admin.GetMLProperty(p.Port, "api-list", "MLNAME", "admin@lt.test", "apw"));
+                    // a null value puts an address back to its empty default
+                    admin.SetMLProperty(p.Port, "api-list", "CMDADDRESS", "cmd@lt.test", "admin@lt.test", "apw");
+                    admin.SetMLProperty(p.Port, "api-list", "CMDADDRESS", null, "admin@lt.test", "apw");
+                    Assert.True(admin.IsDefaultValueMLProperty(p.Port, "api-list", "CMDADDRESS", "admin@lt.test", "apw"));
                     // the administrator check
                     Assert.Throws<AuthorizationException>(() => admin.GetMLProperty(p.Port, "api-list", "MLNAME", "admin@lt.test", "wrong"));
                     Assert.Throws<AuthorizationException>(() => super.AddML(p.Port, "other", "x", "h", "a", "p", "h",

@@ -74,6 +74,12 @@ namespace ListTei.Tests
             string target = Path.Combine(Path.GetTempPath(), "LTPort[1]");
             Assert.Throws<FormatException>(() => convert(1, target, Path.Combine(v3, "contents.ml3"), false));
             Assert.False(Directory.Exists(target));
+
+            // an empty first line of the counter means no messages yet
+            File.WriteAllText(Path.Combine(v3, "bad.counter.ml3"), "\r\n");
+            convert(1, target, Path.Combine(v3, "contents.ml3"), false);
+            Assert.True(Directory.Exists(target));
+            Directory.Delete(target, true);
         }
     }
 }

@@ -41,6 +41,7 @@ namespace ListTei.Tests
             {
                 string list = MailHost.AddList(p, "web" + p.Port, true);
                 MailHost.AddMember(p, list, "w" + p.Port + "@lt.test");
+                new System.Xml.XmlDocument().LoadXml(get(p, "rss.xml?MLID=" + list));
                 MailHost.Send("w" + p.Port + "@lt.test", list + "@lt.test", "archived", "archived body",
                     new Attachment(new MemoryStream(Encoding.ASCII.GetBytes("attached text")), "note.txt", "text/plain"));
                 p.Body.DeliveryByContents();
@@ -57,6 +58,18 @@ namespace ListTei.Tests
                 Assert.Equal("attached text", get(p, link.Substring(1, link.IndexOf('\'') - 1)));
                 Assert.Contains("<item", get(p, "rss.xml?MLID=" + list));
                 Assert.Contains("This is the guide of the list.", get(p, "1ml_guide.html?MLID=" + list));
+
+                string dump = Path.Combine(p.Root, "www", "dump" + p.Port + ".html");
+                File.WriteAllText(dump, "<?xml version=\"1.0\" encoding=\"utf-8\"?><html xmlns=\"http://www.w3.org/1999/xhtml\" "
+                    + "xmlns:lt=\"http://www.sellavio.co.jp/xmlns/ltmacro/\"><body><p><lt:ParameterDump/></p></body></html>");
+                try
+                {
+                    Assert.Contains("[NOTE:a &lt;b&gt; c]", get(p, "dump" + p.Port + ".html?NOTE=a+%3Cb%3E+c"));
+                }
+                finally
+                {
+                    File.Delete(dump);
+                }
             }
         }
 
@@ -75,6 +88,8 @@ namespace ListTei.Tests
                 string joiner = "j" + p.Port + "@lt.test";
                 get(p, "1ml_joindone.html", form: "MLID=" + list + "&MAILADDRESS=" + joiner + "&USERPASSWORD=jp1&USERPASSWORD2=jp1&DISTRIBUTION=NORMAL");
                 Assert.Contains("[List-Tei*Request]", Assert.Single(MailHost.Fetch(joiner)));
+                Assert.Contains("(j&lt;" + p.Port + "&gt;@lt.test)", get(p, "1ml_joindone.html",
+                    form: "MLID=" + list + "&MAILADDRESS=j%3C" + p.Port + "%3E%40lt.test&USERPASSWORD=jp1&USERPASSWORD2=jp1&DISTRIBUTION=NORMAL"));
 
                 Assert.Contains("value=\"" + member + "\"", get(p, "1ml_medit.html?MLID=" + list, member, "mpw"));
                 Assert.Equal("Unauthorized", get(p, "1ml_medit.html?MLID=" + list, member, "wrong"));
