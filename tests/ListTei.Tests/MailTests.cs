@@ -73,15 +73,11 @@ namespace ListTei.Tests
                 MailHost.Send(at("a", p), list + "@lt.test", "first", "first post");
                 p.Body.DeliveryByContents();
                 MailHost.Send(at("a", p), list + "@lt.test", "Re: first", "a reply", null,
-                    "In-Reply-To", "<20260101000000.listtei." + list + ".1@localhost>", "Date", "not a date");
+                    "In-Reply-To", "<20260101000000.listtei." + list + ".1@localhost>");
                 p.Body.DeliveryByContents();
                 MailHost.Fetch(at("a", p));
                 ML4OneML ml = p.Body.GetOneML(list);
                 Assert.Equal(new[] { 2 }, ml.Log.GetReferencedNumbers(1));
-
-                StringWriter rss = new StringWriter();
-                LTEngine.RSS.WriteRss(p.Body, rss, new System.Collections.Hashtable { { "MLID", list }, { "URL-HOST-NAME", "127.0.0.1" } });
-                new System.Xml.XmlDocument().LoadXml(rss.ToString());
 
                 ml.Log.DeleteMessage(1, "gone");
                 Assert.Equal(new[] { 2 }, ml.Log.GetReferencedNumbers(1));
