@@ -247,7 +247,7 @@ namespace LTUtil
 			}
 			catch (System.FormatException e)
 			{
-				Verbose.WriteLine((object) e);
+				Verbose.WriteLine(e);
 				return - 1;
 			}
 		}
@@ -561,7 +561,7 @@ namespace LTUtil
 			}
 			catch (System.FormatException e)
 			{
-				Verbose.WriteLine((object) e);
+				Verbose.WriteLine(e);
 				return - 1;
 			}
 		}
@@ -1185,7 +1185,7 @@ namespace LTUtil
 			}
 			catch (System.IO.IOException e)
 			{
-				Verbose.WriteLine((object) e);
+				Verbose.WriteLine(e);
 			}
 			finally
 			{

@@ -22,7 +22,7 @@ namespace LTUtil
 				return;
 			}
 			InetMailPartText corrected = new InetMailPartText();
-			corrected.Headers.Replace("Content-Type",(string)Headers["Content-Type"]);
+			corrected.Headers.Replace("Content-Type", Headers["Content-Type"]);
 			corrected.Body=Body;
 			Multi.Parts.Insert(0,corrected);
 			Body=null;
@@ -146,7 +146,7 @@ namespace LTUtil
 
 		private bool isValidUSAsciiData(string target){
 			foreach(char c in target){
-				if (c==(int)27)return false;
+				if (c == 27) return false;
 				if (c >= 128) return false;
 			}
 			return true;

@@ -24,7 +24,7 @@ namespace LTUtil
 			StringBuilder dest = new StringBuilder();
 			
 			foreach (char chr in src) {
-				if ((int)chr >= (int)'\0' && (int)chr <= (int)' ')
+				if (chr >= '\0' && chr <= ' ')
 				{ continue; }
 				dest.Append(chr);
 			}
@@ -69,7 +69,7 @@ namespace LTUtil
 						else if (chr == '/') { subData = 63; validBits += 6; }
 						else {
 							string errMsg;
-							if ((int)chr > (int)' ') {
+							if (chr > ' ') {
 								errMsg = String.Format("'{0}'[0x{1:x}]はBase64として解釈できない文字です。", chr, (int)chr);
 							}
 							else {
@@ -134,7 +134,7 @@ namespace LTUtil
 						remainBits += 8;
 					}
 					data *= 0x100;
-					data += (int)chr;
+					data += chr;
 				}
 	
 				// Starts at the top six bits of the 24-bit group and steps down six bits per
@@ -236,8 +236,8 @@ namespace LTUtil
 				else {
 					dest.Append(chr);
 					// Half-width katakana (U+FF61 to U+FF9F) occupy one column, like ASCII.
-					if (((int)(chr) >= 0 && (int)(chr) <= 127)
-						|| ((int)(chr) >= 0xff61 && (int)(chr) <= 0xff9f)) {
+					if ((chr >= 0 && chr <= 127)
+						|| (chr >= 0xff61 && chr <= 0xff9f)) {
 						counter++;
 					}
 					else {

@@ -205,7 +205,7 @@ namespace UpgradeV3
 										{
 											continue;
 										}
-										int ev = temp.IndexOf((System.Char) '=');
+										int ev = temp.IndexOf('=');
 										if (ev <= 0)
 										{
 											throw new SyntaxErrorException("property requires 'nn=vv': " + temp);

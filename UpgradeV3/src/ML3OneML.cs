@@ -365,7 +365,7 @@ namespace UpgradeV3
 							{
 								continue;
 							}
-							int ev = temp.IndexOf((System.Char) '=');
+							int ev = temp.IndexOf('=');
 							// A line starting with '=' has no name and is rejected as well as one
 							// without '='.
 							if (ev <= 0)

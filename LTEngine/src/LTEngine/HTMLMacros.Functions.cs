@@ -490,8 +490,8 @@ namespace LTEngine
 					if (part is InetMailPartText) {
 						// A text part can have a null body; in that case only its headers are
 						// printed.
-						if (((InetMailPartSomeKindOfText)((InetMailPartText)part)).Body != null) {
-							writer.WriteLine (LTUtil.Html.PlaneToHtmlForPre (((InetMailPartSomeKindOfText)((InetMailPartText)part)).Body));
+						if (((InetMailPartText)part).Body != null) {
+							writer.WriteLine (LTUtil.Html.PlaneToHtmlForPre (((InetMailPartText)part).Body));
 						}
 					} else {
 						writer.WriteLine ("テキストデータではないので表示できません。");
@@ -522,7 +522,7 @@ namespace LTEngine
 			writer.WriteLine ("</pre>");
 			// Treats the whole mail as a multipart container and then walks its parts. The
 			// top-level headers and body have already been printed above.
-			macroBeforeCheckShowSubRecuresion (writer, ((InetMailPartMultiPart)((InetMail)mail2)).Multi);
+			macroBeforeCheckShowSubRecuresion (writer, mail2.Multi);
 		}
 	
 		private void macroBeforeCheckListDone (TextWriter writer, Hashtable paramTable)

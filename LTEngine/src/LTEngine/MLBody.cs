@@ -369,7 +369,7 @@ namespace LTEngine
                     new SupportClass.Tokenizer(line);
                 while (tokenizedLine.HasMoreTokens())
                 {
-                    ar.Add((string)tokenizedLine.NextToken());
+                    ar.Add(tokenizedLine.NextToken());
                 }
             }
             catch (IOException e)
