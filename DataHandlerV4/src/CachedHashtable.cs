@@ -96,9 +96,9 @@ namespace DataHandlerV4
 			{
 				p ++;
 			}
-			int end_Renamed = p;
+			int end = p;
 			p ++;
-			return target.Substring(start, end_Renamed - start);
+			return target.Substring(start, end - start);
 		}
 
 		public virtual bool hasMoreTokens() 

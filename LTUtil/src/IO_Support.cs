@@ -167,11 +167,11 @@ namespace LTUtil
 				linebreakLength = 1;
 			else if (currentLine.EndsWith("\n"))
 				linebreakLength = 1;
-			System.String string_Renamed = currentLine.Substring(pointerInLine, (currentLine.Length - pointerInLine) - linebreakLength);
+			System.String rest = currentLine.Substring(pointerInLine, (currentLine.Length - pointerInLine) - linebreakLength);
 	
 			// Marks the unit as consumed so the next call fetches a fresh one.
 			pointerInLine = currentLine.Length;	
-			return string_Renamed;
+			return rest;
 		}
 		
 		/// <summary>
@@ -474,16 +474,16 @@ namespace LTUtil
 			{
 				if (!System.IO.File.Exists(name))
 					return null;
-				System.IO.FileStream is_Renamed = new FileStreamWithWait(name, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None).BaseStream;
+				System.IO.FileStream stream = new FileStreamWithWait(name, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None).BaseStream;
 				try
 				{
-					byte[] ar = new byte[is_Renamed.Length];
-					is_Renamed.Read(ar, 0, (int) is_Renamed.Length);
+					byte[] ar = new byte[stream.Length];
+					stream.Read(ar, 0, (int) stream.Length);
 					return ar;
 				}
 				finally
 				{
-					is_Renamed.Close();
+					stream.Close();
 				}
 			}
 		}
@@ -836,8 +836,8 @@ namespace LTUtil
 	public class Pop
 	{
 		protected internal TcpClient socket;
-		protected internal StreamWriter out_Renamed;
-		protected internal StreamReader in_Renamed;
+		protected internal StreamWriter output;
+		protected internal StreamReader input;
 		
 		protected internal bool flagConnected;
 		protected internal bool flagAuthenticated;
@@ -865,12 +865,12 @@ namespace LTUtil
 		/// Skips lines that start with neither +OK nor -ERR and returns null when the server closes
 		/// the stream.
 		/// </summary>
-		private string readReplyLine(StreamReader in_Renamed)
+		private string readReplyLine(StreamReader input)
 		{
 			string s;
 			while (true)
 			{
-				s = in_Renamed.ReadLine();
+				s = input.ReadLine();
 				if (s == null)
 					break;
 				if (string.Compare(s, 0, "+OK", 0, 3) == 0)
@@ -893,9 +893,9 @@ namespace LTUtil
 
 			socket = new TcpClient(hostname, port);
 			socket.SendTimeout = socket.ReceiveTimeout = timeoutSecond * 1000;
-			out_Renamed = new StreamWriter(socket.GetStream(), MyEncoding.GetEncoding(transparentEncode));
-			in_Renamed = new StreamReader(socket.GetStream(), MyEncoding.GetEncoding(transparentEncode));
-			string s = readReplyLine(in_Renamed);
+			output = new StreamWriter(socket.GetStream(), MyEncoding.GetEncoding(transparentEncode));
+			input = new StreamReader(socket.GetStream(), MyEncoding.GetEncoding(transparentEncode));
+			string s = readReplyLine(input);
 			if (flagVerbose)
 				Console.Out.WriteLine("POP: CONNECT: " + s);
 			if (s == null)
@@ -916,11 +916,11 @@ namespace LTUtil
 				if (retryLeft <= 0)
 					throw new ListTeiPublicExceptions.AuthenticateException();
 				
-				out_Renamed.Write("USER ");
-				out_Renamed.Write(userid);
-				out_Renamed.Write(crlf);
-				out_Renamed.Flush();
-				string r = readReplyLine(in_Renamed);
+				output.Write("USER ");
+				output.Write(userid);
+				output.Write(crlf);
+				output.Flush();
+				string r = readReplyLine(input);
 				if (flagVerbose)
 					Console.Out.WriteLine("POP: USER: " + r);
 				if (r == null)
@@ -932,11 +932,11 @@ namespace LTUtil
 					throw new ListTeiPublicExceptions.CommunicateException(r);
 				}
 
-				out_Renamed.Write("PASS ");
-				out_Renamed.Write(password);
-				out_Renamed.Write(crlf);
-				out_Renamed.Flush();
-				r = readReplyLine(in_Renamed);
+				output.Write("PASS ");
+				output.Write(password);
+				output.Write(crlf);
+				output.Flush();
+				r = readReplyLine(input);
 				if (flagVerbose)
 					Console.Out.WriteLine("POP: PASS: " + r);
 				if (r == null)
@@ -969,10 +969,10 @@ namespace LTUtil
 		/// </summary>
 		public void  quit()
 		{
-			out_Renamed.Write("QUIT");
-			out_Renamed.Write(crlf);
-			out_Renamed.Flush();
-			string r = readReplyLine(in_Renamed);
+			output.Write("QUIT");
+			output.Write(crlf);
+			output.Flush();
+			string r = readReplyLine(input);
 			if (flagVerbose)
 				Console.Out.WriteLine("POP: QUIT: " + r);
 			if (string.Compare(r, 0, "+OK", 0, 3) != 0)
@@ -997,10 +997,10 @@ namespace LTUtil
 		/// </summary>
 		public int numberOfMails() // message no.
 		{
-			out_Renamed.Write("STAT");
-			out_Renamed.Write(crlf);
-			out_Renamed.Flush();
-			string r_stat = readReplyLine(in_Renamed);
+			output.Write("STAT");
+			output.Write(crlf);
+			output.Flush();
+			string r_stat = readReplyLine(input);
 			if (flagVerbose)
 				Console.Out.WriteLine("POP: STAT: " + r_stat);
 			if (string.Compare(r_stat, 0, "+OK", 0, 3) != 0)
@@ -1044,11 +1044,11 @@ namespace LTUtil
 		/// </summary>
 		public bool getMail(int index, System.IO.Stream stream)
 		{
-			out_Renamed.Write("RETR ");
-			out_Renamed.Write(index + 1);
-			out_Renamed.Write(crlf);
-			out_Renamed.Flush();
-			string r = readReplyLine(in_Renamed);
+			output.Write("RETR ");
+			output.Write(index + 1);
+			output.Write(crlf);
+			output.Flush();
+			string r = readReplyLine(input);
 			if (flagVerbose)
 				Console.Out.WriteLine("POP: RETR: " + r);
 			if (string.Compare(r, 0, "+OK", 0, 3) != 0)
@@ -1064,7 +1064,7 @@ namespace LTUtil
 			bool flagFirstmailline = true;
 			while (true)
 			{
-				r = this.in_Renamed.ReadLine();
+				r = this.input.ReadLine();
 				if (flagFirstmailline && r.Length > 5)
 				{
 					if (r.Substring(0, (5) - (0)).ToLower().Equals("from "))
@@ -1091,11 +1091,11 @@ namespace LTUtil
 		public string getMailbyRaw8859_1String(int index)
 		{
 			System.Text.StringBuilder	ret_str = new StringBuilder("");
-			out_Renamed.Write("RETR ");
-			out_Renamed.Write(index + 1);
-			out_Renamed.Write(crlf);
-			out_Renamed.Flush();
-			string ins = readReplyLine(in_Renamed);
+			output.Write("RETR ");
+			output.Write(index + 1);
+			output.Write(crlf);
+			output.Flush();
+			string ins = readReplyLine(input);
 			if (flagVerbose)
 				Console.Out.WriteLine("POP: RETR: " + ins);
 			if (string.Compare(ins, 0, "+OK", 0, 3) != 0)
@@ -1110,7 +1110,7 @@ namespace LTUtil
 			*/
 			while (true)
 			{
-				ins = this.in_Renamed.ReadLine();
+				ins = this.input.ReadLine();
 				if (ins.Length > 5)
 				{
 					if (ins.Substring(0, 5).ToLower().Equals("from "))
@@ -1132,7 +1132,7 @@ namespace LTUtil
 			*/
 			while (true)
 			{
-				ins = this.in_Renamed.ReadLine();
+				ins = this.input.ReadLine();
 				if (ins.CompareTo(".") == 0)
 					break;
 				ret_str.Append(ins);
@@ -1146,11 +1146,11 @@ namespace LTUtil
 		/// </summary>
 		public bool deleteMail(int index)
 		{
-			out_Renamed.Write("DELE ");
-			out_Renamed.Write(index + 1);
-			out_Renamed.Write(crlf);
-			out_Renamed.Flush();
-			string r = readReplyLine(in_Renamed);
+			output.Write("DELE ");
+			output.Write(index + 1);
+			output.Write(crlf);
+			output.Flush();
+			string r = readReplyLine(input);
 			if (string.Compare(r, 0, "+OK", 0, 3) != 0)
 			{
 				if (string.Compare(r, 0, "-ERR", 0, 4) == 0)
@@ -1171,14 +1171,14 @@ namespace LTUtil
 				return ;
 			try
 			{
-				if (flagConnected && this.out_Renamed != null && this.in_Renamed != null)
+				if (flagConnected && this.output != null && this.input != null)
 				{
 					// QUIT は　RFC 1939, 3.はquitCommand で定義されている。
-					out_Renamed.Write("QUIT");
-					out_Renamed.Write(crlf);
-					out_Renamed.Flush();
+					output.Write("QUIT");
+					output.Write(crlf);
+					output.Flush();
 					// QUIT の返事は、RFC 1939, 3.4. quitCommand にしたがって待つ。
-					string r = readReplyLine(in_Renamed);
+					string r = readReplyLine(input);
 					if (r != null && string.Compare(r, 0, "+OK", 0, 3) != 0)
 						throw new ListTeiPublicExceptions.CommunicateException(r);
 				}

@@ -152,12 +152,12 @@ namespace UpgradeV3
 		/// </summary>
 		public virtual System.String getProperty(System.String propName)
 		{
-			System.String val_Renamed = (System.String) basicInfo[propName];
-			if (val_Renamed == null)
+			System.String val = (System.String) basicInfo[propName];
+			if (val == null)
 			{
 				return "";
 			}
-			return val_Renamed;
+			return val;
 		}
 		
 		public LTUtil.NoCaseHashtable memberList = null;
@@ -457,9 +457,9 @@ namespace UpgradeV3
 						continue;
 					}
 					System.Text.StringBuilder lastLine = new System.Text.StringBuilder("");
-					System.String val_Renamed = loadSJTextSub(dataIn, lastLine);
+					System.String val = loadSJTextSub(dataIn, lastLine);
 					// "[Welcome]" is stored under key "welcome".
-					basicInfo[(temp.Substring(1, (temp.Length - 1) - (1))).ToLower()] = val_Renamed;
+					basicInfo[(temp.Substring(1, (temp.Length - 1) - (1))).ToLower()] = val;
 					temp = lastLine.ToString();
 				}
 			}

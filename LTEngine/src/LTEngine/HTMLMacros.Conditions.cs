@@ -240,7 +240,7 @@ namespace LTEngine
 		}
 	} // class ServerErrorManager
 
-	public delegate void WriteAccessLogEntry (string hostName, string rfc931, string userName, string dateTime, string Request, int httpStatus, int contentLength, Hashtable params_Renamed);
+	public delegate void WriteAccessLogEntry (string hostName, string rfc931, string userName, string dateTime, string Request, int httpStatus, int contentLength, Hashtable @params);
 
 	/// <summary> The ByteCountedOutputStream classes counts the output bytes, since it's constructed.</summary>
 	public class ByteCountedOutputStream : System.IO.Stream
