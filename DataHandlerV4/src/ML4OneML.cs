@@ -347,7 +347,7 @@ namespace DataHandlerV4
 		/// false: 無条件でマッチしない場合はマッチしない
 		/// </param>
 		/// <returns></returns>
-		private bool testMailAddressFiler(string address, string fieldName, bool matchStringEnd)
+		private bool testMailAddressFilter(string address, string fieldName, bool matchStringEnd)
 		{
 			string addr = address.ToLower();
 			StringReader reader = new StringReader(BasicInfoDB.GetProperty(fieldName));
@@ -415,7 +415,7 @@ namespace DataHandlerV4
 
 				try
 				{
-					if(testMailAddressFiler(addressOnly, "postablefilter", true))
+					if(testMailAddressFilter(addressOnly, "postablefilter", true))
 						return true;
 				}
 				catch(System.ArgumentException e)
@@ -457,7 +457,7 @@ namespace DataHandlerV4
 			{
 				// The ignore list uses exact match, not suffix match; regex lines work as in every
 				// filter.
-				if(testMailAddressFiler(mailAddress, "ignorelist", false))
+				if(testMailAddressFilter(mailAddress, "ignorelist", false))
 					return true;
 			}
 			catch(System.ArgumentException e)

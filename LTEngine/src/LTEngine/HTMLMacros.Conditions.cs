@@ -20,7 +20,7 @@ namespace LTEngine
 		/// <summary>
 		/// paramTableをもとにして条件が満たされればtrue, 満たされなければfalse
 		/// </summary>
-		public bool CheckConditon(string condName, Hashtable paramTable) {
+		public bool CheckCondition(string condName, Hashtable paramTable) {
 			if (condName == "beforecheckall") {
 				ML4OneML mldb = myGetOneML(paramTable);
 				// Together with the next condition, this splits the enabled pre-check into two

@@ -309,7 +309,7 @@ namespace LTEngine
 				// The third argument is true when the target name is not an accepted server log
 				// name. Both it and the path come from TARGET, which is joined onto the base
 				// directory.
-				this.writeAndDoDeleteLog (writer, Path.Combine (ml3Body.FileLayout.BaseDirectory, (string)paramTable ["TARGET"]), !ServerLogResponseDocument.IsAccesptName ((string)paramTable ["TARGET"]));
+				this.writeAndDoDeleteLog (writer, Path.Combine (ml3Body.FileLayout.BaseDirectory, (string)paramTable ["TARGET"]), !ServerLogResponseDocument.IsAcceptName ((string)paramTable ["TARGET"]));
 				break;
 			case "BlankCheck":
 				writeSuperBlankCheck (writer);
@@ -473,11 +473,11 @@ namespace LTEngine
 		/// Recurses into nested multipart parts depth first. Each leaf part gets its own rule line,
 		/// a header dump, and either its text body or a note that it is not text.
 		/// </summary>
-		private void macroBeforeCheckShowSubRecuresion (TextWriter writer, MultiPartBody multiPartBody)
+		private void macroBeforeCheckShowSubRecursion (TextWriter writer, MultiPartBody multiPartBody)
 		{
 			foreach (InetMailPart part in multiPartBody.Parts) {
 				if (part is InetMailPartMultiPart) {
-					macroBeforeCheckShowSubRecuresion (writer, ((InetMailPartMultiPart)part).Multi);
+					macroBeforeCheckShowSubRecursion (writer, ((InetMailPartMultiPart)part).Multi);
 				} else {
 					writer.WriteLine ("<hr />");
 					writer.Write ("<pre>");
@@ -522,7 +522,7 @@ namespace LTEngine
 			writer.WriteLine ("</pre>");
 			// Treats the whole mail as a multipart container and then walks its parts. The
 			// top-level headers and body have already been printed above.
-			macroBeforeCheckShowSubRecuresion (writer, mail2.Multi);
+			macroBeforeCheckShowSubRecursion (writer, mail2.Multi);
 		}
 	
 		private void macroBeforeCheckListDone (TextWriter writer, Hashtable paramTable)

@@ -374,7 +374,7 @@ namespace LTEngine
 		/// removed, using local names only. Attribute values are copied raw into single quotes, and
 		/// element children are processed recursively.
 		/// </summary>
-		private string getInnerXMLWithOutNamesapce( XmlNode node )
+		private string getInnerXMLWithOutNamespace( XmlNode node )
 		{
 			StringBuilder ret = new StringBuilder();
 
@@ -400,7 +400,7 @@ namespace LTEngine
 					else
 					{
 						ret.Append( ">" );
-						string text = getInnerXMLWithOutNamesapce( child );
+						string text = getInnerXMLWithOutNamespace( child );
 						ret.Append( text );
 						ret.Append( "</" );
 						ret.Append( child.LocalName );
@@ -537,7 +537,7 @@ namespace LTEngine
 			writer.Write( ent.Head );
 			writer.WriteLine( "</h2>" );
 			writer.WriteLine( "<p>" );
-			writer.WriteLine( getInnerXMLWithOutNamesapce(ent.Desc) );
+			writer.WriteLine( getInnerXMLWithOutNamespace(ent.Desc) );
 			writer.WriteLine( "</p>" );
 
 			if( uip.db.IsDefaultValue(fieldname) )
@@ -593,7 +593,7 @@ namespace LTEngine
 			if( ent.Detail != null )
 			{
 				writer.WriteLine( "<p>" );
-				writer.WriteLine( getInnerXMLWithOutNamesapce(ent.Detail) );
+				writer.WriteLine( getInnerXMLWithOutNamespace(ent.Detail) );
 				writer.WriteLine( "</p>" );
 			}
 

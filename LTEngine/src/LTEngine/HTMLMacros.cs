@@ -473,7 +473,7 @@ namespace LTEngine {
 					writeDeleteLogConf( writer, "1ml_adminfunc.html", (string)paramTable[ "TARGET" ], mldb.BasicInfoDB.IDName );
 					break;
 				case "DeleteLog":
-					writeAndDoDeleteLog( writer, Path.Combine( ml3Body.FileLayout.BaseDirectory, (string)paramTable[ "TARGET" ] ), ! AdminLogResponseDocument.IsAccesptName( mldb.BasicInfoDB.IDName, (string)paramTable[ "TARGET" ] ) );
+					writeAndDoDeleteLog( writer, Path.Combine( ml3Body.FileLayout.BaseDirectory, (string)paramTable[ "TARGET" ] ), ! AdminLogResponseDocument.IsAcceptName( mldb.BasicInfoDB.IDName, (string)paramTable[ "TARGET" ] ) );
 					break;
 
 				case "DeleteOutboxConf":

@@ -8,7 +8,7 @@ namespace LTEngine
 {
 	public class Httpd
 	{
-		private HttpdEnveironment environment;
+		private HttpdEnvironment environment;
 		private Thread waitingThread;
 		private TcpListener servSocket;
 		private MyThreadGroup requests;
@@ -45,7 +45,7 @@ namespace LTEngine
 			}
 		}
 
-		public Httpd(HttpdEnveironment environment)
+		public Httpd(HttpdEnvironment environment)
 		{
 			this.environment=environment;
 			requests=new MyThreadGroup();

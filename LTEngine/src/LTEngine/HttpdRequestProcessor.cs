@@ -24,7 +24,7 @@ namespace LTEngine
 		readonly private bool					maintenanceMode=false;
 		readonly private string					maintenanceReasonMessage;
 
-		private HttpdEnveironment environment;
+		private HttpdEnvironment environment;
 		private MyThreadGroup myThreadGroup;
 
 		private void readAndDropRequestUntilEnd()
@@ -62,7 +62,7 @@ namespace LTEngine
 			return;
 		}
 
-		private void decodeAuthrizationString(HttpRequest httpRequest)
+		private void decodeAuthorizationString(HttpRequest httpRequest)
 		{
 			Tokenizer st=new Tokenizer(httpRequest.Authorization);
 			if(!st.HasMoreTokens())
@@ -195,7 +195,7 @@ namespace LTEngine
 					return;
 				}
 
-				decodeAuthrizationString(httpRequest);
+				decodeAuthorizationString(httpRequest);
 				decodeHostNameAndPort(httpRequest);
 				ResponseDocument tmpRespDoc=ResponseDocument.CreateResponseDocument(environment,httpRequest);
 				AuthenticateResult authResult=environment.MacroHandler.CreateAuthenticator(tmpRespDoc.GetAuthorizationCode(),httpRequest.ParamTable);
@@ -245,7 +245,7 @@ namespace LTEngine
 
 		public HttpdRequestProcessor
 			(MyThreadGroup group,MyTcpClient sc,
-			HttpdEnveironment environment,
+			HttpdEnvironment environment,
 			bool isBusy,bool maintenanceMode,string maintenanceReasonMessage)
 		{
 			this.sc=sc;

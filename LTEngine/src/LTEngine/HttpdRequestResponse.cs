@@ -15,7 +15,7 @@ namespace LTEngine{
 	/// <summary>
 	/// HttpServer で共通に使うデータ
 	/// </summary>
-	public class HttpdEnveironment{
+	public class HttpdEnvironment{
 		public readonly MLBody Ml3body;
 		public readonly int Port;
 		public readonly HTMLMacros MacroHandler;
@@ -23,7 +23,7 @@ namespace LTEngine{
 		public readonly string DocumentRoot;
 		public readonly string ServerID;
 		public readonly MimeTypeTable MimeTypes;
-		public HttpdEnveironment(MLBody ml3body,int port,HTMLMacros macroHandler,WriteAccessLogEntry writeAccessLogEntry,string documentRoot,string serverID,MimeTypeTable mimeTypes) {
+		public HttpdEnvironment(MLBody ml3body,int port,HTMLMacros macroHandler,WriteAccessLogEntry writeAccessLogEntry,string documentRoot,string serverID,MimeTypeTable mimeTypes) {
 			this.Ml3body = ml3body;
 			this.Port = port;
 			this.MacroHandler = macroHandler;
@@ -274,7 +274,7 @@ namespace LTEngine{
 				return requestURI;
 			}
 		}
-		public void RelpaceRequestURI(string uri) {
+		public void ReplaceRequestURI(string uri) {
 			requestURI = uri;
 		}
 		private void parseHttpRequestLine(string httpRequestLine) {
@@ -414,10 +414,10 @@ namespace LTEngine{
 	/// </summary>
 	public abstract class ResponseDocument {
 		protected string typeString = "";
-		protected HttpdEnveironment environment;
+		protected HttpdEnvironment environment;
 		protected ResponseDocument(){}
 		protected abstract string GetLocalPath();
-		static public ResponseDocument CreateResponseDocument(HttpdEnveironment environment,HttpRequest httpRequest) {
+		static public ResponseDocument CreateResponseDocument(HttpdEnvironment environment,HttpRequest httpRequest) {
 			if(httpRequest.RequestURI.IndexOf("..") != -1) {
 				throw new FileNotFoundException(httpRequest.RequestURI);
 			}
@@ -567,7 +567,7 @@ namespace LTEngine{
 				socketWriter.Write(sw.ToString());
 			}
 		}
-		public MacroResponseDocument(HttpdEnveironment environment,HttpRequest httpRequest,string localPath,string typeString) {
+		public MacroResponseDocument(HttpdEnvironment environment,HttpRequest httpRequest,string localPath,string typeString) {
 			this.environment = environment;
 			this.typeString = typeString;
 			this.doc = LTMacroDoc.GetDocument(localPath);
@@ -581,7 +581,7 @@ namespace LTEngine{
 		override public string GetAuthorizationCode() {
 			return "";
 		}
-		public BinaryResponseDocument(HttpdEnveironment environment,HttpRequest httpRequest,string localPath,string typeString) {
+		public BinaryResponseDocument(HttpdEnvironment environment,HttpRequest httpRequest,string localPath,string typeString) {
 			this.environment = environment;
 			this.localPath = localPath;
 			this.typeString = typeString;
@@ -612,7 +612,7 @@ namespace LTEngine{
 		override public string GetAuthorizationCode() {
 			return "SECLASS_USER_LOG";
 		}
-		public AttachResponseDocument(HttpdEnveironment environment,HttpRequest httpRequest,string mlname,int count,int order,string attachedFileName) {
+		public AttachResponseDocument(HttpdEnvironment environment,HttpRequest httpRequest,string mlname,int count,int order,string attachedFileName) {
 			this.environment = environment;
 			ML4OneML oneml = environment.Ml3body.GetOneML(mlname);
 			if(oneml == null) {
@@ -639,7 +639,7 @@ namespace LTEngine{
 													  "other_accesslog",
 													  "etcoutbox",
 												  };
-		static public bool IsAccesptName(string fileNameToken) {
+		static public bool IsAcceptName(string fileNameToken) {
 			foreach(string name in acceptNames) {
 				if(Path.GetFileNameWithoutExtension(fileNameToken).ToLower() == name.ToLower()) {
 					return true;
@@ -647,10 +647,10 @@ namespace LTEngine{
 			}
 			return false;
 		}
-		public ServerLogResponseDocument(HttpdEnveironment environment,HttpRequest httpRequest,string fileNameToken) {
+		public ServerLogResponseDocument(HttpdEnvironment environment,HttpRequest httpRequest,string fileNameToken) {
 			this.environment = environment;
 			this.typeString = "application/octet-stream";
-			if(IsAccesptName(fileNameToken)) {
+			if(IsAcceptName(fileNameToken)) {
 				this.localPath = System.IO.Path.Combine(environment.Ml3body.FileLayout.BaseDirectory,fileNameToken);
 			}else{
 				throw new FileNotFoundException(httpRequest.RequestURI);
@@ -671,7 +671,7 @@ namespace LTEngine{
 													  "inbox",
 													  "accesslog",
 												  };
-		static public bool IsAccesptName(string mlid,string fileNameToken) {
+		static public bool IsAcceptName(string mlid,string fileNameToken) {
 			mlid = mlid.ToLower();
 			foreach(string name in acceptNames) {
 				if(Path.GetFileNameWithoutExtension(fileNameToken).ToLower() == mlid+"."+name.ToLower()) {
@@ -688,10 +688,10 @@ namespace LTEngine{
 			}
 			return false;
 		}
-		public AdminLogResponseDocument(HttpdEnveironment environment,HttpRequest httpRequest,string mlid,string fileNameToken) {
+		public AdminLogResponseDocument(HttpdEnvironment environment,HttpRequest httpRequest,string mlid,string fileNameToken) {
 			this.environment = environment;
 			this.typeString = "application/octet-stream";
-			if(IsAccesptName(mlid,fileNameToken)) {
+			if(IsAcceptName(mlid,fileNameToken)) {
 				this.localPath = System.IO.Path.Combine(environment.Ml3body.FileLayout.BaseDirectory,fileNameToken);
 			}else{
 				throw new FileNotFoundException(httpRequest.RequestURI);

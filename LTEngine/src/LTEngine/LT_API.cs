@@ -236,7 +236,7 @@ namespace LTEngine
 					return;
 				if(node.LocalName=="if"){
 					string cond=node.Attributes["cond"].Value;
-					if(macroHandler.CheckConditon(cond,paramOfGetMethod)){
+					if(macroHandler.CheckCondition(cond,paramOfGetMethod)){
 						foreach(XmlNode child in node.ChildNodes){
 							dumpSub(child,writer,macroHandler,paramOfGetMethod);
 						}

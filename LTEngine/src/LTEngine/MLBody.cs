@@ -2919,7 +2919,7 @@ namespace LTEngine
                 new MimeTypeTable(fileLayoutForInstalled.GetMimeTypeFileName());
             LTManual manual = new LTManual(
                 fileLayoutForInstalled.GetWWWDirectory());
-            HttpdEnveironment httpdEnveironment = new HttpdEnveironment(this, port, new HTMLMacros(this, manual),
+            HttpdEnvironment httpdEnveironment = new HttpdEnvironment(this, port, new HTMLMacros(this, manual),
                 new WriteAccessLogEntry(writeAccessLogEntry),
                 fileLayoutForInstalled.GetWWWDirectory(),
                 "Server: " + MagicNumbers.MyName,

@@ -295,7 +295,7 @@ namespace DataHandlerV4
 		/// 指定された電子メールアドレスが指定されたフィルタリストに食い込んであるかを判定する
 		/// </summary>
 		/// <returns></returns>
-		private bool testMailAddressFiler(string address, string fieldName, bool matchStringEnd)
+		private bool testMailAddressFilter(string address, string fieldName, bool matchStringEnd)
 		{
 			// Only the address is lowercased, so literal filter lines must be written in lowercase
 			// to match.
@@ -354,7 +354,7 @@ namespace DataHandlerV4
 				{
 					// The postable filter is checked in suffix mode, and any match accepts the
 					// sender even if they are not a member.
-					if(testMailAddressFiler(spec, "postablefilter", true)) return true;
+					if(testMailAddressFilter(spec, "postablefilter", true)) return true;
 				}
 				catch(ArgumentException e)
 				{
@@ -388,7 +388,7 @@ namespace DataHandlerV4
 			{
 				// The ignore list is matched in exact mode, against the address exactly as given
 				// and without taking the instance lock, unlike IsPostableMember.
-				if(testMailAddressFiler(mailAddress, "ignorelist", false)) return true;
+				if(testMailAddressFilter(mailAddress, "ignorelist", false)) return true;
 			}
 			catch(ArgumentException e)
 			{
