@@ -306,11 +306,11 @@ namespace UISchema
 				if(theField != null) return theField;
 			}
 			
-			string v1 = getDefaultValueFromSchema(name);
-			if(v1 != null)
+			string initialValue = getDefaultValueFromSchema(name);
+			if(initialValue != null)
 			{
 				// Passed as a default so an empty initial mail address is accepted.
-				UIDBField directField = UIDBField.CreateUIDBField(schema, name, v1, true);
+				UIDBField directField = UIDBField.CreateUIDBField(schema, name, initialValue, true);
 				if(directField != null) return directField;
 			}
 

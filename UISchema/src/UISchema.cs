@@ -161,12 +161,12 @@ namespace UISchema
 		{
 			// Group name comes from the sibling gdesc of the entry, so entries under one parent
 			// share a group; a missing gdesc throws.
-			XmlNode parentNode = node.SelectSingleNode("../sc:gdesc", nsmgr);
-			if(parentNode == null)
+			XmlNode gdescNode = node.SelectSingleNode("../sc:gdesc", nsmgr);
+			if(gdescNode == null)
 			{
 				throw new SchemaErrorException("'gdesc' element not found");
 			}
-			return parentNode.InnerText;
+			return gdescNode.InnerText;
 		}
 
 		/// <summary>
@@ -175,9 +175,7 @@ namespace UISchema
 		private XmlNode getDetail(XmlNode node, XmlNamespaceManager nsmgr)
 		{
 			// Detail is optional and null when absent, unlike desc which is required.
-			XmlNode parentNode = node.SelectSingleNode("../sc:detail", nsmgr);
-			if(parentNode == null) return null;
-			return parentNode;
+			return node.SelectSingleNode("../sc:detail", nsmgr);
 		}
 		
 		
