@@ -4,7 +4,6 @@ using LTSysDef;
 using LTUtil;
 using LTEngine;
 using System.IO;
-using ML35;
 using System.Threading;
 using System.Collections;
 
@@ -62,12 +61,12 @@ namespace ML35
 		protected override void OnStart(string[] args)
 		{
             startedPorts = new ArrayList();
-            int[] port = PortDirectoryHandler.GetPorts();
-            for(int i=0; i<port.Length; i++){
-                string ContainerName = Path.Combine(DataRootDirectory, PortDirectoryHandler.CreateListTeiServiceName(port[i]));
-                DirectoryInfo di = new DirectoryInfo(ContainerName);
-                string TeihonDataDirectory = di.Parent.FullName;
-                startedPorts.Add(new MLBody(ContainerName, TeihonDataDirectory, port[i]));
+            int[] ports = PortDirectoryHandler.GetPorts();
+            for(int i=0; i<ports.Length; i++){
+                string portDirectory = Path.Combine(DataRootDirectory, PortDirectoryHandler.CreateListTeiServiceName(ports[i]));
+                DirectoryInfo di = new DirectoryInfo(portDirectory);
+                string dataRootDirectory = di.Parent.FullName;
+                startedPorts.Add(new MLBody(portDirectory, dataRootDirectory, ports[i]));
             }
             // ポート８０４８で待ち受けます。
             RemotingChannel.Start(8048);
@@ -89,11 +88,11 @@ namespace ML35
             Verbose.WriteLine("dying");
             RemotingChannel.Stop();
             // ここで、たすきを、受け渡さずんば あるまい。
-            Thread Waiter = new Thread(new ThreadStart(ServiceStopWaiter));
-            Waiter.Start();
+            Thread waiter = new Thread(new ThreadStart(ServiceStopWaiter));
+            waiter.Start();
             // 価値ある死を求めて。
             while(true){
-                if (!Waiter.IsAlive)
+                if (!waiter.IsAlive)
                     break;
                 Thread.Sleep(1000);
             }
