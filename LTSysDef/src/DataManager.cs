@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Diagnostics;
 
-using LTSysDef;
-
 namespace LTSysDef
 {
     public class DataManager

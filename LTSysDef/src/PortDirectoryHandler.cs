@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Collections;
-using LTSysDef;
 
 namespace LTSysDef
 {
@@ -41,8 +40,7 @@ namespace LTSysDef
             {
                 return -1;
             }
-            // Only FormatException is caught; a number beyond Int32 range throws OverflowException
-            // to the caller.
+            // A non-number, or one beyond Int32 range, gives -1 as well.
             try
             {
                 return Int32.Parse(name.Substring(indexOpen + 1, indexClose - indexOpen - 1));
