@@ -231,7 +231,7 @@ namespace LTServiceManager
 			System.ServiceProcess.ServiceController[] sca =
 				System.ServiceProcess.ServiceController.GetServices();
 			for(int i=0;i<sca.Length;i++) {
-				if(sca[i].ServiceName == "ListTei4") {
+				if(sca[i].ServiceName == LTSysDef.DataManager.WindowsServiceServiceName) {
 					return sca[i];
 				}
 			}

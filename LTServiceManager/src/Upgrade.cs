@@ -60,9 +60,8 @@ namespace LTServiceManager {
 		/// Wraps the text as Base64 in lines of at most 72 characters.
 		/// </summary>
 		private string toLimitedLengthBase64Text(string s) {
-			string ret = Base64.ToLimitedLengthBase64Text(
+			return Base64.ToLimitedLengthBase64Text(
 				s , CodeConvert.EncodingTransparent , 72 );
-			return ret;
 		}
 
 		/// <summary>
@@ -185,19 +184,19 @@ namespace LTServiceManager {
 			v4db = new DataHandlerV4.MemberDataBase(mldb.idName,dstDir,schemaDirectory);
 			foreach(NoCaseString no in mldb.memberList.keys()) {
 				string name = no.ToString();
-				ListTeiPublicDatatypes.MemberInfo _mi;
-				_mi.MAILADDRESS = name;
-				_mi.PASSWORD = forceNonNullString((string)mldb.passwords[name]);
-				_mi.NAME = forceNonNullString((string)mldb.realUserNames[name]);
-				_mi.URL = forceNonNullString((string)mldb.webPageURL[name]);
-				_mi.COMMENT = forceNonNullString((string)mldb.userComments[name]);
-				_mi.PUBLICPROFILE =
+				ListTeiPublicDatatypes.MemberInfo memberInfo;
+				memberInfo.MAILADDRESS = name;
+				memberInfo.PASSWORD = forceNonNullString((string)mldb.passwords[name]);
+				memberInfo.NAME = forceNonNullString((string)mldb.realUserNames[name]);
+				memberInfo.URL = forceNonNullString((string)mldb.webPageURL[name]);
+				memberInfo.COMMENT = forceNonNullString((string)mldb.userComments[name]);
+				memberInfo.PUBLICPROFILE =
 					forceNonNullString((string)mldb.publicProfileFlags[name]).ToUpper()=="TRUE";
-				_mi.MAILDISTRIBUTE =
+				memberInfo.MAILDISTRIBUTE =
 					forceNonNullString((string)mldb.distributionWays[name]).ToUpper()!="INACTIVE";
-				_mi.POSTABLE =
+				memberInfo.POSTABLE =
 					forceNonNullString((string)mldb.postableMemberFlags[name]).ToUpper()=="TRUE";
-				v4db.AddMember(_mi,false);
+				v4db.AddMember(memberInfo,false);
 			}
 		}
 
@@ -209,10 +208,10 @@ namespace LTServiceManager {
 			string counterFile;
 			{
 				//read counter file
-				string grt = Path.Combine(srcDir,mldb.idName+".counter.ml3");
+				string counterPath = Path.Combine(srcDir,mldb.idName+".counter.ml3");
 				StreamReader sr;
 				try {
-					sr = new StreamReader(grt,MyEncoding.GetEncoding("Shift_JIS"));
+					sr = new StreamReader(counterPath,MyEncoding.GetEncoding("Shift_JIS"));
 					try {
 						counterFile = sr.ReadToEnd();
 					}finally{
@@ -223,16 +222,16 @@ namespace LTServiceManager {
 					counterFile = "0";
 				}
 			}
-			DataHandlerV4.FileLayoutManagerForPort dev4 =
+			DataHandlerV4.FileLayoutManagerForPort portLayout =
 				new DataHandlerV4.FileLayoutManagerForPort(dstDir);
 			DataHandlerV4.FileLayoutManagerForML flm =
-				new DataHandlerV4.FileLayoutManagerForML(dev4,v4db.IDName);
-			DataHandlerV4.MessageCountDataBase v4db2;
-			v4db2 = new DataHandlerV4.MessageCountDataBase(mldb.idName,flm,schemaDirectory);
+				new DataHandlerV4.FileLayoutManagerForML(portLayout,v4db.IDName);
+			DataHandlerV4.MessageCountDataBase countDB;
+			countDB = new DataHandlerV4.MessageCountDataBase(mldb.idName,flm,schemaDirectory);
 
 			// An empty counter file means no messages yet.
 			int count = counterFile.Trim().Length == 0 ? 0 : int.Parse(counterFile);
-			v4db2.SetMessageCount(count);
+			countDB.SetMessageCount(count);
 		}
 
 		//this is a dummy.
@@ -245,10 +244,10 @@ namespace LTServiceManager {
 		/// exactly "." after CR/LF trimming.
 		/// </summary>
 		private void convertLogDB(UpgradeV3.ML3OneML mldb) {
-			DataHandlerV4.FileLayoutManagerForPort dev4 =
+			DataHandlerV4.FileLayoutManagerForPort portLayout =
 				new DataHandlerV4.FileLayoutManagerForPort(dstDir);
 			DataHandlerV4.FileLayoutManagerForML flm =
-				new DataHandlerV4.FileLayoutManagerForML(dev4,mldb.idName);
+				new DataHandlerV4.FileLayoutManagerForML(portLayout,mldb.idName);
 			DataHandlerV4.LogManager logm =
 				new DataHandlerV4.LogManager(flm,
 				new DataHandlerV4.CheckFlag(CheckFlagDontCreateLogDirectory));
@@ -339,9 +338,9 @@ namespace LTServiceManager {
 			simpleCopy(mldb.idName+".inbox.ml3");
 			copyOutboxs(mldb);
 
-			DataHandlerV4.BasicInfoDataBase b4db = convertBasicInfo(mldb);
+			DataHandlerV4.BasicInfoDataBase basicInfoDB = convertBasicInfo(mldb);
 			convertMemberList(mldb);
-			convertCounter(mldb,b4db);
+			convertCounter(mldb,basicInfoDB);
 			convertLogDB(mldb);
 		}
 
