@@ -171,7 +171,7 @@ namespace ltwsgate
 		/// <param name="pass">メーリングリスト管理サーバへの認証に使用されるパスワード</param>
 		[WebMethod]
 		public void UpdateMember(string host, int port, string mlid, string originalAddress, ListTeiPublicDatatypes.MemberInfo memberInfo, string user, string pass) {
-			getRemoteObject(host).UpdateMember(port, mlid, originalAddress, memberInfo, user, pass);;
+			getRemoteObject(host).UpdateMember(port, mlid, originalAddress, memberInfo, user, pass);
 		}
 		
 		/// <summary>
