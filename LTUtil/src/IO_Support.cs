@@ -605,12 +605,12 @@ namespace LTUtil
 		/// </summary>
 		private System.DateTime parseDateString(System.String s)
 		{
-			int yy = System.Int32.Parse(s.Substring(0, (4) - (0)));
-			int MM = System.Int32.Parse(s.Substring(4, (6) - (4)));
-			int dd = System.Int32.Parse(s.Substring(6, (8) - (6)));
-			int HH = System.Int32.Parse(s.Substring(8, (10) - (8)));
-			int mm = System.Int32.Parse(s.Substring(10, (12) - (10)));
-			int ss = System.Int32.Parse(s.Substring(12, (14) - (12)));
+			int yy = System.Int32.Parse(s.Substring(0, 4));
+			int MM = System.Int32.Parse(s.Substring(4, 2));
+			int dd = System.Int32.Parse(s.Substring(6, 2));
+			int HH = System.Int32.Parse(s.Substring(8, 2));
+			int mm = System.Int32.Parse(s.Substring(10, 2));
+			int ss = System.Int32.Parse(s.Substring(12, 2));
 			System.DateTime d = new System.DateTime(yy, MM, dd, HH, mm, ss, 0);
 			return d;
 		}
@@ -1032,7 +1032,7 @@ namespace LTUtil
 			if (i >= r_stat.Length)
 				throw new ListTeiPublicExceptions.CommunicateException();
 
-			int stat_number = System.Int32.Parse(r_stat.Substring(start_number, (i) - (start_number)));
+			int stat_number = System.Int32.Parse(r_stat.Substring(start_number, i - start_number));
 			return stat_number;
 		}
 
@@ -1067,7 +1067,7 @@ namespace LTUtil
 				r = this.input.ReadLine();
 				if (flagFirstmailline && r.Length > 5)
 				{
-					if (r.Substring(0, (5) - (0)).ToLower().Equals("from "))
+					if (r.Substring(0, 5).ToLower().Equals("from "))
 						continue;
 				}
 				if (r == ".")
