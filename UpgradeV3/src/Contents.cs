@@ -43,17 +43,7 @@ namespace UpgradeV3
 		{
 			int num = 9999;
 			System.IO.FileInfo fi = new System.IO.FileInfo(fileName);
-            bool flag;
-            if (System.IO.File.Exists(fi.FullName))
-            {
-                flag = true;
-            }
-            else
-            {
-                flag = System.IO.Directory.Exists(fi.FullName);
-            }
-
-			if (flag)
+			if (System.IO.File.Exists(fi.FullName) || System.IO.Directory.Exists(fi.FullName))
 			{
 				long flen = LTUtil.SupportClass.FileLength(fi);
 				if (flen > 9999)
@@ -126,12 +116,12 @@ namespace UpgradeV3
 		
 		public virtual System.String getSuperAdminPassword()
 		{
-			System.Object adrs = props["password"];
-			if (adrs == null)
+			System.Object password = props["password"];
+			if (password == null)
 			{
 				return "";
 			}
-			return (System.String) adrs;
+			return (System.String) password;
 		}
 		
 		/// <summary>
@@ -143,17 +133,7 @@ namespace UpgradeV3
 			lock (this)
 			{
 				System.IO.FileInfo dirinfo = new System.IO.FileInfo(filenameContents);
-                bool flag;
-                if (System.IO.File.Exists(dirinfo.FullName))
-                {
-                    flag = true;
-                }
-                else
-                {
-                    flag = System.IO.Directory.Exists(dirinfo.FullName);
-                }
-
-				if (!flag)
+				if (!System.IO.File.Exists(dirinfo.FullName) && !System.IO.Directory.Exists(dirinfo.FullName))
 				{
 					return ;
 				}
@@ -161,8 +141,7 @@ namespace UpgradeV3
 				try
 				{
                     System.IO.StreamReader dataIn = new System.IO.StreamReader(fs, LTUtil.MyEncoding.GetEncoding(characterEncodeOfContents));
-					System.String temp = null;
-					temp = dataIn.ReadLine();
+					System.String temp = dataIn.ReadLine();
 					while (true)
 					{
 						if (temp == null)
@@ -175,7 +154,7 @@ namespace UpgradeV3
 						else
 						{
 							/* OK */
-							if (temp.Length >= 1 && temp.Substring(0, (1) - (0)).Equals(";"))
+							if (temp.Length >= 1 && temp.Substring(0, 1).Equals(";"))
 							{
 							}
 							else
@@ -190,13 +169,13 @@ namespace UpgradeV3
 										{
 											break;
 										}
-										if (temp.Length >= 1 && temp.Substring(0, (1) - (0)).Equals("["))
+										if (temp.Length >= 1 && temp.Substring(0, 1).Equals("["))
 										{
 											break;
 										}
 										if (temp.Length >= 1)
 										{
-											if (temp.Substring(0, (1) - (0)).Equals(";"))
+											if (temp.Substring(0, 1).Equals(";"))
 											{
 												continue;
 											}
@@ -210,10 +189,10 @@ namespace UpgradeV3
 										{
 											throw new SyntaxErrorException("property requires 'nn=vv': " + temp);
 										}
-										System.String pn = temp.Substring(0, (ev) - (0)).ToLower();
+										System.String pn = temp.Substring(0, ev).ToLower();
 										// Only the super administrator password is stored encoded
 										// in the file.
-										if (pn.ToUpper().Equals(("password").ToUpper()))
+										if (pn.ToUpper().Equals("PASSWORD"))
 										{
 											props[pn] = LTUtil.Scanty.Decode(temp.Substring(ev + 1));
 										}
@@ -235,13 +214,13 @@ namespace UpgradeV3
 										{
 											break;
 										}
-										if (temp.Length >= 1 && temp.Substring(0, (1) - (0)).Equals("["))
+										if (temp.Length >= 1 && temp.Substring(0, 1).Equals("["))
 										{
 											break;
 										}
 										if (temp.Length >= 1)
 										{
-											if (temp.Substring(0, (1) - (0)).Equals(";"))
+											if (temp.Substring(0, 1).Equals(";"))
 											{
 												continue;
 											}

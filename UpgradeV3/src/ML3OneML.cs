@@ -19,7 +19,7 @@ namespace UpgradeV3
 			System.String s = System.Convert.ToString(val);
 			if (s.Length < digits)
 			{
-				s = "00000000".Substring(0, (digits) - (s.Length)) + s;
+				s = "00000000".Substring(0, digits - s.Length) + s;
 			}
 			return s;
 		}
@@ -209,57 +209,57 @@ namespace UpgradeV3
 					{
 						continue;
 					}
-					MyStringTokenizer toke = new MyStringTokenizer(tmp, "\t");
-					if (toke.hasMoreTokens() == false)
+					MyStringTokenizer tokenizer = new MyStringTokenizer(tmp, "\t");
+					if (tokenizer.hasMoreTokens() == false)
 					{
 						continue;
 					}
-					System.String name = toke.nextToken();
+					System.String name = tokenizer.nextToken();
 					memberList.put(name, name);
 					// Default distribution way, overwritten only when the seventh field is
 					// present.
 					distributionWays.put(name, "NORMAL");
-					if (toke.hasMoreTokens() == false)
+					if (tokenizer.hasMoreTokens() == false)
 					{
 						continue;
 					}
-					passwords.put(name, Scanty.Decode(toke.nextToken()));
-					if (toke.hasMoreTokens() == false)
+					passwords.put(name, Scanty.Decode(tokenizer.nextToken()));
+					if (tokenizer.hasMoreTokens() == false)
 					{
 						continue;
 					}
-					System.String b64rum = toke.nextToken();
+					System.String base64RealName = tokenizer.nextToken();
                     // The real name is stored as Base64 of Shift_JIS bytes, so it survives tabs
                     // and line breaks in the file.
-                    System.String mru = CodeConvert.SByteToStringShiftJIS(Base64.decode(b64rum));
-					realUserNames.put(name, mru);
-					if (toke.hasMoreTokens() == false)
+                    System.String realName = CodeConvert.SByteToStringShiftJIS(Base64.decode(base64RealName));
+					realUserNames.put(name, realName);
+					if (tokenizer.hasMoreTokens() == false)
 					{
 						continue;
 					}
-					webPageURL.put(name, toke.nextToken());
-					if (toke.hasMoreTokens() == false)
+					webPageURL.put(name, tokenizer.nextToken());
+					if (tokenizer.hasMoreTokens() == false)
 					{
 						continue;
 					}
-					postableMemberFlags.put(name, toke.nextToken());
-					if (toke.hasMoreTokens() == false)
+					postableMemberFlags.put(name, tokenizer.nextToken());
+					if (tokenizer.hasMoreTokens() == false)
 					{
 						continue;
 					}
-					publicProfileFlags.put(name, toke.nextToken());
-					if (toke.hasMoreTokens() == false)
+					publicProfileFlags.put(name, tokenizer.nextToken());
+					if (tokenizer.hasMoreTokens() == false)
 					{
 						continue;
 					}
-					distributionWays.put(name, toke.nextToken());
-					if (toke.hasMoreTokens() == false)
+					distributionWays.put(name, tokenizer.nextToken());
+					if (tokenizer.hasMoreTokens() == false)
 					{
 						continue;
 					}
-					System.String b64uc = toke.nextToken();
-                    System.String uc = CodeConvert.SByteToStringShiftJIS(Base64.decode(b64uc));
-					userComments.put(name, uc);
+					System.String base64Comment = tokenizer.nextToken();
+                    System.String comment = CodeConvert.SByteToStringShiftJIS(Base64.decode(base64Comment));
+					userComments.put(name, comment);
 				}
 			}
 			finally
@@ -283,13 +283,13 @@ namespace UpgradeV3
 				{
 					break;
 				}
-				if (temp.Length >= 1 && temp.Substring(0, (1) - (0)).Equals("["))
+				if (temp.Length >= 1 && temp.Substring(0, 1).Equals("["))
 				{
 					break;
 				}
 				if (temp.Length >= 1)
 				{
-					if (temp.Substring(0, (1) - (0)).Equals(";"))
+					if (temp.Substring(0, 1).Equals(";"))
 					{
 						temp = dataIn.ReadLine();
 						continue;
@@ -323,8 +323,7 @@ namespace UpgradeV3
 			try
 			{
                 System.IO.StreamReader dataIn = new System.IO.StreamReader(fs, LTUtil.MyEncoding.GetEncoding(characterEncodeOfBasics));
-				System.String temp = null;
-				temp = dataIn.ReadLine();
+				System.String temp = dataIn.ReadLine();
 				for (; ; )
 				{
 					if (temp == null)
@@ -336,7 +335,7 @@ namespace UpgradeV3
 						temp = dataIn.ReadLine();
 						continue;
 					}
-					if (temp.Length >= 1 && temp.Substring(0, (1) - (0)).Equals(";"))
+					if (temp.Length >= 1 && temp.Substring(0, 1).Equals(";"))
 					{
 						temp = dataIn.ReadLine();
 						continue;
@@ -350,13 +349,13 @@ namespace UpgradeV3
 							{
 								break;
 							}
-							if (temp.Length >= 1 && temp.Substring(0, (1) - (0)).Equals("["))
+							if (temp.Length >= 1 && temp.Substring(0, 1).Equals("["))
 							{
 								break;
 							}
 							if (temp.Length >= 1)
 							{
-								if (temp.Substring(0, (1) - (0)).Equals(";"))
+								if (temp.Substring(0, 1).Equals(";"))
 								{
 									continue;
 								}
@@ -374,8 +373,8 @@ namespace UpgradeV3
 							}
 							// Property names are lowercased so lookups are case-insensitive for
 							// callers passing lowercase names.
-							System.String pn = temp.Substring(0, (ev) - (0)).ToLower();
-							if (pn.ToUpper().Equals(("popaccountpassword").ToUpper()) || pn.ToUpper().Equals(("cmdpopaccountpassword").ToUpper()) || pn.ToUpper().Equals(("mladminpassword").ToUpper()))
+							System.String pn = temp.Substring(0, ev).ToLower();
+							if (pn.ToUpper().Equals("POPACCOUNTPASSWORD") || pn.ToUpper().Equals("CMDPOPACCOUNTPASSWORD") || pn.ToUpper().Equals("MLADMINPASSWORD"))
 							{
 								basicInfo[pn] = LTUtil.Scanty.Decode(temp.Substring(ev + 1));
 							}
@@ -397,13 +396,13 @@ namespace UpgradeV3
 							{
 								break;
 							}
-							if (temp.Length >= 1 && temp.Substring(0, (1) - (0)).Equals("["))
+							if (temp.Length >= 1 && temp.Substring(0, 1).Equals("["))
 							{
 								break;
 							}
 							if (temp.Length >= 1)
 							{
-								if (temp.Substring(0, (1) - (0)).Equals(";"))
+								if (temp.Substring(0, 1).Equals(";"))
 								{
 									continue;
 								}
@@ -425,13 +424,13 @@ namespace UpgradeV3
 							{
 								break;
 							}
-							if (temp.Length >= 1 && temp.Substring(0, (1) - (0)).Equals("["))
+							if (temp.Length >= 1 && temp.Substring(0, 1).Equals("["))
 							{
 								break;
 							}
 							if (temp.Length >= 1)
 							{
-								if (temp.Substring(0, (1) - (0)).Equals(";"))
+								if (temp.Substring(0, 1).Equals(";"))
 								{
 									continue;
 								}
@@ -459,7 +458,7 @@ namespace UpgradeV3
 					System.Text.StringBuilder lastLine = new System.Text.StringBuilder("");
 					System.String val = loadSJTextSub(dataIn, lastLine);
 					// "[Welcome]" is stored under key "welcome".
-					basicInfo[(temp.Substring(1, (temp.Length - 1) - (1))).ToLower()] = val;
+					basicInfo[temp.Substring(1, temp.Length - 2).ToLower()] = val;
 					temp = lastLine.ToString();
 				}
 			}
@@ -512,7 +511,7 @@ namespace UpgradeV3
 				{
 					e1 = System.Math.Min(cri, lfi);
 				}
-				seg = s.Substring(s1, (e1) - (s1));
+				seg = s.Substring(s1, e1 - s1);
 				ret.Append(seg);
 				ret.Append(crlf);
 				// A CR directly followed by LF counts as one break, so "a\r\nb" does not yield an
@@ -584,8 +583,7 @@ namespace UpgradeV3
 		{
 			// Lookup is by bare address, so a display name in the argument is stripped first.
 			address = LTUtil.RFC2822.MailAddressOnly(address);
-			System.String realpw = (System.String) passwords.get(address);
-			return realpw;
+			return (System.String) passwords.get(address);
 		}
 		
 		/// <summary>

@@ -38,7 +38,7 @@ namespace UpgradeV3
             int end = p;
 			// Skips past the delimiter; a trailing delimiter therefore leaves no further token.
 			p = p + 1;
-			return target.Substring(start, (end) - (start));
+			return target.Substring(start, end - start);
 		}
 		
 		public virtual bool hasMoreTokens()
