@@ -180,7 +180,7 @@ namespace LTUtil
 		/// </summary>
 		public override System.String ReadToEnd()
 		{
-			System.Text.StringBuilder v_text = new System.Text.StringBuilder();
+			System.Text.StringBuilder text = new System.Text.StringBuilder();
 				
 			while (true)
 			{
@@ -189,9 +189,9 @@ namespace LTUtil
 				{
 					break;
 				}
-				v_text.Append((char) read);
+				text.Append((char) read);
 			}
-			return v_text.ToString();
+			return text.ToString();
 		}
 		
 		public override void  Close()
@@ -239,7 +239,7 @@ namespace LTUtil
 		{
 			System.IO.FileInfo f = new System.IO.FileInfo(fullname);
 			System.String name = f.Name;
-			System.String idString = name.Substring(0, (name.Length - endString.Length) - 0);
+			System.String idString = name.Substring(0, name.Length - endString.Length);
 			
 			try
 			{
@@ -259,8 +259,7 @@ namespace LTUtil
 		
 		public MyInputQueueTempFile CreateTempFile()
 		{
-			MyInputQueueTempFile tempFile = new MyInputQueueTempFile(paramDirectory);
-			return tempFile;
+			return new MyInputQueueTempFile(paramDirectory);
 		}
 		
 		/// <summary>
@@ -454,8 +453,7 @@ namespace LTUtil
 				System.IO.StreamReader f = new System.IO.StreamReader(new FileStreamWithWait(name, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.None).BaseStream, MyEncoding.GetEncoding(encoding));
 				try
 				{
-					System.String s = f.ReadToEnd();
-					return s;
+					return f.ReadToEnd();
 				}
 				finally
 				{
@@ -554,7 +552,7 @@ namespace LTUtil
 				return - 1;
 			if (codePlace >= endPlace)
 				return - 1;
-			System.String id = target.Substring(codePlace + startString.Length, (endPlace) - (codePlace + startString.Length));
+			System.String id = target.Substring(codePlace + startString.Length, endPlace - (codePlace + startString.Length));
 			try
 			{
 				return System.Int32.Parse(id);
@@ -595,8 +593,7 @@ namespace LTUtil
 
 		private System.String makeDateString(System.DateTime d)
 		{
-			System.String dateStr = d.ToString(dateFormat);
-			return dateStr;
+			return d.ToString(dateFormat);
 		}
 
 		/// <summary>
@@ -611,8 +608,7 @@ namespace LTUtil
 			int HH = System.Int32.Parse(s.Substring(8, 2));
 			int mm = System.Int32.Parse(s.Substring(10, 2));
 			int ss = System.Int32.Parse(s.Substring(12, 2));
-			System.DateTime d = new System.DateTime(yy, MM, dd, HH, mm, ss, 0);
-			return d;
+			return new System.DateTime(yy, MM, dd, HH, mm, ss, 0);
 		}
 
 		/// <summary>
@@ -748,7 +744,7 @@ namespace LTUtil
 				else if (s[i] == '=')
 				{
 					if (pass == 2)
-						array[j] = (byte) (MIME.Hex2value(s.Substring(i + 1, (i + 3) - (i + 1))));
+						array[j] = (byte) (MIME.Hex2value(s.Substring(i + 1, 2)));
 					i+= 3 - 1;
 					j++;
 				}
@@ -786,35 +782,35 @@ namespace LTUtil
 		public static System.String Encode(byte[] s, int offset, int length, bool multiLine)
 		{
 			StringBuilder outQueue = new System.Text.StringBuilder();
-			StringBuilder v = new System.Text.StringBuilder();
+			StringBuilder line = new System.Text.StringBuilder();
 			for (int i = offset; i < offset + length; i++)
 			{
                                 if (s[i] >= 0x21 && s[i] <= 0x3c || s[i] >= 0x3e && s[i] < 0x7f)
 				{
-					if (multiLine && (v.Length + 1 > lineLengthLimit))
+					if (multiLine && (line.Length + 1 > lineLengthLimit))
 					{
-						v.Append("=\r\n");
-						outQueue.Append(v.ToString());
-						v.Length = 0;
+						line.Append("=\r\n");
+						outQueue.Append(line.ToString());
+						line.Length = 0;
 					}
-					v.Append((System.Char) s[i]);
+					line.Append((System.Char) s[i]);
 				}
 				else
 				{
-					if (multiLine && (v.Length + 3 > lineLengthLimit))
+					if (multiLine && (line.Length + 3 > lineLengthLimit))
 					{
-						v.Append("=\r\n");
-						outQueue.Append(v.ToString());
-						v.Length = 0;
+						line.Append("=\r\n");
+						outQueue.Append(line.ToString());
+						line.Length = 0;
 					}
-					v.Append('=');
-					v.Append(((s[i]/16).ToString("X")));
-					v.Append(((s[i] & 0xf).ToString("X")));
+					line.Append('=');
+					line.Append(((s[i]/16).ToString("X")));
+					line.Append(((s[i] & 0xf).ToString("X")));
 				}
 			}
-			if (v.Length > 0)
+			if (line.Length > 0)
 			{
-				outQueue.Append(v.ToString());
+				outQueue.Append(line.ToString());
 				if (multiLine)
 					outQueue.Append("=\r\n");
 			}
@@ -1032,8 +1028,7 @@ namespace LTUtil
 			if (i >= r_stat.Length)
 				throw new ListTeiPublicExceptions.CommunicateException();
 
-			int stat_number = System.Int32.Parse(r_stat.Substring(start_number, i - start_number));
-			return stat_number;
+			return System.Int32.Parse(r_stat.Substring(start_number, i - start_number));
 		}
 
 		/// <summary>
@@ -1189,11 +1184,11 @@ namespace LTUtil
 			}
 			finally
 			{
-                                TcpClient MySocket = this.socket;
+                                TcpClient closingSocket = this.socket;
 				this.socket = null;
                                 flagConnected = false;
                                 flagAuthenticated = false;
-                                MySocket.Close();
+                                closingSocket.Close();
 			}
 		}
 		

@@ -16,8 +16,7 @@ namespace LTUtil
 	{
 		public static byte[] Decode(String s)
 		{
-			sbyte[] s2 = decode(s);
-			return SupportClass.ToByteArray(s2);
+			return SupportClass.ToByteArray(decode(s));
 		}
 
 		static string stripWhiteSpaces(String src) {
@@ -48,7 +47,7 @@ namespace LTUtil
 			}
 			
 			sbyte[] dest = new sbyte[bits / 8];
-			int durationBits = 0;
+			int destIndex = 0;
 
 			for (int i = 0; i < s.Length; i += 4)
 			{
@@ -89,24 +88,24 @@ namespace LTUtil
 					// matching the padding rules.
 					if (validBits < 16)
 					{
-						dest[durationBits] = (sbyte)(data >> 16);
-						durationBits++;
+						dest[destIndex] = (sbyte)(data >> 16);
+						destIndex++;
 					}
 					else if (validBits < 24)
 					{
-						dest[durationBits] = (sbyte)(data >> 16);
-						durationBits++;
-						dest[durationBits] = (sbyte)((data >> 8) & 0xff);
-						durationBits++;
+						dest[destIndex] = (sbyte)(data >> 16);
+						destIndex++;
+						dest[destIndex] = (sbyte)((data >> 8) & 0xff);
+						destIndex++;
 					}
 					else
 					{
-						dest[durationBits] = (sbyte)(data >> 16);
-						durationBits++;
-						dest[durationBits] = (sbyte)((data >> 8) & 0xff);
-						durationBits++;
-						dest[durationBits] = (sbyte)(data & 0xff);
-						durationBits++;
+						dest[destIndex] = (sbyte)(data >> 16);
+						destIndex++;
+						dest[destIndex] = (sbyte)((data >> 8) & 0xff);
+						destIndex++;
+						dest[destIndex] = (sbyte)(data & 0xff);
+						destIndex++;
 					}
 				}
 			}
@@ -170,8 +169,7 @@ namespace LTUtil
 
 		public static String Encode(byte[] s, int offset, int length)
 		{
-			sbyte[] s2 = SupportClass.ToSByteArray(s);
-			return Encode(s2, offset, length);
+			return Encode(SupportClass.ToSByteArray(s), offset, length);
 		}
 
 		public static String Encode(byte[] s)
@@ -357,10 +355,7 @@ namespace LTUtil
 		/// requested encoding, so 8-bit text read one byte per char comes out right.
 		/// </summary>
 		public override String Extract(String src, Encoding encoding) {
-            byte[] b;
-				Encoding iso8859_1 = MyEncoding.GetEncoding("ISO-8859-1");
-                b = iso8859_1.GetBytes(src);
-			return encoding.GetString(b);
+			return encoding.GetString(MyEncoding.GetEncoding("ISO-8859-1").GetBytes(src));
 		}
 		public override byte[] Extract(String src) {
             return MyEncoding.GetEncoding("ISO-8859-1").GetBytes(src);
@@ -389,8 +384,7 @@ namespace LTUtil
 				sb.Append(msg);
 				sb.Append(" [FROM:"); sb.Append(connectionFrom);
 				sb.Append("][TO:"); sb.Append(connectionTo); sb.Append("])");
-				String s = sb.ToString();
-				noSuchUsers.Add(s);
+				noSuchUsers.Add(sb.ToString());
 			}
 		}
 
@@ -558,8 +552,8 @@ namespace LTUtil
 
 					string reply = readMultiLineReply(reader);
 					// Both 221 and 250 are accepted as a successful QUIT.
-					if (String.Compare(reply, 0, "221", 0, (4-1)) != 0
-						&& String.Compare(reply, 0, "250", 0, (4-1)) != 0) {
+					if (String.Compare(reply, 0, "221", 0, 3) != 0
+						&& String.Compare(reply, 0, "250", 0, 3) != 0) {
 						throw new ListTeiPublicExceptions.CommunicateException("SMTP: QUIT Failed:" + reply);
 					}
 				}

@@ -6,7 +6,6 @@
  */
 using System;
 using System.Text;
-using SupportClass = LTUtil.SupportClass;
 
 namespace LTUtil
 {
@@ -181,8 +180,7 @@ namespace LTUtil
     public static sbyte[] StringToSByte(string s, string encodingName)
     {
       byte[] b = MyEncoding.GetEncoding(encodingName).GetBytes(s);
-      sbyte[] t = SupportClass.ToSByteArray(b);
-      return t;
+      return SupportClass.ToSByteArray(b);
     }
 
     public static sbyte[] StringToSByte8859_1(string s)

@@ -6,7 +6,6 @@ using System.Net.Sockets;
 
 using LTSysDef;
 
-using LTUtil;
 namespace LTUtil
 {
 	/// <summary>
@@ -19,12 +18,12 @@ namespace LTUtil
         /// SMTPにおいて、メール本文が . のみの行であった時、
         /// SMTP Server が処理を終了させてしまうのを防ぐため
         /// 、「先頭が .であれば、.を追加する」という処理を
-        /// する必要がある。この処理を行うのが MakeTransaparency
+        /// する必要がある。この処理を行うのが MakeTransparency
         /// である。
         /// </summary>
         /// <param name="src">変換する文字列</param>
         /// <param name="addLastPeriod">=trueならば、最後にピリオドを追加</param>
-        public static string MakeTransaparency(string src, bool addLastPeriod)
+        public static string MakeTransparency(string src, bool addLastPeriod)
         {
             StringBuilder sb = new StringBuilder();
 

@@ -158,8 +158,7 @@ namespace LTUtil
                     // The offset is in minutes. For "+0900" (540), 12:00 becomes 03:00 UTC.
                     // ParseExact gives an Unspecified kind, which ToLocalTime treats as UTC.
                     DateTime _srcgmt = _date.AddMinutes(-1 * _zone.Offset);
-                    DateTime _tgtdate = _srcgmt.ToLocalTime();
-                    return _tgtdate;
+                    return _srcgmt.ToLocalTime();
                 }
                 catch (FormatException ex)
                 {
@@ -179,21 +178,21 @@ namespace LTUtil
             s = s.Trim();
 
             StringBuilder ret = new StringBuilder();
-            bool Inspace = false;
+            bool inSpace = false;
             foreach (char _ch in s)
             {
                 if (Char.IsWhiteSpace(_ch))
                 {
-                    if (!Inspace)
+                    if (!inSpace)
                     {
                         ret.Append(' ');
                     }
-                    Inspace = true;
+                    inSpace = true;
                 }
                 else
                 {
                     ret.Append(_ch);
-                    Inspace = false;
+                    inSpace = false;
                 }
             }
 

@@ -283,21 +283,21 @@ namespace LTUtil {
 
         /******** 以下は単なるラッパー ********/
 
-        public override string GetString(byte[] a, int b, int c)
+        public override string GetString(byte[] bytes, int index, int count)
         {
-		    return systemEncoding.GetString(a, b, c);
+		    return systemEncoding.GetString(bytes, index, count);
 	    }
-        public override string GetString(byte[] a)
+        public override string GetString(byte[] bytes)
         {
-		    return systemEncoding.GetString(a);
+		    return systemEncoding.GetString(bytes);
 	    }
-        public override int GetCharCount(byte[] a, int b, int c)
+        public override int GetCharCount(byte[] bytes, int index, int count)
         {
-		    return systemEncoding.GetCharCount(a, b, c);
+		    return systemEncoding.GetCharCount(bytes, index, count);
 	    }
-        public override int GetChars(byte[] a, int b, int c, char[] d, int e)
+        public override int GetChars(byte[] bytes, int byteIndex, int byteCount, char[] chars, int charIndex)
         {
-		    return systemEncoding.GetChars(a, b, c, d, e);
+		    return systemEncoding.GetChars(bytes, byteIndex, byteCount, chars, charIndex);
 	    }
         public override int GetMaxCharCount(int byteCount)
         {

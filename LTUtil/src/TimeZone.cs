@@ -75,8 +75,7 @@ namespace LTUtil
         public static TimeZone getDefaultTimeZone()
         {
             // Offset 0 is used when the date has no recognised zone.
-            TimeZone tz = new TimeZone();
-            return tz;
+            return new TimeZone();
         }
 	}
 }
