@@ -291,12 +291,12 @@ namespace LTUtil
 		public string FirstTextBody {
 			get {
 				if (Multi.Parts.Count  > 0) {
-					string	s2 = this.getFirstTextBody();
-					if (s2 == null) {
+					string	firstTextBody = this.getFirstTextBody();
+					if (firstTextBody == null) {
 						if (Body == null) return "";
 						return Body;
 					} else {
-						return s2;
+						return firstTextBody;
 					}
 				} else {
 					if (Body == null) return "";
@@ -317,16 +317,16 @@ namespace LTUtil
 		private string buildPass(ArrayList parts, string uniqueBoundarySeparator, bool importStyle) {
 			StringBuilder	sb = new StringBuilder();
 			StringWriter	w = new StringWriter(sb);
-			foreach (InetMailPart a2 in parts) {
+			foreach (InetMailPart part in parts) {
 				// Each part starts with the separator line. After the last part comes the
 				// separator with "--" added, as RFC 2046 requires.
 				w.WriteLine(uniqueBoundarySeparator);
 				if (importStyle) {
-					TransferSafeInetMailPart	tsa2 = a2.ToImportStyleMailPart();
-					tsa2.Write(w, false);
+					TransferSafeInetMailPart	safePart = part.ToImportStyleMailPart();
+					safePart.Write(w, false);
 				} else {
-					TransferSafeInetMailPart	tsa2 = a2.ToTransferSafeInetMailPart();
-					tsa2.Write(w, false);
+					TransferSafeInetMailPart	safePart = part.ToTransferSafeInetMailPart();
+					safePart.Write(w, false);
 				}
 			}
 			w.Write(uniqueBoundarySeparator);
@@ -346,12 +346,12 @@ namespace LTUtil
 
 				// もし、Body プロパティがあれば、parts に加える
 				if (Body != null) {
-					InetMailPartText hsa = new InetMailPartText();
+					InetMailPartText bodyPart = new InetMailPartText();
 					// このパートのヘッダーの Content-Type を使う
-					hsa.Headers.Replace("Content-Type", this.Headers["Content-Type"]);
+					bodyPart.Headers.Replace("Content-Type", this.Headers["Content-Type"]);
 					// Body 部分置き換え
-					hsa.Body = Body;
-					parts.Insert(0, hsa);
+					bodyPart.Body = Body;
+					parts.Insert(0, bodyPart);
 				}
 
 				// ひとまずバウンダリ文字列なしでビルド

@@ -31,19 +31,19 @@ namespace LTUtil
 		public static int	Hex2value(string hex) {
 			int	n = 0;
 			for (int i = 0 ; i < hex.Length ; i++) {
-				int	n2 = 0;
+				int	digit = 0;
 				char	c = hex[i];
 				if ('0' <= c && c <= '9') {
-					n2 = c - '0';
+					digit = c - '0';
 				} else if ('a' <= c && c <= 'z') {
-					n2 = c - 'a' + 10;
+					digit = c - 'a' + 10;
 				} else if ('A' <= c && c <= 'Z') {
-					n2 = c - 'A' + 10;
+					digit = c - 'A' + 10;
 				} else {
 					break;
 				}
 				n *= 16;
-				n += n2;
+				n += digit;
 			}
 			return n;
 		}
@@ -263,8 +263,7 @@ namespace LTUtil
 			string	s2 = decodeBogusRawISO2022String(s);
 			ArrayList	al = decodeMimePass1(s2);
 			ArrayList	al2 = decodeMimePass2(al);
-			string	r = decodeMimePass3(al2);
-			return r;
+			return decodeMimePass3(al2);
 		}
 
 
@@ -492,8 +491,7 @@ namespace LTUtil
 			ArrayList	converted;
 			tokens = encodeMimePass1(s, strictQuote);
 			converted = encodeMimePass2(tokens, strictQuote);
-			string	r = encodeMimePass3(converted, lineLength, encoding, strictQuote);
-			return r;
+			return encodeMimePass3(converted, lineLength, encoding, strictQuote);
 		}
 		public static string EncodeMimeHeader(string s, int lineLength, Encoding encoding) {
 			return EncodeMimeHeader(s, lineLength, encoding, false);

@@ -143,13 +143,10 @@ namespace LTUtil
 			Add(fieldName, val);
 		}
 		public string GetEncodingName() {
-			ContentType class_type = ContentType.Parse(this["Content-Type"]);
-			string	s = class_type.Charset;
-			return s;
+			return ContentType.Parse(this["Content-Type"]).Charset;
 		}
 		public ContentType GetContentType() {
-			ContentType class_type = ContentType.Parse(this["Content-Type"]);
-			return class_type;
+			return ContentType.Parse(this["Content-Type"]);
 		}
 		public void SetSubject(string subject, System.Text.Encoding encoding) {
 			// The limit of 76 minus the field name keeps the first folded line, including

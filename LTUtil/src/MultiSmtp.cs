@@ -170,7 +170,7 @@ namespace LTUtil
                     sno = 0;
                     try
                     {
-                        System.Threading.Thread.Sleep(new TimeSpan(0x989680));//1s
+                        System.Threading.Thread.Sleep(new TimeSpan(TimeSpan.TicksPerSecond));//1s
                     }
                     catch (System.Threading.ThreadInterruptedException ex)
                     {
@@ -215,7 +215,7 @@ namespace LTUtil
 
                 try
                 {
-                    System.Threading.Thread.Sleep(new TimeSpan(0x989680));//1s
+                    System.Threading.Thread.Sleep(new TimeSpan(TimeSpan.TicksPerSecond));//1s
                 }
                 catch (System.Threading.ThreadInterruptedException ex)
                 {
@@ -250,7 +250,7 @@ namespace LTUtil
                     sno = 0;
                     try
                     {
-                        System.Threading.Thread.Sleep(new TimeSpan(0x989680));//1s
+                        System.Threading.Thread.Sleep(new TimeSpan(TimeSpan.TicksPerSecond));//1s
                     }
                     catch (System.Threading.ThreadInterruptedException ex)
                     {

@@ -103,13 +103,12 @@ namespace LTUtil
 		public virtual void sendMail(TransferSafeInetMail amail,
 			string fromAddress, ArrayList toAddress)
 		{
-			// Waits for any earlier send on this instance to finish, polling every second
-			// (10,000,000 ticks).
+			// Waits for any earlier send on this instance to finish, polling every second.
 			for (;isThreadAlive();)
 			{
 				try 
 				{
-					Thread.Sleep(new TimeSpan(0x989680L));
+					Thread.Sleep(new TimeSpan(TimeSpan.TicksPerSecond));
 				}
 				catch (ThreadInterruptedException e) 
 				{
