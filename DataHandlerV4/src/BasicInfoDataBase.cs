@@ -64,8 +64,7 @@ namespace DataHandlerV4 {
 
         // DBが更新されたとき
         void updateDone(object sender, UpdateDoneEventArgs e) {
-            int a = int.Parse(db["LEVEL"].GetValueByString());
-            Schema.Level = a;
+            Schema.Level = int.Parse(db["LEVEL"].GetValueByString());
         }
 
         public void Update() {
@@ -102,8 +101,6 @@ namespace DataHandlerV4 {
             // Schemaの読み込み
 
             string schemaFullPath = Path.Combine(schemaDirectory, schemaFileName);
-           
-            string desFullPath = dbFullPath;
 
             try {
                 XmlTextReader sr = new XmlTextReader(schemaFullPath);
@@ -115,13 +112,12 @@ namespace DataHandlerV4 {
             // DBの読み込み
 
             try {
-                db = new UIDB(Schema, null, desFullPath);
+                db = new UIDB(Schema, null, dbFullPath);
                 db.UpdateDone += new UpdateDoneEventHandler(updateDone);
                 // Applies LEVEL once at load time. The handler keeps it in step after later saves.
-                int a = int.Parse(db["LEVEL"].GetValueByString());
-                Schema.Level = a;
+                Schema.Level = int.Parse(db["LEVEL"].GetValueByString());
             } catch (Exception e) {
-                FatalErrorManager.Report(e + ": " + desFullPath + "の読み込み中に例外が発生しました。");
+                FatalErrorManager.Report(e + ": " + dbFullPath + "の読み込み中に例外が発生しました。");
             }
         }
     }

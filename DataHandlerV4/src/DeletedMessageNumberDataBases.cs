@@ -35,21 +35,16 @@ namespace DataHandlerV4 {
 		}
 
 		public void Add(int messageNumber, string reason) {
-			DeletedMessageNumberDataBase deletedMessageNumberDataBase;
-			deletedMessageNumberDataBase = getDB(messageNumber);
 			// For example, message 1234 is stored as 34 in the block file for 1200.
-			deletedMessageNumberDataBase.Add(messageNumber % 100, reason);
+			getDB(messageNumber).Add(messageNumber % 100, reason);
 		}
 
 		public bool IsDeleted(int messageNumber) {
-			DeletedMessageNumberDataBase deletedMessageNumberDataBase;
-			deletedMessageNumberDataBase = getDB(messageNumber);
-			return deletedMessageNumberDataBase.IsDeleted(messageNumber % 100);
+			return getDB(messageNumber).IsDeleted(messageNumber % 100);
 		}
 
 		public string GetReasonString(int messageNumber) {
-			DeletedMessageNumberDataBase deletedMessageNumberDataBase = getDB(messageNumber);
-			return deletedMessageNumberDataBase.GetReasonString(messageNumber % 100);
+			return getDB(messageNumber).GetReasonString(messageNumber % 100);
 		}
 
 		/// <summary>

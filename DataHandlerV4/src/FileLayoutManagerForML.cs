@@ -116,7 +116,7 @@ namespace DataHandlerV4
 		}
 		public string GetMessageThreadFileNameWildCard()
 		{
-			// The pattern matches any 4-character name, so IsMessageThreadFileName is still needed
+			// The pattern matches any 8-character name, so IsMessageThreadFileName is still needed
 			// to check for digits.
 			return System.IO.Path.Combine(getMessageThreadDirectory(), "????????.ml4");
 		}

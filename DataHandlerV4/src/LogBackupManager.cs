@@ -7,7 +7,7 @@ namespace DataHandlerV4
 		/// <summary>
 		/// True only for "." followed by exactly 8 ASCII digits, for example ".00000003".
 		/// </summary>
-		private static bool isPriodPlus8digitString(string s)
+		private static bool isPeriodPlus8digitString(string s)
 		{
 			if(s.Length != 9) return false;	
 			if(s[0] != '.') return false;	
@@ -19,7 +19,7 @@ namespace DataHandlerV4
 		}
 		public static bool IsBackupFile(string fullpath)
 		{
-			return isPriodPlus8digitString(Path.GetExtension(fullpath));
+			return isPeriodPlus8digitString(Path.GetExtension(fullpath));
 		}
 		private static string[] getBackupPaths(string fullpath)
 		{
@@ -33,7 +33,7 @@ namespace DataHandlerV4
 			foreach(string path in paths)
 			{
 				string ext = Path.GetExtension(path);
-				if(isPriodPlus8digitString(ext))
+				if(isPeriodPlus8digitString(ext))
 				{
 					int n = int.Parse(ext.Substring(1));
 					if(n > lastnum) lastnum = n;
@@ -48,7 +48,7 @@ namespace DataHandlerV4
 			foreach(string path in paths)
 			{
 				string ext = Path.GetExtension(path);
-				if(isPriodPlus8digitString(ext))
+				if(isPeriodPlus8digitString(ext))
 				{
 					int n = int.Parse(ext.Substring(1));
 					// Every numbered backup except the newest is removed.

@@ -133,8 +133,7 @@ namespace DataHandlerV4 {
             // An empty or whitespace-only setting means "use this machine's DNS host name".
             string s = GetProperty("DEFAULTHOSTNAME").Trim();
             if (s.Length == 0) {
-                IPHostEntry e2 = Dns.GetHostByName(Dns.GetHostName());
-                return e2.HostName;
+                return Dns.GetHostByName(Dns.GetHostName()).HostName;
             } else { // 設定されているばあいは、これを使う
                 return s;
             }
@@ -146,7 +145,7 @@ namespace DataHandlerV4 {
     }
 
 
-    public void AppendGenealEtcOutbox(InetMail mail) {
+    public void AppendGeneralEtcOutbox(InetMail mail) {
 
         // The lock keeps two writers in this process from interleaving messages in the same outbox
         // file.

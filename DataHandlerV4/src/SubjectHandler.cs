@@ -17,7 +17,7 @@ namespace DataHandlerV4
 				// The loop stops within 3 characters of the end, so a trailing "Re:" or space is
 				// kept.
 				if(index > s.Length - 3) break;
-				if(s.Substring(index, index + 3 - index).ToUpper().Equals("re:".ToUpper()))
+				if(s.Substring(index, 3).ToUpper().Equals("RE:"))
 				{
 					index += 3;
 					len++;

@@ -175,7 +175,7 @@ namespace LTEngine
 			// Under a disk-low condition the mail is not appended to the outbox, which avoids a
 			// disk write. It is still sent by SMTP.
 			if (!diskLow) {
-				onePortDB.AppendGenealEtcOutbox(mail);
+				onePortDB.AppendGeneralEtcOutbox(mail);
 			}
 			MultiSmtp multiSmtp = new MultiSmtp(onePortDB.GetSMTPServerList(), onePortDB.MailServerTimeout());
 			multiSmtp.setVerbose(Verbose.Enable);
