@@ -174,17 +174,15 @@ namespace DataHandlerV4 {
         }
 
         string buildInactiveMemberFileFullPath(string mailaddress) {
-            string dir1 = Path.Combine(basePath, inactiveDirectoryName);
-            string fileName = Path.Combine(dir1, MailAddressEncoder.Encode(mailaddress) + ".ml4");
-
-            return fileName;
+            string inactiveDirectory = Path.Combine(basePath, inactiveDirectoryName);
+            return Path.Combine(inactiveDirectory, MailAddressEncoder.Encode(mailaddress) + ".ml4");
         }
 
         /// <summary>
         /// forceToStop takes priority over MAILDISTRIBUTE. The target name comes from
         /// mi.MAILADDRESS, so an address change also renames the file.
         /// </summary>
-        void moveToRightDirecrory(string targetFullPath, MemberInfo mi, bool forceToStop) {
+        void moveToRightDirectory(string targetFullPath, MemberInfo mi, bool forceToStop) {
             string directoryName;
 
             if (forceToStop) {
@@ -195,8 +193,8 @@ namespace DataHandlerV4 {
                 directoryName = inactiveDirectoryName;
             }
 
-            string dir1 = Path.Combine(basePath, directoryName);
-            string newFullPath = Path.Combine(dir1, MailAddressEncoder.Encode(mi.MAILADDRESS) + ".ml4");
+            string directory = Path.Combine(basePath, directoryName);
+            string newFullPath = Path.Combine(directory, MailAddressEncoder.Encode(mi.MAILADDRESS) + ".ml4");
 
             File.Move(targetFullPath, newFullPath);
         }
@@ -235,9 +233,9 @@ namespace DataHandlerV4 {
                     throw new FileNotFoundException(fullPath);
                 }
 
-                UIDB db1 = new UIDB(Schema, null, fullPath);
+                UIDB db = new UIDB(Schema, null, fullPath);
 
-                return getMemberInfo(db1);
+                return getMemberInfo(db);
             }
         }
 
@@ -266,7 +264,7 @@ namespace DataHandlerV4 {
             // ファイルを正しいディレクトリに移動する
             MemberInfo mi = getMemberInfo((UIDB)sender);
 
-            moveToRightDirecrory(e.FullPath, mi, false);
+            moveToRightDirectory(e.FullPath, mi, false);
         }
 
         public bool AddMember(MemberInfo mi, bool postableIsDefault) {
@@ -286,7 +284,7 @@ namespace DataHandlerV4 {
                 }
                 db.Update();
 
-                moveToRightDirecrory(fullName, mi, false);
+                moveToRightDirectory(fullName, mi, false);
 
                 numberOfMembers.PlusOne();
                 return true;
@@ -312,7 +310,7 @@ namespace DataHandlerV4 {
 
                 // The path is looked up again after saving, and moving it applies both the new
                 // address and the new delivery state.
-                moveToRightDirecrory(getMemberFileFullPath(before), mi, false);
+                moveToRightDirectory(getMemberFileFullPath(before), mi, false);
 
                 return true;
             }
@@ -323,17 +321,17 @@ namespace DataHandlerV4 {
                 // 配信停止にしておく
                 string address = RFC2822.MailAddressOnly(fullAddress);
 
-                string path1 = getMemberFileFullPath(address);
-                UIDB db1 = new UIDB(Schema, null, path1);
-                MemberInfo m1 = getMemberInfo(db1);
-                m1.MAILDISTRIBUTE = false;
+                string fullPath = getMemberFileFullPath(address);
+                UIDB db = new UIDB(Schema, null, fullPath);
+                MemberInfo mi = getMemberInfo(db);
+                mi.MAILDISTRIBUTE = false;
                 
-                setMemberInfo(db1, m1);
-                db1.Update();
+                setMemberInfo(db, mi);
+                db.Update();
 
                 // Forced into the stopped folder even though MAILDISTRIBUTE alone would place it
                 // in inactive.
-                moveToRightDirecrory(path1, m1, true);
+                moveToRightDirectory(fullPath, mi, true);
                 
             }
         }
@@ -348,8 +346,7 @@ namespace DataHandlerV4 {
         }
 
         void backupMemberDB(string address) {
-            string p2 = Path.Combine(paramDirectory, mlid);
-            string deletedPath = Path.Combine(p2, "deleted");
+            string deletedPath = Path.Combine(basePath, "deleted");
             if(!Directory.Exists(deletedPath)) {
                 Directory.CreateDirectory(deletedPath);
             }

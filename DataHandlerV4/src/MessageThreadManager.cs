@@ -28,7 +28,7 @@ namespace DataHandlerV4 {
 					if(wr != null && wr.IsAlive){
 						// Target is read once and null-checked, because the object can be collected
 						// after IsAlive returns true.
-						MessageThread cached = (MessageThread)((WeakReference)messageThreadCache[messageThreadID]).Target;
+						MessageThread cached = (MessageThread)wr.Target;
 						if (cached != null) {
 							return cached;
 						}
@@ -56,12 +56,12 @@ namespace DataHandlerV4 {
 				string tgpath = layoutML.GetMessageThreadFileNameWildCard();
 				// Deletes every thread file that matches the layout's wildcard in the thread
 				// directory.
-				string[] owari = System.IO.Directory.GetFiles(Path.GetDirectoryName(tgpath), Path.GetFileName(tgpath));
-				foreach (string fname in owari) {
+				string[] threadFiles = System.IO.Directory.GetFiles(Path.GetDirectoryName(tgpath), Path.GetFileName(tgpath));
+				foreach (string fname in threadFiles) {
 					File.Delete(fname);
 				}
 				// The list and reverse index were only cleared in memory; the reverse index file
-				// is removed here.
+				// is remaining here.
 				File.Delete(layoutML.GetMessageThreadReverseIndexFileName());
 			}
 		}
@@ -97,15 +97,15 @@ namespace DataHandlerV4 {
 						// The remaining messages become a new thread whose ID comes from the new
 						// first message. Their reverse entries are moved before the target's own
 						// entry is dropped.
-						MessageThread removed = thread.CreateMessageThreadWithoutFirstMessage();
-						list.Add(removed.MessageThreadID);
+						MessageThread remaining = thread.CreateMessageThreadWithoutFirstMessage();
+						list.Add(remaining.MessageThreadID);
 
-						for (int i = 0; i < removed.Count; i++) {
-							reverseIndex[removed[i]] = removed.MessageThreadID;
+						for (int i = 0; i < remaining.Count; i++) {
+							reverseIndex[remaining[i]] = remaining.MessageThreadID;
 						}
 						reverseIndex.Update(); //先にリバースインデックスを更新
 
-						messageThreadCache.Add(removed.MessageThreadID,new WeakReference(removed));
+						messageThreadCache.Add(remaining.MessageThreadID,new WeakReference(remaining));
 					}
 
 				}else{
@@ -328,11 +328,11 @@ namespace DataHandlerV4 {
 				// index past the end gives 0.
 				int numberOfIDs = Math.Max(0, Math.Min(list.Count - index, length));
 
-				int[] ThreadIDs = new int[numberOfIDs];
+				int[] threadIDs = new int[numberOfIDs];
 				for (int i = 0; i < numberOfIDs; i++) {
-					ThreadIDs[i] = list[i + index];
+					threadIDs[i] = list[i + index];
 				}
-				return ThreadIDs;
+				return threadIDs;
 			}
 		}
 
