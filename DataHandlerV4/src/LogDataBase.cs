@@ -16,7 +16,7 @@ namespace DataHandlerV4
 	{
 		/// <summary>
 		/// Byte width of each entry in a .refs file; the readers below divide the stream length by
-		/// the literal 4, so these must stay equal.
+		/// it.
 		/// </summary>
 		private const int sizeOfInt32 = 4;
 		private readonly DirectoryInfo rawLogDBDirectory;
@@ -94,8 +94,7 @@ namespace DataHandlerV4
 			if(!Directory.Exists(parent)){
 				Directory.CreateDirectory(parent);
 			}
-			string ret = Path.Combine(parent,digit1string);
-			return ret;
+			return Path.Combine(parent,digit1string);
 		}
 
 		/// <summary>
@@ -242,7 +241,7 @@ namespace DataHandlerV4
 			ArrayList bucket = new ArrayList();
 			// Integer division drops any trailing partial entry; for example, 10 bytes give 2
 			// entries.
-			int length = (int)refsStreamGet.BaseStream.Length/4;
+			int length = (int)refsStreamGet.BaseStream.Length/sizeOfInt32;
 			using(BinaryReader reader=new BinaryReader(refsStreamGet.BaseStream)){
 				for(int i=0; i<length; i++){
 					int readed = reader.ReadInt32();
@@ -288,7 +287,7 @@ namespace DataHandlerV4
 				FileStreamWithWait refsStreamGet = new FileStreamWithWait(refs, FileMode.Open, FileAccess.Read, FileShare.Read);
 				BinaryReader reader=new BinaryReader(refsStreamGet.BaseStream);
 				try{
-					int length = (int)refsStreamGet.BaseStream.Length/4;
+					int length = (int)refsStreamGet.BaseStream.Length/sizeOfInt32;
 					int[] refnums = new int[length];
 					for(int i=0; i<length; i++){
 						refnums[i] = reader.ReadInt32();
@@ -502,8 +501,7 @@ namespace DataHandlerV4
 		private string buildAttachedFileBaseName(int count, int attachedOrder){
 			string kernel = BuildOneMessagePath(count);//ここで作られるディレクトリもある
 			// Attachment names are "attach" plus a four-digit order, such as attach0003.
-			string ret = Path.Combine(kernel,"attach"+string.Format("{0:d4}", attachedOrder));
-			return ret;
+			return Path.Combine(kernel,"attach"+string.Format("{0:d4}", attachedOrder));
 		}
 		#endregion
 		/// <summary>
@@ -606,15 +604,15 @@ namespace DataHandlerV4
 				// attach0002.bin or attach0002.txt.
 				if(attachedFilename==null){
 					
-					string sekigaiLocalDataFilenameA=this.buildAttachedFileBaseName(count, order)+".bin";
-					string sekigaiLocalDataFilenameB;
-					if(File.Exists(sekigaiLocalDataFilenameA)){
-						sekigaiLocalDataFilenameB=Path.GetFileName(sekigaiLocalDataFilenameA);
+					string binFilename=this.buildAttachedFileBaseName(count, order)+".bin";
+					string localFilename;
+					if(File.Exists(binFilename)){
+						localFilename=Path.GetFileName(binFilename);
 					}
 					else{
-						sekigaiLocalDataFilenameB=Path.GetFileName(Path.ChangeExtension(sekigaiLocalDataFilenameA, ".txt"));
+						localFilename=Path.GetFileName(Path.ChangeExtension(binFilename, ".txt"));
 					}
-					return sekigaiLocalDataFilenameB;
+					return localFilename;
 				}
 				else{
 					return LTUtil.MIME.DecodeMimeHeader(attachedFilename);
@@ -669,8 +667,7 @@ namespace DataHandlerV4
 		/// <param name="count">記事番号</param>
 		/// <returns>有効な本文(番号)の数</returns>
 		public int GetNumberOfAttaches(int count){
-			int attaches = this.getNumberOfAttachedFiles(count);
-			return attaches;
+			return this.getNumberOfAttachedFiles(count);
 		}
 
 		/// <summary>
@@ -730,8 +727,7 @@ namespace DataHandlerV4
 				for(int rawIndex = rawStartIndex; rawIndex != rawEndIndex; rawIndex += rawStep){
 					try{
 						int plex = int.Parse(Path.GetFileNameWithoutExtension(lthFiles[lthIndex]))*1000;
-						int mailCount = plex + int.Parse(Path.GetFileNameWithoutExtension(rawFiles[rawIndex]));
-						return mailCount;
+						return plex + int.Parse(Path.GetFileNameWithoutExtension(rawFiles[rawIndex]));
 					}
 					catch(FormatException){
 						continue;

@@ -236,25 +236,22 @@ namespace DataHandlerV4
 		private void appendOutboxFile(TransferSafeInetMail tsmail, InetMail mail, int counter, string mlid)
 		{
 			// 自局宛メールは必ずBase64、iso-2022-jpでエンコードしていることを前提とする。
-			FileStreamWithWait mstm = new FileStreamWithWait(fileLayout.GetOutboxFileName(counter),
+			FileStreamWithWait stream = new FileStreamWithWait(fileLayout.GetOutboxFileName(counter),
 			  FileMode.Append, FileAccess.Write, FileShare.None);
 			try
 			{
-				StreamWriter mmsw = new StreamWriter(mstm.BaseStream, LTUtil.MyEncoding.GetEncoding("ISO-8859-1"));
-				// Unused position. The stream is opened in Append mode, so writes go to the end of
-				// the file.
-				long mmswFinalPosition = mmsw.BaseStream.Position;
+				StreamWriter writer = new StreamWriter(stream.BaseStream, LTUtil.MyEncoding.GetEncoding("ISO-8859-1"));
 				//Content-Transfer-Encodingの原因明示データに対応するために
 				//一貫してTransferSafeInetMailを使用する。
-				tsmail.Write(mmsw, true);
+				tsmail.Write(writer, true);
 				// The "." line lets reCreateLogs split the file back into messages.
-				mmsw.Write(".");
-				mmsw.Write("\r\n");
-				mmsw.Close();
+				writer.Write(".");
+				writer.Write("\r\n");
+				writer.Close();
 			}
 			finally
 			{
-				mstm.BaseStream.Close();
+				stream.BaseStream.Close();
 			}
 		}
 		private void appendOutboxRelatedInfo(TransferSafeInetMail tsmail, InetMail mail, 
@@ -303,11 +300,11 @@ namespace DataHandlerV4
 			if(replacePoint < 0) 
 				throw new InvalidOperationException(
 					"正しいoutboxファイル名ではありません: " + outboxFullPath);
-			string aftName = fileName.Substring(0, replacePoint) + 
+			string delMsgName = fileName.Substring(0, replacePoint) + 
 				"delmsg" +
 				fileName.Substring(replacePoint + SpecialLayoutNames.KEYWORD_outbox.Length);
 			string dirOfOutbox = Path.GetDirectoryName(outboxFullPath);
-			return Path.Combine(dirOfOutbox, aftName);
+			return Path.Combine(dirOfOutbox, delMsgName);
 		}
 
 		/// <summary>
