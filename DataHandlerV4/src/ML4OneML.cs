@@ -241,8 +241,7 @@ namespace DataHandlerV4
 		public string GetURL(OnePortDataBase onePortDB)
 		{
 			string URLprefix = GetURLBase(onePortDB);
-			string URL = URLprefix + "1ml_main.html?MLID=" + BasicInfoDB.IDName;
-			return URL;
+			return URLprefix + "1ml_main.html?MLID=" + BasicInfoDB.IDName;
 		}
 
 		/// <summary>
@@ -384,8 +383,8 @@ namespace DataHandlerV4
 						// Exact mode: the line is reduced to its address part. Only the tested
 						// address is lowercased, so a line with capital letters never matches
 						// here.
-						string address2 = RFC2822.MailAddressOnly(line);
-						if(addr == address2)
+						string lineAddress = RFC2822.MailAddressOnly(line);
+						if(addr == lineAddress)
 						{
 							return true;
 						}
@@ -1187,9 +1186,7 @@ namespace DataHandlerV4
 			
 			// The new thread is built from message 1 onward and saved to its own file at once.
 			// This thread keeps all its messages.
-			MessageThread newMT = new MessageThread(this);
-				
-			return newMT;
+			return new MessageThread(this);
 		}
 		
 		/// <summary>
@@ -1344,13 +1341,13 @@ namespace DataHandlerV4
 		{
 			lock(this)
 			{
-				string newMBoxFile = System.IO.Path.ChangeExtension(
+				string tempFile = System.IO.Path.ChangeExtension(
 					layoutML.GetMessageThreadFileName(MessageThreadID), ".$$$");
 				string backupFile = System.IO.Path.ChangeExtension(
 					layoutML.GetMessageThreadFileName(MessageThreadID), ".bak");
 
 				// まず最初に、新しい内容を一時ファイルに保存する。
-				save(newMBoxFile);
+				save(tempFile);
 
 				// 次に、古いバックアップファイルを削除し、
 				// 現在のファイルを古いバックアップファイルと置き換える。
@@ -1361,7 +1358,7 @@ namespace DataHandlerV4
 				}
 
 				// 最後に、一時ファイルを本来のファイル名にリネームする。
-				File.Move(newMBoxFile, layoutML.GetMessageThreadFileName(MessageThreadID));
+				File.Move(tempFile, layoutML.GetMessageThreadFileName(MessageThreadID));
 			}
 		}
 
