@@ -187,7 +187,7 @@ namespace LTEngine
 			while (true) {
 				if (multiSmtp.isAllDone()) break;
 				try {
-					System.Threading.Thread.Sleep(new System.TimeSpan(10000000));
+					System.Threading.Thread.Sleep(new System.TimeSpan(System.TimeSpan.TicksPerSecond));
 				}
 				catch (System.Threading.ThreadInterruptedException ex) {
 					Verbose.WriteLine(ex);

@@ -67,7 +67,7 @@ namespace LTEngine
 				if(0==requests.CurrentThreads)
 					break;
 				try{
-					Thread.Sleep(new TimeSpan(10000000));
+					Thread.Sleep(new TimeSpan(TimeSpan.TicksPerSecond));
 				}catch(ThreadInterruptedException e){
 					Verbose.WriteLine(e);
 				}
@@ -84,7 +84,7 @@ namespace LTEngine
 				if(0==requests.CurrentThreads)
 					break;
 				try{
-					Thread.Sleep(new TimeSpan(10000000));
+					Thread.Sleep(new TimeSpan(TimeSpan.TicksPerSecond));
 				}catch(ThreadInterruptedException){
 				}
 			}

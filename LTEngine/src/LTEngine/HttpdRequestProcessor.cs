@@ -32,12 +32,12 @@ namespace LTEngine
 			while(true){
 				if(!sc.GetStream().DataAvailable)
 					break;
-				byte[]	tmpByte2=new byte[2048];
-				sc.GetStream().Read(tmpByte2,0,tmpByte2.Length);
+				byte[]	discarded=new byte[2048];
+				sc.GetStream().Read(discarded,0,discarded.Length);
 			}
 		}
 
-		private void resposeAuthecated
+		private void responseAuthenticated
 			(ByteCountedOutputStream socketOutputStream,
 			StreamWriter socketWriter,
 			AuthenticateResult authResult)
@@ -48,8 +48,8 @@ namespace LTEngine
 			socketWriter.Write(" ");
 			socketWriter.WriteLine(authResult.SimpleName);
 			socketWriter.WriteLine("Content-Type: text/plain; charset=UTF-8");
-			if(authResult.AdditinalHeader.Length>0)
-				socketWriter.WriteLine(authResult.AdditinalHeader);
+			if(authResult.AdditionalHeader.Length>0)
+				socketWriter.WriteLine(authResult.AdditionalHeader);
 			socketWriter.WriteLine(environment.ServerID);
 			socketWriter.WriteLine("");
 			socketWriter.Flush();
@@ -68,7 +68,7 @@ namespace LTEngine
 			if(!st.HasMoreTokens())
 				return;
 			string method=st.NextToken();
-			if(!method.ToUpper().Equals("Basic".ToUpper()))
+			if(!method.ToUpper().Equals("BASIC"))
 				return;
 			if(!st.HasMoreTokens())
 				return;
@@ -89,10 +89,10 @@ namespace LTEngine
 			string hostName="";
 			string hostPort="";
 			if(httpRequest.Host.Length>0){
-				int indexOfSemicolon=httpRequest.Host.IndexOf(':');
-				if(indexOfSemicolon>=0){
-					hostName=httpRequest.Host.Substring(0,indexOfSemicolon);
-					hostPort=httpRequest.Host.Substring(indexOfSemicolon+1);
+				int indexOfColon=httpRequest.Host.IndexOf(':');
+				if(indexOfColon>=0){
+					hostName=httpRequest.Host.Substring(0,indexOfColon);
+					hostPort=httpRequest.Host.Substring(indexOfColon+1);
 				}else
 					hostName=httpRequest.Host;
 			}else{
@@ -125,9 +125,9 @@ namespace LTEngine
 			sb.Append(timezone.Duration().ToString("hhmm"));
 			sb.Append("]");
 
-			int tmpBytes=(int)outputBytes;
+			int loggedBytes=(int)outputBytes;
 			if(status!=200)
-				tmpBytes=-1;
+				loggedBytes=-1;
 
 			environment.WriteAccessLogEntry(
 				((IPEndPoint)sc.RemoteEndPoint).Address.ToString(),
@@ -136,7 +136,7 @@ namespace LTEngine
 				sb.ToString(),
 				httpRequest.HttpRequestLine,
 				status,
-                tmpBytes,
+                loggedBytes,
                 httpRequest.ParamTable);
 		}
 
@@ -183,34 +183,34 @@ namespace LTEngine
 					FatalErrorManager.Report(httpRequest.InvalidRequestReport);
 				}
 				if(httpRequest.IsParseError){
-					resposeAuthecated(socketOutputStream,socketWriter,httpRequest.authenticateResult);
+					responseAuthenticated(socketOutputStream,socketWriter,httpRequest.authenticateResult);
 					return;
 				}
 				if(isBusy){
-					resposeAuthecated(socketOutputStream,socketWriter,new ServiceBusyResult());
+					responseAuthenticated(socketOutputStream,socketWriter,new ServiceBusyResult());
 					return;
 				}
 				if(maintenanceMode){
-					resposeAuthecated(socketOutputStream,socketWriter,new ServiceUnavailableResult(maintenanceReasonMessage));
+					responseAuthenticated(socketOutputStream,socketWriter,new ServiceUnavailableResult(maintenanceReasonMessage));
 					return;
 				}
 
 				decodeAuthorizationString(httpRequest);
 				decodeHostNameAndPort(httpRequest);
-				ResponseDocument tmpRespDoc=ResponseDocument.CreateResponseDocument(environment,httpRequest);
-				AuthenticateResult authResult=environment.MacroHandler.CreateAuthenticator(tmpRespDoc.GetAuthorizationCode(),httpRequest.ParamTable);
+				ResponseDocument responseDocument=ResponseDocument.CreateResponseDocument(environment,httpRequest);
+				AuthenticateResult authResult=environment.MacroHandler.CreateAuthenticator(responseDocument.GetAuthorizationCode(),httpRequest.ParamTable);
 				if(authResult.HTTPResultCode!=200){
-					resposeAuthecated(socketOutputStream,socketWriter,authResult);
+					responseAuthenticated(socketOutputStream,socketWriter,authResult);
 					return;
 				}
 				status=200;
-				tmpRespDoc.WriteDocument(socketWriter,socketOutputStream,httpRequest.ParamTable);
+				responseDocument.WriteDocument(socketWriter,socketOutputStream,httpRequest.ParamTable);
 
 			}catch(DirectoryNotFoundException){
-				resposeAuthecated(socketOutputStream,socketWriter
+				responseAuthenticated(socketOutputStream,socketWriter
 					,new NotFoundResult("File "+httpRequest.RequestURI+" Not found\r\n"));
 			}catch(System.IO.FileNotFoundException){
-				resposeAuthecated(socketOutputStream,socketWriter
+				responseAuthenticated(socketOutputStream,socketWriter
 					,new NotFoundResult("File "+httpRequest.RequestURI+" Not found\r\n"));
 			}catch(System.IO.IOException e){
 				if(e.InnerException is System.Net.Sockets.SocketException){
@@ -228,8 +228,8 @@ namespace LTEngine
 								break;
 
 							Verbose.WriteLine("Removing extra request data");
-							byte[]	tmpByte2=new byte[2048];
-							sc.GetStream().Read(tmpByte2,0,tmpByte2.Length);
+							byte[]	discarded=new byte[2048];
+							sc.GetStream().Read(discarded,0,discarded.Length);
 						}
 					}
 				}finally{

@@ -44,8 +44,7 @@ namespace LTEngine{
 		}
 		public EndPoint RemoteEndPoint {
 			get {
-				Socket _soc = Client;
-				return _soc.RemoteEndPoint;
+				return Client.RemoteEndPoint;
 			}
 		}
 	}
@@ -440,9 +439,9 @@ namespace LTEngine{
 				string file = (string)path[2];
 				return new AdminLogResponseDocument(environment,httpRequest,mlid,file);
 			}else if(path.Count <= 1) {
-				string path1;
+				string localPath;
 				if(httpRequest.RequestURI == "/") {
-					path1 = System.IO.Path.Combine(environment.DocumentRoot,"index.html");
+					localPath = System.IO.Path.Combine(environment.DocumentRoot,"index.html");
 				}else{
 					string filePath;
 					if(httpRequest.RequestURI.StartsWith("/")) {
@@ -457,9 +456,9 @@ namespace LTEngine{
 					if(System.IO.Path.IsPathRooted(filePath)) {
 						throw new FileNotFoundException(httpRequest.RequestURI);
 					}
-					path1 = System.IO.Path.Combine(environment.DocumentRoot,filePath);
+					localPath = System.IO.Path.Combine(environment.DocumentRoot,filePath);
 				}
-				string ext = System.IO.Path.GetExtension(path1).ToLower();
+				string ext = System.IO.Path.GetExtension(localPath).ToLower();
 				if(ext.Length >= 1) {
 					ext = ext.Substring(1);
 				}
@@ -468,9 +467,9 @@ namespace LTEngine{
 					typeString = "application/octet-stream";
 				}
 				if(typeString.Equals("text/html") || typeString.Equals("text/xml")) {
-					return new MacroResponseDocument(environment,httpRequest,path1,typeString+"; charset=UTF-8");
+					return new MacroResponseDocument(environment,httpRequest,localPath,typeString+"; charset=UTF-8");
 				}else{
-					return new BinaryResponseDocument(environment,httpRequest,path1,typeString);
+					return new BinaryResponseDocument(environment,httpRequest,localPath,typeString);
 				}
 			}else{
 				throw new FileNotFoundException(httpRequest.RequestURI);
@@ -495,7 +494,7 @@ namespace LTEngine{
 			}
 			return true;
 		}
-		protected void writerOKHeader(ByteCountedOutputStream socketOutputStream,StreamWriter socketWriter,string typeString,long contentLength){
+		protected void writeOKHeader(ByteCountedOutputStream socketOutputStream,StreamWriter socketWriter,string typeString,long contentLength){
 			socketWriter.WriteLine("HTTP/1.0 200 OK");
 			socketWriter.WriteLine("Content-Type: "+typeString);
 			if(!isInlineType(typeString)) {
@@ -518,7 +517,7 @@ namespace LTEngine{
 			if(!File.Exists(GetLocalPath())) {
 				throw new FileNotFoundException(GetLocalPath());
 			}
-			writerOKHeader(socketOutputStream,socketWriter,typeString,new FileInfo(GetLocalPath()).Length);
+			writeOKHeader(socketOutputStream,socketWriter,typeString,new FileInfo(GetLocalPath()).Length);
 			using(FileStream fs = new FileStream(GetLocalPath(), FileMode.Open, FileAccess.Read,FileShare.Read)) {
 				byte[] b = new byte[2048];
 				int readLength;
@@ -542,7 +541,7 @@ namespace LTEngine{
 			return doc.AuthorizationCode;
 		}
 		override public void WriteDocument(StreamWriter socketWriter,ByteCountedOutputStream socketOutputStream,Hashtable paramTable) {
-			this.writerOKHeader(socketOutputStream,socketWriter,typeString,-1);
+			this.writeOKHeader(socketOutputStream,socketWriter,typeString,-1);
 			using(StringWriter sw = new StringWriter(new StringBuilder())){
 				try{
 					this.doc.DumpToTextWriter(sw,this.environment.MacroHandler,paramTable,"utf-8",typeString.Contains("xml"));

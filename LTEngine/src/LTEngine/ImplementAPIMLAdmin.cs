@@ -122,7 +122,7 @@ namespace LTEngine
 
 			// A URL that is only the bare scheme, in any letter case, is stored as empty. Any
 			// longer URL is kept as given.
-			if(memberInfo.URL.ToUpper().Equals("http://".ToUpper()))
+			if(memberInfo.URL.ToUpper().Equals("HTTP://"))
 				memberInfo.URL = "";
 
 			if(newlyAdd)

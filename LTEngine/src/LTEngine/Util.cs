@@ -3,7 +3,6 @@ using System.Collections;
 using System.IO;
 
 using DataHandlerV4;
-using LTEngine;
 using ListTeiPublicDatatypes;
 using LTUtil;
 
@@ -96,27 +95,27 @@ namespace LTEngine
 			}
 			catch(FileNotFoundException)
 			{
-				MemberInfo tmp = new MemberInfo();
-				tmp.MAILADDRESS = "(登録されたメールアドレスなし)";
-				tmp.PASSWORD = "(登録されたパスワードなし)";
-				tmp.NAME = "(登録された名前なし)";
-				tmp.URL = "(登録されたURLなし)";
-				tmp.COMMENT = "(登録されたコメントなし)";
+				MemberInfo placeholder = new MemberInfo();
+				placeholder.MAILADDRESS = "(登録されたメールアドレスなし)";
+				placeholder.PASSWORD = "(登録されたパスワードなし)";
+				placeholder.NAME = "(登録された名前なし)";
+				placeholder.URL = "(登録されたURLなし)";
+				placeholder.COMMENT = "(登録されたコメントなし)";
 
-				memberInfo = tmp;
+				memberInfo = placeholder;
 			}
 
 			string retval = msg.Replace("%M",mldb.BasicInfoDB.GetProperty("mlname"));
 			retval = retval.Replace("%A",mldb.BasicInfoDB.GetProperty("mladmin"));
 			retval = retval.Replace("%R",mldb.BasicInfoDB.GetProperty("mladdress"));
-			string tmpCmdAddress = mldb.BasicInfoDB.GetProperty("mladdress");
+			string commandAddress = mldb.BasicInfoDB.GetProperty("mladdress");
 
 			// %C is the list address unless a separate command address is switched on, and then
 			// the cmdaddress property is used instead.
 			if(mldb.BasicInfoDB.YesNoProperty("separatecommandaddresss"))
-				tmpCmdAddress = mldb.BasicInfoDB.GetProperty("cmdaddress");
+				commandAddress = mldb.BasicInfoDB.GetProperty("cmdaddress");
 
-			retval = retval.Replace("%C",tmpCmdAddress);
+			retval = retval.Replace("%C",commandAddress);
 
 			retval = retval.Replace("%D",memberInfo.MAILDISTRIBUTE?"[メール配送あり]":"[メール配送無し]");
 			retval = retval.Replace("%U",mldb.GetURL(onePortDB));

@@ -5,7 +5,7 @@ namespace LTEngineAuthenticator {
 		public abstract string SimpleName { get; }
 		public abstract string TextBody { get; }
 
-		public virtual string AdditinalHeader { 
+		public virtual string AdditionalHeader { 
 			get { return ""; }
 		}
 	}
@@ -22,7 +22,7 @@ namespace LTEngineAuthenticator {
 			get { return "HTTP/1.0 401 Unauthorized"; }
 		}
 
-		public override string AdditinalHeader {
+		public override string AdditionalHeader {
 			get {
 				return "WWW-Authenticate: Basic realm=\"" + realmMessage +
 					"\"";
