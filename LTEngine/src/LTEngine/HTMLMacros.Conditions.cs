@@ -179,11 +179,11 @@ namespace LTEngine
 			}
 			MultiSmtp multiSmtp = new MultiSmtp(onePortDB.GetSMTPServerList(), onePortDB.MailServerTimeout());
 			multiSmtp.setVerbose(Verbose.Enable);
-			ArrayList v = new ArrayList();
-			v.Add(onePortDB.GetSuperAdminIDAndPassword().ID);
-			multiSmtp.sendMail(mail.ToTransferSafeInetMail(), onePortDB.GetSuperAdminIDAndPassword().ID, v);
-			// Polls once a second (10,000,000 ticks is one second) until every server finishes. An
-			// interrupt is only logged, and waiting continues.
+			ArrayList recipients = new ArrayList();
+			recipients.Add(onePortDB.GetSuperAdminIDAndPassword().ID);
+			multiSmtp.sendMail(mail.ToTransferSafeInetMail(), onePortDB.GetSuperAdminIDAndPassword().ID, recipients);
+			// Polls once a second until every server finishes. An interrupt is only logged, and
+			// waiting continues.
 			while (true) {
 				if (multiSmtp.isAllDone()) break;
 				try {

@@ -506,23 +506,23 @@ namespace LTEngine
 			writer.WriteLine ("<h2>事前チェック対象ファイルの内容表示</h2>");
 			byte[] raw = pendQ.getItem (pendQID);
 			TransferSafeInetMail mail = MLBody.GetTransferSafeInetMailFromByteArray (raw);
-			InetMail mail2 = mail.ToInetMail ();
+			InetMail inetMail = mail.ToInetMail ();
 		
 			writer.WriteLine ("<hr />");
 			writer.Write ("<pre>");
 			StringBuilder sb = new StringBuilder ();
 			StringWriter sw = new StringWriter (sb);
-			mail2.Headers.Dump (sw);
+			inetMail.Headers.Dump (sw);
 			sw.Close ();
 			writer.Write (LTUtil.Html.PlaneToHtmlForPre (sb.ToString ()));
 			writer.WriteLine ();
-			if (mail2.Body != null) {
-				writer.WriteLine (LTUtil.Html.PlaneToHtmlForPre (mail2.Body));
+			if (inetMail.Body != null) {
+				writer.WriteLine (LTUtil.Html.PlaneToHtmlForPre (inetMail.Body));
 			}
 			writer.WriteLine ("</pre>");
 			// Treats the whole mail as a multipart container and then walks its parts. The
 			// top-level headers and body have already been printed above.
-			macroBeforeCheckShowSubRecursion (writer, mail2.Multi);
+			macroBeforeCheckShowSubRecursion (writer, inetMail.Multi);
 		}
 	
 		private void macroBeforeCheckListDone (TextWriter writer, Hashtable paramTable)

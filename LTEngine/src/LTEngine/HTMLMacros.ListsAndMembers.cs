@@ -128,13 +128,13 @@ namespace LTEngine {
 		}
 
 		private string safetyGet01(Hashtable hash, string key) {
-			string tmp = Util.SafetyGet(hash, key);
-			if (tmp.ToUpper().Equals("false".ToUpper())) return "0";
+			string value = Util.SafetyGet(hash, key);
+			if (value.ToUpper().Equals("FALSE")) return "0";
 			return "1";
 		}
 		private string safetyGet01(NoCaseHashtable hash, string key) {
-			string tmp = Util.SafetyGet(hash, key);
-			if (tmp.ToUpper().Equals("false".ToUpper())) return "0";
+			string value = Util.SafetyGet(hash, key);
+			if (value.ToUpper().Equals("FALSE")) return "0";
 			return "1";
 		}
 		private bool addUserSub(TextWriter writer, Hashtable paramTable) {
@@ -191,7 +191,7 @@ namespace LTEngine {
 
 				return;
 			}
-			bool ret2 = addUserSub(writer, paramTable);
+			addUserSub(writer, paramTable);
 		}
 
 		private string macroUpdateUser(Hashtable paramTable) {
@@ -278,7 +278,7 @@ namespace LTEngine {
 			}
 
 			string memberUrl = Util.SafetyGet(paramTable, "USERURL");
-			if (memberUrl.ToUpper().Equals("http://".ToUpper())) {
+			if (memberUrl.ToUpper().Equals("HTTP://")) {
 				memberUrl = "";
 			}
 

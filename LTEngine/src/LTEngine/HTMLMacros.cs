@@ -104,7 +104,7 @@ namespace LTEngine {
 			string[] filesInLogDir = Directory.GetFiles( Path.GetDirectoryName( targetpath ), Path.GetFileNameWithoutExtension( targetpath ) + ".*" );
 			foreach ( string fullpathTailer in filesInLogDir ) {
 				string fileType;
-				if ( Path.GetExtension( fullpathTailer ).ToLower() == ".ml4".ToLower() ) {
+				if ( Path.GetExtension( fullpathTailer ).ToLower() == ".ml4" ) {
 					fileType = "正ログ ファイル";
 				} else if ( LogBackupManager.IsBackupFile( Path.GetExtension( fullpathTailer ) ) ) {
 					fileType = "バックアップ ログ ファイル";
@@ -164,22 +164,22 @@ namespace LTEngine {
 				writer.Write( "]" );
 				string delmsgPath = LogManager.GetDelMsgFullPath( outboxFilePath );
 				if ( File.Exists( delmsgPath ) ) {
-					StringBuilder targetDescriptionBuilder2 = new StringBuilder();
-					targetDescriptionBuilder2.Append( targetDescription );
-					targetDescriptionBuilder2.Append( " delmsgファイル:" );
-					targetDescriptionBuilder2.Append( " (" );
-					targetDescriptionBuilder2.Append( Path.GetFileName( delmsgPath ) );
-					targetDescriptionBuilder2.Append( " / " );
+					StringBuilder delmsgDescriptionBuilder = new StringBuilder();
+					delmsgDescriptionBuilder.Append( targetDescription );
+					delmsgDescriptionBuilder.Append( " delmsgファイル:" );
+					delmsgDescriptionBuilder.Append( " (" );
+					delmsgDescriptionBuilder.Append( Path.GetFileName( delmsgPath ) );
+					delmsgDescriptionBuilder.Append( " / " );
 					try {
-						targetDescriptionBuilder2.Append( new FileInfo( delmsgPath ).Length.ToString() );
+						delmsgDescriptionBuilder.Append( new FileInfo( delmsgPath ).Length.ToString() );
 					}
 					catch ( IOException ) {
-						targetDescriptionBuilder2.Append( "不明" );
+						delmsgDescriptionBuilder.Append( "不明" );
 					}
-					targetDescriptionBuilder2.Append( "bytes)" );
-					writer.Write( LTUtil.Html.PlaneToHtmlForText( targetDescriptionBuilder2.ToString() ) );
+					delmsgDescriptionBuilder.Append( "bytes)" );
+					writer.Write( LTUtil.Html.PlaneToHtmlForText( delmsgDescriptionBuilder.ToString() ) );
 					writer.Write( " [" );
-					HTMLAssist.WriteA( writer, navigateDownloadBase + Path.GetFileName( delmsgPath ), "ダウンロード", null, targetDescriptionBuilder2.ToString(), new ParamPair[] {} );
+					HTMLAssist.WriteA( writer, navigateDownloadBase + Path.GetFileName( delmsgPath ), "ダウンロード", null, delmsgDescriptionBuilder.ToString(), new ParamPair[] {} );
 					writer.Write( "]" );
 				}
 				writer.Write( " 全メッセージファイル:" );

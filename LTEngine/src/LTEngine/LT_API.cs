@@ -49,13 +49,13 @@ namespace LTEngine
 
 		public static MemberInfo CSVToMemberInfo(string csv)
 		{
-			string[] tmpField=CSV.ParseCSVLine(csv);
+			string[] parsedFields=CSV.ParseCSVLine(csv);
 			string[] fields=new string[numberOfFields]{"","","","","1","0","NORMAL",""};
 
 			// ちょっと変だが、知らないフィールドが来たときに、配列範囲外の
 			// エラーよりは他の方がましなため、こういう実装にしている。
-			for(int i=0;i<tmpField.Length && i<numberOfFields;i++)
-				fields[i]=tmpField[i];
+			for(int i=0;i<parsedFields.Length && i<numberOfFields;i++)
+				fields[i]=parsedFields[i];
 
 			MemberInfo ret;
 			ret.MAILADDRESS=fields[0];
@@ -194,9 +194,9 @@ namespace LTEngine
 			foreach(XmlNode child in node.ChildNodes){
 				if(child.LocalName.StartsWith("seclass_"))
 					return child.LocalName;
-				string strTmp=searchSecurityClass(child);
-				if(strTmp!=null)
-					return strTmp;
+				string found=searchSecurityClass(child);
+				if(found!=null)
+					return found;
 			}
 			return null;
 		}
@@ -219,8 +219,8 @@ namespace LTEngine
 			string[] emptyElementArray={"hr","br","area","link","img","param","input","col","base","meta"};
 			if(node.NamespaceURI!=xhtmlNS)
 				return false;
-			foreach(string tmp in emptyElementArray){
-				if(node.LocalName==tmp)
+			foreach(string name in emptyElementArray){
+				if(node.LocalName==name)
 					return true;
 			}
 			return false;
@@ -447,8 +447,8 @@ namespace LTEngine
 			addMLInitialValue(bi,"DONTCREATELOGDIRECTORY", dontCreateLogDirectory);
 			addMLInitialValue(bi,"SUBJECTTOKEN", subjectToken);
 
-			ML4OneML tmpML=new ML4OneML(bi,ml3body.ContentsObj.FileLayout,ml3body.ContentsObj.SchemaDirectory);
-			ml3body.ContentsObj.AddML(tmpML);
+			ML4OneML newML=new ML4OneML(bi,ml3body.ContentsObj.FileLayout,ml3body.ContentsObj.SchemaDirectory);
+			ml3body.ContentsObj.AddML(newML);
 		}
 	}
 	#endregion
