@@ -94,8 +94,7 @@ namespace DataHandlerV4 {
 
 			//念のため;
 			numbers.Sort();
-			int maxNumber = (int)numbers[numbers.Count - 1];
-			return maxNumber;
+			return (int)numbers[numbers.Count - 1];
 		}
 
 		public static void ReplaceReferenceMessageNumber(MailHeaders header, string messageID) {

@@ -70,8 +70,7 @@ namespace LTEngine
 					return s;
 				}				
 			}
-			string s_onePortDB = ml3Body.ContentsObj.OnePortDB.GetProperty("cssurl");
-			return s_onePortDB;
+			return ml3Body.ContentsObj.OnePortDB.GetProperty("cssurl");
 		}
 
 		private class WriteLogParsers {

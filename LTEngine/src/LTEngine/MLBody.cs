@@ -349,7 +349,7 @@ namespace LTEngine
 
         private ArrayList parseCommands(string body)
         {
-            ArrayList ar = new ArrayList();
+            ArrayList commands = new ArrayList();
 
             try
             {
@@ -361,7 +361,7 @@ namespace LTEngine
 
                     if (line == null)
                     {
-                        return ar;
+                        return commands;
                     }
                 } while (line.Trim().Length == 0);
 
@@ -369,7 +369,7 @@ namespace LTEngine
                     new SupportClass.Tokenizer(line);
                 while (tokenizedLine.HasMoreTokens())
                 {
-                    ar.Add(tokenizedLine.NextToken());
+                    commands.Add(tokenizedLine.NextToken());
                 }
             }
             catch (IOException e)
@@ -377,7 +377,7 @@ namespace LTEngine
                 Verbose.WriteLine(e);
             }
 
-            return ar;
+            return commands;
         }
 
         private static void addRFC2369Headers(OnePortDataBase onePortDB, ML4OneML mldb, InetMail mail)
@@ -491,12 +491,12 @@ namespace LTEngine
 
             MultiSmtp multiSmtp = new MultiSmtp(mldb.BasicInfoDB.GetSMTPServerList(), onePortDB.MailServerTimeout());
             multiSmtp.setVerbose(Verbose.Enable);
-            ArrayList al = new ArrayList();
-            al.Add(sendTo);
+            ArrayList recipients = new ArrayList();
+            recipients.Add(sendTo);
             multiSmtp.sendMail(
                 mail.ToTransferSafeInetMail(),
                 sendFrom,
-                al);
+                recipients);
 
             while (true)
             {
@@ -667,13 +667,13 @@ namespace LTEngine
                 + Util.replaceResponceMacro(this.ContentsObj.OnePortDB, mldb, msg, sendingTo) + crlf + crlf
                 + "受信したメッセージ内容(主要部分のみ):" + crlf +
                 origin.ToDigestString();
-            string from_address = mldb.BasicInfoDB.GetProperty("mladmin");
-            this.sendAMessage(mldb, sendingTo, from_address, "AUTOMATIC REPLY", fullMsg, true, filename, attachImage, false);
+            string adminAddress = mldb.BasicInfoDB.GetProperty("mladmin");
+            this.sendAMessage(mldb, sendingTo, adminAddress, "AUTOMATIC REPLY", fullMsg, true, filename, attachImage, false);
 
             // 設定により、自動返送メールをリスト板管理者宛にも転送する。
             if (mldb.BasicInfoDB.YesNoProperty("forwardautomatic"))
             {
-                this.sendAMessage(mldb, mldb.BasicInfoDB.GetProperty("mladmin"), from_address, "FW: AUTOMATIC REPLY", fullMsg, true, filename, attachImage, false);
+                this.sendAMessage(mldb, mldb.BasicInfoDB.GetProperty("mladmin"), adminAddress, "FW: AUTOMATIC REPLY", fullMsg, true, filename, attachImage, false);
             }
         }
 
@@ -914,21 +914,21 @@ namespace LTEngine
                         true));
             }
 
-            InetMail OutgoingMail =
+            InetMail outgoingMail =
                this.createMailWithHeaderAndFooter(mldb, manipulatedMail, "");
 
             // 添付ファイルなどを記録しない指定がされている場合は、
             // 最初のテキストパートのみを記録する。
             if (mldb.BasicInfoDB.YesNoProperty("dontstoreattachedfiles") &&
-                OutgoingMail.Multi.Parts.Count > 0)
+                outgoingMail.Multi.Parts.Count > 0)
             {
                 mldb.Log.AppendOutbox(
-                    createMailForStore(OutgoingMail),
+                    createMailForStore(outgoingMail),
                     messageCount, mldb.BasicInfoDB.IDName);
             }
             else
             {
-                mldb.Log.AppendOutbox(OutgoingMail,
+                mldb.Log.AppendOutbox(outgoingMail,
                     messageCount, mldb.BasicInfoDB.IDName);
             }
 
@@ -950,7 +950,7 @@ namespace LTEngine
             }
             else
             {
-                this.sendAMessageByInetMailAndTargetList(mldb, OutgoingMail, returnPath, mldb.MemberDB.GetActiveMemberList());
+                this.sendAMessageByInetMailAndTargetList(mldb, outgoingMail, returnPath, mldb.MemberDB.GetActiveMemberList());
             }
 
             return true;
@@ -1385,20 +1385,20 @@ namespace LTEngine
              * 通常のアドレスに届いたメールもコマンドメールとして扱う。
              * 戻り値が false の場合、メールは配送処理に回される。
              */
-            bool DeliveryCommandMail = commandAddress;
-            bool AllowNormalCommand = !commandAddress;
+            bool deliveryCommandMail = commandAddress;
+            bool allowNormalCommand = !commandAddress;
 
             if (!commandAddress && (!mldb.BasicInfoDB.YesNoProperty("separatecommandaddresss")))
             {
-                DeliveryCommandMail = true;
+                deliveryCommandMail = true;
             }
 
             if (mldb.BasicInfoDB.YesNoProperty("disablecommandmail"))
             {
-                DeliveryCommandMail = false;
+                deliveryCommandMail = false;
             }
 
-            if (DeliveryCommandMail && mldb.BasicInfoDB.YesNoProperty("v1commandmail"))
+            if (deliveryCommandMail && mldb.BasicInfoDB.YesNoProperty("v1commandmail"))
             {
                 // V1 Style Command Mail per Single Line.
                 string body = parseACommand(mail.FirstTextBody).ToLower();
@@ -1517,7 +1517,7 @@ namespace LTEngine
                     //
                     // コマンドとして解釈できなかった場合をここで処理する。
                     //
-                    if (AllowNormalCommand)
+                    if (allowNormalCommand)
                     {
                         //
                         // 通常のメールとして配送処理に回す。
@@ -1535,7 +1535,7 @@ namespace LTEngine
                 }
 
             }
-            else if (DeliveryCommandMail)
+            else if (deliveryCommandMail)
             {
                 // V2 MultiLine notation.
                 ArrayList parsed;
@@ -1543,7 +1543,7 @@ namespace LTEngine
 
                 if (parsed.Count == 0)
                 {
-                    if (AllowNormalCommand)
+                    if (allowNormalCommand)
                     {
                         return false;
                     }
@@ -1672,7 +1672,7 @@ namespace LTEngine
                     }
                     else if (parsed.Count < 2)
                     {
-                        if (AllowNormalCommand)
+                        if (allowNormalCommand)
                         {
                             //
                             // 通常のメールとして配送処理に回す。
@@ -1793,7 +1793,7 @@ namespace LTEngine
                     }
                     else
                     {
-                        if (AllowNormalCommand)
+                        if (allowNormalCommand)
                         {
                             return false;
                         }
@@ -1847,7 +1847,7 @@ namespace LTEngine
                     }
                 }
 
-                if (AllowNormalCommand)
+                if (allowNormalCommand)
                 {
                     return false;
                 }
@@ -2732,7 +2732,7 @@ namespace LTEngine
             }
 
             {
-                ArrayList ig = new ArrayList();
+                ArrayList serverExceptions = new ArrayList();
 
                 try
                 {
@@ -2740,7 +2740,7 @@ namespace LTEngine
                 }
                 catch (FormatException e)
                 {
-                    ig.Add(e);
+                    serverExceptions.Add(e);
                 }
 
 
@@ -2754,17 +2754,17 @@ namespace LTEngine
                     }
                 }
 
-                if (failedDeliveredML.Count > 0 || ig.Count > 0)
+                if (failedDeliveredML.Count > 0 || serverExceptions.Count > 0)
                 {
                     StringBuilder reportMessageBuilder = new StringBuilder();
                     reportMessageBuilder.Append("　これは、りすと亭サーバよりサーバ管理者宛に自動送信されるエラーレポートです。" + crlf);
                     reportMessageBuilder.Append("　繰り返し同じエラーが報告される場合は、原因を調べ解消する必要があります。" + crlf);
 
-                    if (ig.Count > 0)
+                    if (serverExceptions.Count > 0)
                     {
                         reportMessageBuilder.Append(crlf);
                         reportMessageBuilder.Append("どのリスト板にも属さない例外情報:" + crlf);
-                        foreach (Exception e in ig)
+                        foreach (Exception e in serverExceptions)
                         {
                             reportMessageBuilder.Append(e.ToString());
                             reportMessageBuilder.Append(crlf);
