@@ -10,7 +10,7 @@ using ListTeiPublicExceptions;
 
 namespace DataHandlerV4 {
 	public class LogBackupManager {
-		static bool isPriodPlus8digitString(string s) {
+		static bool isPeriodPlus8digitString(string s) {
 			if(s.Length != 9) {
 				return false;
 			}
@@ -26,7 +26,7 @@ namespace DataHandlerV4 {
 		}
 
 		public static bool IsBackupFile(string fullpath) {
-			return isPriodPlus8digitString(Path.GetExtension(fullpath));
+			return isPeriodPlus8digitString(Path.GetExtension(fullpath));
 		}
 
 		static string[] getBackupPaths(string fullpath) {
@@ -42,7 +42,7 @@ namespace DataHandlerV4 {
 			int max = -1;
 			foreach(string file in strs) {
 				string ex = Path.GetExtension(file);
-				if(isPriodPlus8digitString(ex)) {
+				if(isPeriodPlus8digitString(ex)) {
 					int num = int.Parse(ex.Substring(1));
 					if(num > max) {
 						max = num;
@@ -57,7 +57,7 @@ namespace DataHandlerV4 {
 			int max = getLastBackupNumber(fullpath);
 			foreach(string file in strs) {
 				string ex = Path.GetExtension(file);
-				if(isPriodPlus8digitString(ex)) {
+				if(isPeriodPlus8digitString(ex)) {
 					int num = int.Parse(ex.Substring(1));
 					if(num != max) {
 						File.Delete(file);

@@ -80,8 +80,7 @@ namespace DataHandlerV4 {
 			}
 			// The returned path has no extension; callers add .txt, .raw or .refs, or use it as
 			// the attachment folder.
-			string messageBaseName = Path.Combine(dirPath, strTextRemain);
-			return messageBaseName;
+			return Path.Combine(dirPath, strTextRemain);
 		}
 
 		/// <summary>
@@ -457,8 +456,7 @@ namespace DataHandlerV4 {
 			string messageBaseName = BuildOneMessagePath(count);
 			// The d4 format pads to four digits, so order 3 gives root/0012/0345/attach0003 with
 			// no extension.
-			string attachedBaseName = Path.Combine(messageBaseName, String.Format("attach{0:d4}", attachedOrder));
-			return attachedBaseName;
+			return Path.Combine(messageBaseName, String.Format("attach{0:d4}", attachedOrder));
 		}
 		/// <summary>
 		/// メッセージのうち、最初のテキストの順番を返す。
@@ -644,8 +642,7 @@ namespace DataHandlerV4 {
 		/// <param name="count">指定メッセージ番号</param>
 		/// <returns>添付ファイルの個数。</returns>
 		public int GetNumberOfAttaches(int count){
-			int numberOfAttachments = getNumberOfAttachedFiles(count);
-			return numberOfAttachments;
+			return getNumberOfAttachedFiles(count);
 		}
 		/// <summary>
 		/// 添付ファイルの順番が最初のテキストかどうかを返す。
@@ -710,8 +707,7 @@ namespace DataHandlerV4 {
 					try{
 						int dirnum = int.Parse(Path.GetFileNameWithoutExtension(dirs[i])) * 1000;
 						int filenum = int.Parse(Path.GetFileNameWithoutExtension(files[j]));
-						int result = dirnum + filenum;
-						return result;
+						return dirnum + filenum;
 					}catch(FormatException){
 						continue;
 					}

@@ -165,10 +165,9 @@ namespace DataHandlerV4
 		private string buildInactiveMemberFileFullPath (string mailaddress)
 		{
 			string path = System.IO.Path.Combine (basePath,inactiveDirectoryName); 
-			string filename = System.IO.Path.Combine (path,MailAddressEncoder.Encode(mailaddress) + ".ml4");
-			return filename;
+			return System.IO.Path.Combine (path,MailAddressEncoder.Encode(mailaddress) + ".ml4");
 		}
-		private void moveToRightDirecrory (string targetFullPath,ListTeiPublicDatatypes.MemberInfo mi,bool forceToStop)
+		private void moveToRightDirectory (string targetFullPath,ListTeiPublicDatatypes.MemberInfo mi,bool forceToStop)
 		{
 			string dirName;
 			if (forceToStop)
@@ -232,7 +231,7 @@ namespace DataHandlerV4
 		  // アップデートされたのでメンバー数のキャッシュをクリアする。
 		  numberOfMembers.Clear (); 
 		  ListTeiPublicDatatypes.MemberInfo info = getMemberInfo((UISchema.UIDB)sender);
-		  moveToRightDirecrory (e.FullPath,info,false);
+		  moveToRightDirectory (e.FullPath,info,false);
 		}
 		public bool AddMember (ListTeiPublicDatatypes.MemberInfo mi,bool postableIsDefault)
 		{
@@ -245,7 +244,7 @@ namespace DataHandlerV4
 				if (postableIsDefault)
 					db.RemoveRecord ("POSTABLE");
 				db.Update();
-				moveToRightDirecrory(filename,mi,false);
+				moveToRightDirectory(filename,mi,false);
 				numberOfMembers.PlusOne ();
 				return true;
 			}
@@ -265,7 +264,7 @@ namespace DataHandlerV4
 				UISchema.UIDB db = new UISchema.UIDB(Schema,null,filename);
 				setMemberInfo (db,mi);
 				db.Update ();
-				moveToRightDirecrory (getMemberFileFullPath(s),mi,false);
+				moveToRightDirectory (getMemberFileFullPath(s),mi,false);
 				return true;
 			}
 		}
@@ -279,7 +278,7 @@ namespace DataHandlerV4
 				mi.MAILDISTRIBUTE = false;
 				setMemberInfo (db,mi);
 				db.Update();
-				moveToRightDirecrory (filename,mi,true);
+				moveToRightDirectory (filename,mi,true);
 			}
 		}
 		public void SetMemberPassword (string address,string password)

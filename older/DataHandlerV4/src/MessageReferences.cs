@@ -105,8 +105,7 @@ namespace DataHandlerV4
 			// Sorting the boxed ints in ascending order puts the largest referenced number last.
 			if(numbers.Count == 0) return -1;
 			numbers.Sort();
-			int result = (int)numbers[numbers.Count-1];
-			return result;
+			return (int)numbers[numbers.Count-1];
 		}
 
 		/// <summary>

@@ -109,7 +109,7 @@ namespace DataHandlerV4
 		{
 			return db;
 		}
-		public void AppendGenealEtcOutbox (LTUtil.InetMail mail)
+		public void AppendGeneralEtcOutbox (LTUtil.InetMail mail)
 		{
 			lock(this){
 				FileStreamWithWait etcOutbox = new FileStreamWithWait(

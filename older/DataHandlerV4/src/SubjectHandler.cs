@@ -21,7 +21,7 @@ namespace DataHandlerV4
 			int prefix = 0;
 			int i = 0;
 			while( i <= s.Length - 3 ){
-				if( s.Substring( i, 3 - 0 ).ToUpper().Equals("re:".ToUpper()) ){
+				if( s.Substring( i, 3 ).ToUpper().Equals("RE:") ){
 					i+=3;
 					prefix++;
 				}else if( s[i] == ' ' ){
