@@ -378,8 +378,7 @@ namespace LTEngine {
 			}
 			bool opened = false;
 			int count = 0;
-			foreach (int i in list) {
-				int n = i;
+			foreach (int n in list) {
 				MailHeaders header;
 				try {
 					header = mldb.Log.GetContentHeader(n);
@@ -448,12 +447,12 @@ namespace LTEngine {
 			return s.Substring(begin, (end + 1) - begin);
 		}
 		
-		private void generateReferenceSub(TextWriter writer, ML4OneML mldb, ArrayList list, int[] ar, int count, int depth, int maxDepth) {
-			if (ar.Length == 0) return;
+		private void generateReferenceSub(TextWriter writer, ML4OneML mldb, ArrayList list, int[] replyNumbers, int count, int depth, int maxDepth) {
+			if (replyNumbers.Length == 0) return;
 			if (depth >= maxDepth) return;
 			using (NestedHtmlWriter.NhUl ul = new NestedHtmlWriter.NhUl (writer, null)) {
 			ul.WriteClassAttr ("msgRefered");
-			foreach (int n in ar) {
+			foreach (int n in replyNumbers) {
 				MailHeaders header = null;
 				try {
 					header = mldb.Log.GetContentHeader(n);
@@ -480,13 +479,13 @@ namespace LTEngine {
 					}
 					span.WriteAText (linkHref, linkTitle.ToString ());
 					}
-					int[] br = mldb.Log.GetReferencedNumbers(n);
+					int[] nextReplyNumbers = mldb.Log.GetReferencedNumbers(n);
 					li.WriteText ("");
-					generateReferenceSub(writer, mldb, list, br, n, depth + 1, maxDepth);
+					generateReferenceSub(writer, mldb, list, nextReplyNumbers, n, depth + 1, maxDepth);
 					}
 				}
 			}
-			if (ar.Length > 1) {
+			if (replyNumbers.Length > 1) {
 				using (NestedHtmlWriter.NhLi li = ul.CreateLi ()) {
 				li.WriteClassAttr ("msgRefered");
 				using (NestedHtmlWriter.NhSpan span = li.CreateSpan ()) {
@@ -495,19 +494,19 @@ namespace LTEngine {
 				linkHref.Append ("log.html?MLID=");
 				linkHref.Append (mldb.BasicInfoDB.IDName);
 				linkHref.Append ("&N=");
-				for (int i = 0; i < ar.Length; i++) {
+				for (int i = 0; i < replyNumbers.Length; i++) {
 					if (i != 0) {
 						linkHref.Append ("+");
 					}
-					linkHref.Append (ar [i].ToString ());
+					linkHref.Append (replyNumbers [i].ToString ());
 				}
 				StringBuilder linkTitle = new StringBuilder ();
 				linkTitle.Append ("同じレベルの被参照メッセージ (");
-				for (int i = 0; i < ar.Length; i++) {
+				for (int i = 0; i < replyNumbers.Length; i++) {
 					if (i != 0) {
 						linkTitle.Append (",");
 					}
-					linkTitle.Append (ar [i].ToString ());
+					linkTitle.Append (replyNumbers [i].ToString ());
 				}
 				linkTitle.Append (") をまとめて表示");
 				span.WriteAText (linkHref.ToString (), linkTitle.ToString ());
