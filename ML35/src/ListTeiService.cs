@@ -41,7 +41,7 @@ namespace ML35
 
         private void InitializeComponent()
         {
-            this.ServiceName = "ListTei4";
+            this.ServiceName = LTSysDef.DataManager.WindowsServiceServiceName;
         }
 
 		/// <summary>

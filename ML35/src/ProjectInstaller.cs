@@ -15,8 +15,8 @@ namespace ML35
             // この呼び出しは、Windows.Forms フォーム デザイナで必要です。
             InitializeComponent();
 
-            serviceInstaller1.DisplayName = "List-Tei Ver4";
-            serviceInstaller1.ServiceName = "ListTei4";
+            serviceInstaller1.DisplayName = LTSysDef.DataManager.WindowsServiceDisplayName;
+            serviceInstaller1.ServiceName = LTSysDef.DataManager.WindowsServiceServiceName;
         }
 
         private void InitializeComponent()
@@ -32,8 +32,8 @@ namespace ML35
             // 
             // serviceInstaller1
             // 
-            this.serviceInstaller1.DisplayName = "List-Tei Ver4";
-            this.serviceInstaller1.ServiceName = "ListTei4";
+            this.serviceInstaller1.DisplayName = LTSysDef.DataManager.WindowsServiceDisplayName;
+            this.serviceInstaller1.ServiceName = LTSysDef.DataManager.WindowsServiceServiceName;
             this.serviceInstaller1.StartType = System.ServiceProcess.ServiceStartMode.Automatic;
             // 
             // ProjectInstaller
