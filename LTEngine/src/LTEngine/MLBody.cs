@@ -2919,14 +2919,14 @@ namespace LTEngine
                 new MimeTypeTable(fileLayoutForInstalled.GetMimeTypeFileName());
             LTManual manual = new LTManual(
                 fileLayoutForInstalled.GetWWWDirectory());
-            HttpdEnvironment httpdEnveironment = new HttpdEnvironment(this, port, new HTMLMacros(this, manual),
+            HttpdEnvironment httpdEnvironment = new HttpdEnvironment(this, port, new HTMLMacros(this, manual),
                 new WriteAccessLogEntry(writeAccessLogEntry),
                 fileLayoutForInstalled.GetWWWDirectory(),
                 "Server: " + MagicNumbers.MyName,
                 mimeTypeTable);
             if (nonTestingMode)
             {
-                httpd = new Httpd(httpdEnveironment);
+                httpd = new Httpd(httpdEnvironment);
             }
             ml3bodyTable.Add(port, this);
         }
