@@ -40,7 +40,7 @@ namespace LTEngine
             "このメッセージは、レジスト番号を登録すると付加されなくなります。" + crlf +
             "レジスト番号の発行についてはhttp://www.vendor.example/listtei/を参照願います。" + crlf;
 
-        private const ulong fatalLowDiskSpaceBytes = 1000000UL;
+        private const ulong fatalLowDiskSpaceBytes = MagicNumbers.DiskLowLimit;
 
         private abstract class popInfo
         {
@@ -387,14 +387,14 @@ namespace LTEngine
                 // For RFC 2369: The mailing list help command.
                 mail.Headers.Replace(
                     "List-Help",
-                    "<" + mldb.GetURL(onePortDB: onePortDB) + ">");
+                    "<" + mldb.GetURL(onePortDB) + ">");
 
                 // For RFC 2369: The command to leave the mailing list.
                 if (mldb.BasicInfoDB.YesNoProperty("leaveenabled"))
                 {
                     mail.Headers.Replace(
                         "List-Unsubscribe",
-                        "<" + mldb.GetURLBase(onePortDB: onePortDB) + "1ml_leaveconf.html?MLID=" + mldb.BasicInfoDB.IDName + ">");
+                        "<" + mldb.GetURLBase(onePortDB) + "1ml_leaveconf.html?MLID=" + mldb.BasicInfoDB.IDName + ">");
                 }
 
                 // For RFC 2369: The command to join the mailing list.
@@ -402,7 +402,7 @@ namespace LTEngine
                 {
                     mail.Headers.Replace(
                         "List-Subscribe",
-                        "<" + mldb.GetURLBase(onePortDB: onePortDB) + "1ml_join.html?MLID=" + mldb.BasicInfoDB.IDName + ">");
+                        "<" + mldb.GetURLBase(onePortDB) + "1ml_join.html?MLID=" + mldb.BasicInfoDB.IDName + ">");
                 }
 
                 // For RFC 2369: The address to post new messages.
@@ -420,7 +420,7 @@ namespace LTEngine
                 {
                     mail.Headers.Replace(
                         "List-Archive",
-                        "<" + mldb.GetURLBase(onePortDB: onePortDB) + "1ml_logmain.html?MLID=" + mldb.BasicInfoDB.IDName + ">");
+                        "<" + mldb.GetURLBase(onePortDB) + "1ml_logmain.html?MLID=" + mldb.BasicInfoDB.IDName + ">");
                 }
             }
         }
@@ -616,7 +616,7 @@ namespace LTEngine
         public static string addMemberRegister(
             OnePortDataBase onePortDB,
             ML4OneML mldb,
-            string address0,
+            string address,
             string password,
             string realUserNames,
             string webPageURL,
@@ -625,7 +625,7 @@ namespace LTEngine
             bool postableMemberFlags,
             string userComments)
         {
-            string from = RFC2822.MailAddressOnly(address0);
+            string from = RFC2822.MailAddressOnly(address);
 
             int id;
             id = mldb.delayedRequests.RegisterJoinNotify(from,
@@ -647,8 +647,7 @@ namespace LTEngine
             sb.Append("通知コード: " + mldb.delayedRequests.MakeNotifyCode(mldb.BasicInfoDB.IDName, id) + crlf + crlf);
             sb.Append(Util.replaceResponceMacro(onePortDB, mldb, guideMessage, ""));
 
-            string resultMessage =
-            MLBody.sendAMessageInStatic(
+            return MLBody.sendAMessageInStatic(
                 onePortDB: onePortDB,
                 mldb: mldb,
                 sendTo: from,
@@ -658,7 +657,6 @@ namespace LTEngine
                 enableNonFatalErrorReport: false,
                 logHeaderOnly: false,
                 noReplyTo: true);
-            return resultMessage;
         }
 
         private void responceACommandMessage(OnePortDataBase onePortDB, ML4OneML mldb, string msg, InetMail origin, string filename, byte[] attachImage, string sendingTo)
@@ -1424,7 +1422,7 @@ namespace LTEngine
                                 addMemberRegister(
                                     onePortDB: this.ContentsObj.OnePortDB,
                                     mldb: mldb,
-                                    address0: mailAddressFrom,
+                                    address: mailAddressFrom,
                                     password: "",
                                     realUserNames: "",
                                     webPageURL: "",
@@ -1605,7 +1603,7 @@ namespace LTEngine
                     addMemberRegister(
                         onePortDB: this.ContentsObj.OnePortDB,
                         mldb: mldb,
-                        address0: mailAddressFrom,
+                        address: mailAddressFrom,
                         password: (string)parsed[1],
                         realUserNames: "",
                         webPageURL: "",
